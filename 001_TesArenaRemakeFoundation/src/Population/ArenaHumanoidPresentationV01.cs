@@ -1,0 +1,1 @@
+namespace TesArenaRemake.Foundation.Population;public sealed record ArenaHumanoidPresentationInputV01(int OriginalClassId,ArenaHumanoidSexV01 Sex,bool PlateArmorEquipped,bool ChainArmorEquipped,bool LeatherArmorEquipped,ArenaHumanoidWeaponOverlayV01 Weapon,bool ShieldEquipped,ArenaHumanoidActionFamilyV01 Action);

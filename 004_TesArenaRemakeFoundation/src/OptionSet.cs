@@ -1,0 +1,45 @@
+using System;
+using System.Collections.Generic;
+
+internal sealed record OptionSet(IReadOnlyDictionary<string, string> Values, IReadOnlySet<string> Switches)
+{
+    public string Required(string name)
+    {
+        // Keys keep their "--" prefix, so callers must pass "--name". A value that is only
+        // whitespace counts as missing.
+        if (!Values.TryGetValue(name, out var value) || string.IsNullOrWhiteSpace(value))
+        {
+            throw new ArgumentException("Missing required option " + name);
+        }
+
+        return value;
+    }
+
+    public static OptionSet Parse(string[] values)
+    {
+        var options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var switches = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+        for (var index = 0; index < values.Length; index++)
+        {
+            var current = values[index];
+            if (!current.StartsWith("--", StringComparison.Ordinal))
+            {
+                throw new ArgumentException("Options must use --name syntax: " + current);
+            }
+
+            // A following token without "--" becomes the value. A repeated option keeps its last
+            // value, and no value can itself begin with "--".
+            if (index + 1 < values.Length && !values[index + 1].StartsWith("--", StringComparison.Ordinal))
+            {
+                options[current] = values[++index];
+            }
+            else
+            {
+                switches.Add(current);
+            }
+        }
+
+        return new OptionSet(options, switches);
+    }
+}
