@@ -15,8 +15,11 @@ public static class ArenaCoordinateBridgeV01
     public static int ArenaUnitsToSubcellUnits(int arenaUnits) =>
         arenaUnits - ArenaUnitsToCell(arenaUnits) * ArenaUnitsPerCanonicalCell;
 
-    public static double ArenaUnitsToSubcellFraction(int arenaUnits) =>
-        ArenaUnitsToSubcellUnits(arenaUnits) / (double)ArenaUnitsPerCanonicalCell;
+    /// <summary>
+    /// A float, like the normalized anchors' SubcellX/SubcellY that it fills (192 units gives 0.5).
+    /// </summary>
+    public static float ArenaUnitsToSubcellFraction(int arenaUnits) =>
+        ArenaUnitsToSubcellUnits(arenaUnits) / (float)ArenaUnitsPerCanonicalCell;
 
     public static double ArenaUnitsToCanonicalCellCoordinate(int arenaUnits) => arenaUnits / (double)ArenaUnitsPerCanonicalCell;
 
