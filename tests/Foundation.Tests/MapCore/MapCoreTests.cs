@@ -132,4 +132,36 @@ public sealed class MapCoreTests : IDisposable
         var error = Assert.Throws<InvalidDataException>(() => MifLayerGridExtractor.Extract(bytes));
         Assert.Contains("decoded words 29", error.Message);
     }
+
+    [Fact]
+    public void Type08MatchesCopyFromTheSpaceFilledWindowAndNeverOverrun()
+    {
+        var history = Enumerable.Range(0, 70).Select(value => ((int)value, "")).ToList();
+        // Prefix 0x02 plus bit 1 is distance 5; prefix 0x20 plus bits 00 is distance 64.
+        Assert.Equal("ABCDEFABC"u8.ToArray(), Type08Decompressor.Decode(SyntheticArenaFiles.Type08Stream(
+            [.. "ABCDEF".Select(letter => ((int)letter, "")), (256, "000000101")]), 9));
+        Assert.Equal(new byte[] { 5, 6, 7, 8 }, Type08Decompressor.Decode(SyntheticArenaFiles.Type08Stream(
+            [.. history, (257, "0010000000")]), 74)[70..]);
+        Assert.Equal("   "u8.ToArray(), Type08Decompressor.Decode(SyntheticArenaFiles.Type08Stream((256, "000000000")), 3));
+        Assert.Throws<InvalidDataException>(() => Type08Decompressor.Decode(SyntheticArenaFiles.Type08Stream((65, ""), (256, "000000000")), 3));
+    }
+
+    [Fact]
+    public void ReadersRefuseMalformedInfRmdAndBsa()
+    {
+        ArenaFileBlob Loose(string name, byte[] bytes) => new(name, "loose", bytes);
+        InfMetadata Inf(string text) => InfParser.Parse("BAD.INF", Loose("BAD.INF", System.Text.Encoding.ASCII.GetBytes(text)));
+
+        Assert.Throws<InvalidDataException>(() => Inf("@FLATS\nRAT.DFA S:-1"));
+        Assert.Throws<InvalidDataException>(() => Inf("@TEXT\n*TEXT 1\n+1\n+2"));
+        Assert.Throws<InvalidDataException>(() => Inf("@TEXT\n+1"));
+        Assert.Throws<InvalidDataException>(() => ArenaWildernessRmdCodecV01.Decode(Loose("WILD071.RMD", new byte[6])));
+        Assert.Throws<InvalidDataException>(() => ArenaWildernessRmdCodecV01.Decode(Loose("WILD001.RMD", new byte[24574])));
+        Assert.Throws<InvalidDataException>(() => ArenaWildernessRmdCodecV01.Decode(Loose("WILD005.RMD", [0x00, 0x30, 0x00, 0x00, 0x00, 0x00])));
+        Assert.Throws<InvalidDataException>(() => ArenaWildernessRmdCodecV01.Decode(Loose("WILD005.RMD", [0x00, 0x30, 0x01, 0xD0, 0x00, 0x00])));
+
+        Directory.CreateDirectory(root);
+        File.WriteAllBytes(Path.Combine(root, "GLOBAL.BSA"), [3, 0, 0, 0]);
+        Assert.Throws<InvalidDataException>(() => ArenaFileProvider.Open(root));
+    }
 }

@@ -6,7 +6,8 @@ namespace Foundation.Tests.Synthetic;
 /// Writes small synthetic Arena files for tests (never original game data).
 ///   Bsa(entries)                   GLOBAL.BSA bytes: u16 count, payloads, 18-byte footer rows
 ///                                  (12-byte name, u16 compressed flag, u32 length).
-///   Type08(bytes)                  literal-only Type08 (adaptive Huffman) stream that the MIF reader decodes.
+///   Type08(bytes)                  literal-only Type08 (adaptive Huffman) stream that the MIF reader decodes;
+///                                  Type08Stream(tokens) also writes match symbols with their distance bits.
 ///   Mif(width, height, start, levels)  MHDR header (start point in Arena units, 128 per cell), then one
 ///                                  LEVL per SyntheticMifLevel: INFO, FLOR/MAP1/MAP2 (Type08), LOCK/TARG/TRIG.
 ///   ScrambleInf(text)              INF text as GLOBAL.BSA stores it (byte i XOR i); loose INF files are plain ASCII.
@@ -174,11 +175,15 @@ public static class SyntheticArenaFiles
         stream.Write(compressed);
     }
 
+    public static byte[] Type08(byte[] data) => Type08Stream(data.Select(value => ((int)value, "")).ToArray());
+
     /// <summary>
-    /// Literal-only encoder over the same adaptive tree as the reader: each byte's code is the path
-    /// from the root to its leaf, emitted MSB-first, after which the tree is updated the same way.
+    /// Encodes symbols over the same adaptive tree as the reader: each symbol's code is the path from
+    /// the root to its leaf, emitted MSB-first, after which the tree is updated the same way.
+    /// Symbols 0-255 are literals, 256-313 matches of length symbol - 253; RawBits ("0"/"1", e.g. the
+    /// 9 bits "000000000" for match distance 0) are written as they are after the symbol.
     /// </summary>
-    public static byte[] Type08(byte[] data)
+    public static byte[] Type08Stream(params (int Symbol, string RawBits)[] tokens)
     {
         const int symbols = 314, nodes = symbols * 2 - 1, leafBase = nodes, root = nodes - 1;
         var frequency = new int[nodes];
@@ -200,12 +205,13 @@ public static class SyntheticArenaFiles
 
         var bits = new List<int>();
         var path = new Stack<int>();
-        foreach (var value in data)
+        foreach (var (value, rawBits) in tokens)
         {
             for (var slot = parent[leafBase + value]; slot != root; slot = parent[slot])
                 path.Push(slot - firstChild[parent[slot]]);
             while (path.Count > 0)
                 bits.Add(path.Pop());
+            bits.AddRange(rawBits.Select(bit => bit - '0'));
 
             var current = parent[leafBase + value];
             do
