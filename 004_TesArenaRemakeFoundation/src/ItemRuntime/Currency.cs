@@ -46,7 +46,8 @@ public enum ArenaItemFamilyV01
     Artifact,
     MagicalItem,
     ChargedItem,
-    Material
+    Material,
+    Jewelry
 }
 
 /// <summary>

@@ -102,7 +102,7 @@ public static class ArenaCharacterRuntimeV01
             StrengthDamageAddend = strengthModifier,
             Encumbrance = encumbrance,
             MaximumHealth = Math.Max(1, health),
-            MaximumMagicka = Math.Max(0, magicka),
+            MaximumMagicka = Math.Max(0, (int)magicka),
             MaximumFatigueStored = ArenaGlobalRpgMathV01.FatigueStored(strength, endurance),
             MaximumFatigueDisplay = ArenaGlobalRpgMathV01.FatigueDisplay(strength, endurance)
         };

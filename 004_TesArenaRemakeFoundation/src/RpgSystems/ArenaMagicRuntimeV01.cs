@@ -112,7 +112,7 @@ public static class ArenaMagicRuntimeV01
                                           ArenaSpellDefinitionV01 spell, ArenaGlobalRpgStateV01? target,
                                           bool validWorldTarget = true)
     {
-        var validTarget = validWorldTarget && (spell.Target is not (ArenaSpellTargetV01.Projectile
+        var validTarget = validWorldTarget && (spell.Target is not (ArenaSpellTargetV01.Ranged
                                                    or ArenaSpellTargetV01.Touch or ArenaSpellTargetV01.AreaRanged) || target is not null);
         var prepared = PrepareCast(caster, spell, validTarget);
         return prepared.Prepared
@@ -150,7 +150,7 @@ public static class ArenaMagicRuntimeV01
     {
         RequirePreparedSpell(spell, prepared);
         // Magicka has already been spent at this point, so this rejection does not refund it.
-        if (spell.Target is (ArenaSpellTargetV01.Projectile or ArenaSpellTargetV01.Touch
+        if (spell.Target is (ArenaSpellTargetV01.Ranged or ArenaSpellTargetV01.Touch
                 or ArenaSpellTargetV01.AreaRanged) && target is null)
             return new ArenaCastResultV01(ArenaEffectResolutionV01.RejectedInvalidTarget, prepared.MagickaCost, 0,
                 0, Array.Empty<Guid>(), "REJECT_AFTER_DEBIT:PROJECTILE_NO_RECIPIENT");
@@ -174,7 +174,7 @@ public static class ArenaMagicRuntimeV01
                                                         int cost)
     {
         // Self spells always land on the caster. Otherwise a null target falls back to the caster.
-        var recipient = spell.Target != ArenaSpellTargetV01.Self
+        var recipient = spell.Target != ArenaSpellTargetV01.Caster
             ? target ?? caster : caster;
         // Rolls come from a copy of the caster's generator. Every return path below commits it, so
         // rejected, absorbed and reflected casts still use up rolls.
@@ -441,20 +441,20 @@ public static class ArenaMagicRuntimeV01
             if (actor == (byte)ArenaOriginalActorTypeV01.FireAtronach && elementId == (byte)ArenaSpellElementV01.Fire)
                 result = unchecked((short)(result + result));
             else if (actor == (byte)ArenaOriginalActorTypeV01.IceAtronach &&
-                     elementId is (byte)ArenaSpellElementV01.Fire or (byte)ArenaSpellElementV01.Frost)
+                     elementId is (byte)ArenaSpellElementV01.Fire or (byte)ArenaSpellElementV01.Cold)
                 result = unchecked((short)(result >> 1));
             else if (actor == (byte)ArenaOriginalActorTypeV01.IceAtronach &&
                      elementId == (byte)ArenaSpellElementV01.Shock)
                 result = unchecked((short)(result + result));
             else if (actor == (byte)ArenaOriginalActorTypeV01.IceGhost &&
-                     elementId is (byte)ArenaSpellElementV01.Fire or (byte)ArenaSpellElementV01.Frost)
+                     elementId is (byte)ArenaSpellElementV01.Fire or (byte)ArenaSpellElementV01.Cold)
                 result = unchecked((short)(result >> 1));
             else if (actor == (byte)ArenaOriginalActorTypeV01.IceGhost &&
                      elementId == (byte)ArenaSpellElementV01.Shock)
                 result = unchecked((short)(-result));
         }
-        else if (target.RaceId == 2 && elementId == (byte)ArenaSpellElementV01.Frost ||
-                 target.RaceId == 0 && elementId == (byte)ArenaSpellElementV01.Poison ||
+        else if (target.RaceId == 2 && elementId == (byte)ArenaSpellElementV01.Cold ||
+                 target.RaceId == 0 && elementId == (byte)ArenaSpellElementV01.Magic ||
                  target.ActiveEffects.Any(v => v.EffectId == (byte)ArenaSpellEffectIdV01.TemporaryEffect &&
                                                v.ElementId == elementId))
             result = halved ? (short)0 : unchecked((short)(delta >> 1));
