@@ -834,7 +834,7 @@ public static class ArenaNormalizedMapImporterV02
         { OriginalEntityIndex = entry.ItemId,
           EntityTemplateId = registryResolution.ActorTemplateId ?? registryResolution.EntityTemplateId,
           ImportDisposition = registryResolution.ImportDisposition,
-          FixtureFamilyId = visualFixtureMember ? familyId : null, SubcellX = 0.5, SubcellY = 0.5,
+          FixtureFamilyId = visualFixtureMember ? familyId : null, SubcellX = 0.5f, SubcellY = 0.5f,
           AttachmentMode = visualFixtureMember ? "FIXTURE_REGISTRY_RESOLVED" : null, BillboardMode = visualFixtureMember ? "Y_AXIS" : null,
           CollisionMode = visualFixtureMember ? "FIXTURE_REGISTRY_RESOLVED" : null,
           SourceFlatProperties = entry.SourceFlatProperties, SourceLightIntensity = entry.SourceLightIntensity,
@@ -901,7 +901,7 @@ public static class ArenaNormalizedMapImporterV02
             var id = trigger.X.ToString("D2") + ":" + trigger.Y.ToString("D2") + ":" + index.ToString("D2");
             var anchorId = mapId + ":L" + levelIndex.ToString("D3") + ":anchor:trigger:" + id;
             triggerAnchors.Add(new ArenaNormalizedAnchor(anchorId, levelId, trigger.X, trigger.Y, "TRIGGER", "TRIGGER", "TRIG#" + index, mifName.ToUpperInvariant() + " TRIG record", false, "source callback selectors preserved; quest/dialogue and mode-owned runtime actions intentionally deferred")
-            { SubcellX = 0.5, SubcellY = 0.5, SourceTriggerCallbackASelector = trigger.TextIndex < 0 ? null : trigger.TextIndex,
+            { SubcellX = 0.5f, SubcellY = 0.5f, SourceTriggerCallbackASelector = trigger.TextIndex < 0 ? null : trigger.TextIndex,
               SourceTriggerCallbackBSelector = trigger.SoundIndex < 0 ? null : trigger.SoundIndex,
               SourceTriggerBindingDisposition = "SOURCE_CALLBACK_SELECTORS_PRESERVED_RUNTIME_ACTION_DEFERRED" });
             normalizedInteractions.Add(new ArenaNormalizedInteraction("interaction:" + anchorId, levelId, trigger.X, trigger.Y, "TRIGGER", "TRIG#" + index, "SOURCE_SELECTORS_PRESERVED_ACTION_DEFERRED", mifName.ToUpperInvariant() + " TRIG record"));

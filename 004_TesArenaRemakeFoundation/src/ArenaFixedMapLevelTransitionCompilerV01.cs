@@ -227,14 +227,14 @@ public static class ArenaFixedMapLevelTransitionCompilerV01
                 LevelDownMarkerCount: mapMarkers.Count(value =>
                     value.Kind == "LevelDown"),
                 MarkerCount: mapMarkers.Length,
-                Status: PairingPending));
+                PairingDisposition: PairingPending));
         }
 
         var audit = new ArenaFixedMapLevelTransitionAuditRegistryV01(
             Schema: AuditSchema,
-            Status: "PASS",
+            Result: "PASS",
             CompilerId: CompilerId,
-            SourceGlobalBsaSha256: sourceCatalog.GlobalBsaSha256,
+            GlobalBsaSha256: sourceCatalog.GlobalBsaSha256,
             BindingCount: bindings.BindingCount,
             MapCount: mapAudits.Count,
             LevelCount: mapAudits.Sum(value => value.LevelCount),
@@ -243,7 +243,7 @@ public static class ArenaFixedMapLevelTransitionCompilerV01
             LevelDownMarkerCount: markers.Count(value =>
                 value.Kind == "LevelDown"),
             MarkerCount: markers.Count,
-            PairingStatus: PairingPending,
+            PairingDisposition: PairingPending,
             Maps: mapAudits,
             Markers: markers.OrderBy(value => value.MapId,
                     StringComparer.Ordinal)
@@ -395,7 +395,7 @@ public static class ArenaFixedMapLevelTransitionCompilerV01
                         : "RECIPROCAL_MARKER_REQUIRED";
                 markers.Add(new ArenaFixedMapLevelTransitionRuntimeMarkerV01(
                     SourceMarkerId: marker.MarkerId,
-                    RuntimeMarkerId: destinationMarkerId,
+                    TransitionId: destinationMarkerId,
                     MapId: marker.MapId,
                     LocationId: marker.LocationId,
                     SourceRecordId: marker.SourceRecordId,
@@ -412,18 +412,18 @@ public static class ArenaFixedMapLevelTransitionCompilerV01
                     Disposition: valid
                         ? ValidDisposition
                         : BoundaryBlockedDisposition,
-                    DestinationApproachCellId: destinationApproach,
-                    ApproachX: approach.X,
-                    ApproachY: approach.Y,
-                    ForwardDirection: forwardDirection,
-                    ActivationGate: valid
+                    DestinationId: destinationApproach,
+                    SourceApproachX: approach.X,
+                    SourceApproachY: approach.Y,
+                    SourceApproachDirection: forwardDirection,
+                    ActivationPolicy: valid
                         ? "FORWARD_COLLISION_SPECIAL_WALL"
                         : "NOT_RUNTIME_BOUND",
-                    RequiredHeadingDelta512: valid
+                    HeadingDelta512: valid
                         ? SourceHeadingDelta512
                         : 0,
                     ReciprocityPolicy: policy,
-                    ReciprocalMarkerId:
+                    ReciprocalSourceMarkerId:
                         destinationRecord?.MarkerId ?? "",
                     Authority:
                         marker.Authority
@@ -439,12 +439,12 @@ public static class ArenaFixedMapLevelTransitionCompilerV01
                 NumericMifName: binding.NumericMifName,
                 SemanticMifName: binding.SemanticMifName,
                 LevelCount: package.Levels.Count,
-                MarkerCount: mapRecords.Length,
+                SourceMarkerCount: mapRecords.Length,
                 ValidTransitionCount: mapRecords.Count(value =>
                     value.Disposition == ValidDisposition),
                 BoundaryBlockedCount: mapRecords.Count(value =>
                     value.Disposition == BoundaryBlockedDisposition),
-                ReciprocalMarkerCount: mapRecords.Count(value =>
+                ReciprocalTransitionCount: mapRecords.Count(value =>
                     value.ReciprocityPolicy
                         == "RECIPROCAL_MARKER_REQUIRED"),
                 SourceValidOneWayCount: mapRecords.Count(value =>
@@ -453,19 +453,19 @@ public static class ArenaFixedMapLevelTransitionCompilerV01
         }
         var registry = new ArenaFixedMapLevelTransitionRuntimeRegistryV01(
             Schema: RuntimeSchema,
-            Status: "PASS",
+            Result: "PASS",
             CompilerId: CompilerId,
-            SourceGlobalBsaSha256: sourceCatalog.GlobalBsaSha256,
+            GlobalBsaSha256: sourceCatalog.GlobalBsaSha256,
             OriginalExecutableSha256: OriginalExecutableSha256,
             SpecialWallConsumerPhysicalOffset:
                 SpecialWallConsumerPhysicalOffset,
             ForwardWallLookupPhysicalOffset: ForwardWallLookupPhysicalOffset,
-            SourceActivationContract: SourceActivationContract,
-            SourceHeadingDelta512: SourceHeadingDelta512,
+            ActivationContract: SourceActivationContract,
+            HeadingDelta512: SourceHeadingDelta512,
             BindingCount: bindings.BindingCount,
             MapCount: maps.Count,
             LevelCount: maps.Sum(value => value.LevelCount),
-            MarkerCount: markers.Count,
+            SourceMarkerCount: markers.Count,
             ValidTransitionCount: markers.Count(value =>
                 value.Disposition == ValidDisposition),
             BoundaryBlockedCount: markers.Count(value =>
@@ -746,7 +746,7 @@ public static class ArenaFixedMapLevelTransitionCompilerV01
             runtimeMarkers.Add(
                 new ArenaFixedMapLevelTransitionRuntimeMarkerV01(
                     SourceMarkerId: marker.MarkerId,
-                    RuntimeMarkerId: valid
+                    TransitionId: valid
                         ? destinationMapId + ":L"
                             + marker.LevelIndex.ToString("D3")
                             + ":transition:" + reciprocal.ToLowerInvariant()
@@ -770,23 +770,23 @@ public static class ArenaFixedMapLevelTransitionCompilerV01
                     Disposition: valid
                         ? ValidDisposition
                         : BoundaryBlockedDisposition,
-                    DestinationApproachCellId: valid
+                    DestinationId: valid
                         ? destinationMapId + ":L"
                             + targetLevel.ToString("D3") + ":cell:"
                             + destinationX.ToString("D2") + ":"
                             + destinationY.ToString("D2")
                         : "",
-                    ApproachX: valid ? approach!.X : -1,
-                    ApproachY: valid ? approach!.Y : -1,
-                    ForwardDirection: valid
+                    SourceApproachX: valid ? approach!.X : -1,
+                    SourceApproachY: valid ? approach!.Y : -1,
+                    SourceApproachDirection: valid
                         ? CardinalDirection(
                             approach!.X - marker.X,
                             approach.Y - marker.Y)
                         : "",
-                    ActivationGate: valid
+                    ActivationPolicy: valid
                         ? "FORWARD_COLLISION_SPECIAL_WALL"
                         : "NOT_RUNTIME_BOUND",
-                    RequiredHeadingDelta512: valid
+                    HeadingDelta512: valid
                         ? SourceHeadingDelta512
                         : 0,
                     ReciprocityPolicy: !valid
@@ -794,7 +794,7 @@ public static class ArenaFixedMapLevelTransitionCompilerV01
                         : destination == null
                             ? "SOURCE_VALID_ONE_WAY"
                             : "RECIPROCAL_MARKER_REQUIRED",
-                    ReciprocalMarkerId:
+                    ReciprocalSourceMarkerId:
                         destination?.MarkerId ?? "",
                     Authority:
                         marker.Authority

@@ -74,7 +74,7 @@ public static class ArenaGenericAutomapTopologyV02
                 // Visual precedence is liquid, then raised surface, then wall, then floor; a door
                 // and then a transition on the same coordinate override all of these, so a
                 // transition wins over a door.
-                ArenaAutomapCellVisualV02 visual = floorChannelCoordinates.Contains((cell.X, cell.Y)) ? ArenaAutomapCellVisualV02.LiquidChannel : raisedCoordinates.Contains((cell.X, cell.Y)) ? ArenaAutomapCellVisualV02.RaisedSurface : wallIds.Contains(cell.CellId) ? ArenaAutomapCellVisualV02.Wall : ArenaAutomapCellVisualV02.Floor;
+                ArenaAutomapCellVisualV02 visual = floorChannelCoordinates.Contains((cell.X, cell.Y)) ? ArenaAutomapCellVisualV02.Water : raisedCoordinates.Contains((cell.X, cell.Y)) ? ArenaAutomapCellVisualV02.Raised : wallIds.Contains(cell.CellId) ? ArenaAutomapCellVisualV02.Wall : ArenaAutomapCellVisualV02.Walkable;
                 if (doorsByCoordinate.ContainsKey((cell.X, cell.Y))) visual = ArenaAutomapCellVisualV02.DoorClosed;
                 if (transitionsByCoordinate.ContainsKey((cell.X, cell.Y))) visual = ArenaAutomapCellVisualV02.Transition;
                 automapCells.Add(new ArenaAutomapCellV02(cell.CellId, cell.LevelId, cell.X, cell.Y, visual, cell.WalkableWhenDoorOpen || cell.WalkableWhenWet, "NORMALIZED_MAP_AUTOMAP_TOPOLOGY_V01"));
@@ -160,9 +160,9 @@ public static class ArenaGenericAutomapTopologyV02
         bool initialized = package.Identity.EncounterEnvironmentProfile.EnvironmentMode05E6 == 4
             ? RevealWholeLevel(cellIndex.Values, persistentState)
             : ApplyRevealKernel(cellIndex, persistentState, playerCellX, playerCellY);
-        // Initialized means at least one cell's grade went up on this call; AlreadyInitialized
-        // means nothing changed.
-        return new(initialized ? ArenaAutomapRevealStatusV02.Initialized : ArenaAutomapRevealStatusV02.AlreadyInitialized, package.Identity.MapId, levelId, currentCell.CellId, playerCellX, playerCellY);
+        // Revealed means at least one cell's grade went up on this call; AlreadyRevealed means
+        // nothing changed.
+        return new(initialized ? ArenaAutomapRevealStatusV02.Revealed : ArenaAutomapRevealStatusV02.AlreadyRevealed, package.Identity.MapId, levelId, currentCell.CellId, playerCellX, playerCellY);
     }
 
     public static void RecordVisitedLevel(IList<ArenaAutomapVisitedLevelV02> history, string mapId, string levelId, long visitSequence)

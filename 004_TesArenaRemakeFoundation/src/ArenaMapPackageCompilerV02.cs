@@ -153,6 +153,8 @@ public static class ArenaMapPackageCompilerV02
                 "\nARENA_RANDOM_DUNGEON_MAP_COMPOSITOR_V01\n"
                 + Sha256Text(ArenaRandomDungeonMapCompositorV01.SerializeCanonical(randomDungeonRequest));
         }
+        if (options.ProductionCompact)
+            fingerprint += "\nPRODUCTION_COMPACT_V01";
         string fingerprintHash = Sha256Text(fingerprint);
         string outputMapRoot = Path.Combine(Path.GetFullPath(options.OutputRoot), "runs", Safe(options.RunId));
         string resultsRoot = Path.Combine(outputMapRoot, "results");
@@ -228,15 +230,20 @@ public static class ArenaMapPackageCompilerV02
         // The population, loot, automap and transition compilers all read the already-validated
         // package. The loot bindings also need the population result, so population must be
         // compiled first.
-        var artifacts = ArenaNormalizedMapImporterV02.WriteArtifacts(package, artifactRoot);
+        // In production-compact mode only the gzip package and the manifest are written; the
+        // derived packages are still compiled and replayed.
+        var artifacts = ArenaNormalizedMapImporterV02.WriteArtifacts(package, artifactRoot, null, options.ProductionCompact);
         ArenaPopulationCompilationPlanV01 population = ArenaPopulationCompilerV02.Compile(package);
-        WriteJson(Path.Combine(artifactRoot, "ARENA_POPULATION_PACKAGE_V02.json"), population);
         ArenaMapLootBindingPackageV02 loot = BuildLootBindings(effectiveDescriptor, population);
-        WriteJson(Path.Combine(artifactRoot, "ARENA_LOOT_BINDING_PACKAGE_V02.json"), loot);
         ArenaAutomapPackageV02 automap = ArenaGenericAutomapTopologyV02.Compile(package);
-        WriteJson(Path.Combine(artifactRoot, "ARENA_AUTOMAP_PACKAGE_V02.json"), automap);
         ArenaMapTransitionBindingPackageV01 transitions = BuildTransitionBindings(package);
-        WriteJson(Path.Combine(artifactRoot, "ARENA_TRANSITION_PACKAGE_V01.json"), transitions);
+        if (!options.ProductionCompact)
+        {
+            WriteJson(Path.Combine(artifactRoot, "ARENA_POPULATION_PACKAGE_V02.json"), population);
+            WriteJson(Path.Combine(artifactRoot, "ARENA_LOOT_BINDING_PACKAGE_V02.json"), loot);
+            WriteJson(Path.Combine(artifactRoot, "ARENA_AUTOMAP_PACKAGE_V02.json"), automap);
+            WriteJson(Path.Combine(artifactRoot, "ARENA_TRANSITION_PACKAGE_V01.json"), transitions);
+        }
         // This replay runs after the JSON files are written, so a mismatch throws with those files
         // already on disk in the attempt folder. No result file is written in that case, so
         // TryResume never picks the attempt up.
@@ -256,23 +263,23 @@ public static class ArenaMapPackageCompilerV02
         WriteJson(Path.Combine(artifactRoot, "ARENA_MAP_PACKAGE_MANIFEST_V01.json"), manifest);
         // The plan or request is written next to its composite manifest so that an attempt folder
         // holds everything needed to reproduce its composition.
-        if (settlementPlan is not null)
+        if (!options.ProductionCompact && settlementPlan is not null)
         {
             WriteJson(Path.Combine(artifactRoot, "ARENA_SETTLEMENT_LOCATION_PLAN_V03.json"), settlementPlan);
             WriteJson(Path.Combine(artifactRoot, "ARENA_SETTLEMENT_COMPOSITE_MANIFEST_V02.json"), settlementComposite!.Manifest);
         }
-        if (wildernessRequest is not null)
+        if (!options.ProductionCompact && wildernessRequest is not null)
         {
             WriteJson(Path.Combine(artifactRoot, "ARENA_WILDERNESS_COMPOSITION_REQUEST_V01.json"), wildernessRequest);
             WriteJson(Path.Combine(artifactRoot, "ARENA_WILDERNESS_COMPOSITE_MANIFEST_V01.json"), wildernessComposite!.Manifest);
         }
-        if (randomDungeonRequest is not null)
+        if (!options.ProductionCompact && randomDungeonRequest is not null)
         {
             WriteJson(Path.Combine(artifactRoot, "ARENA_RANDOM_DUNGEON_COMPOSITION_REQUEST_V01.json"), randomDungeonRequest);
             WriteJson(Path.Combine(artifactRoot, "ARENA_RANDOM_DUNGEON_COMPOSITE_MANIFEST_V01.json"), randomComposite!.Manifest);
         }
         bool reviewCreated = false;
-        if (options.CreateReview)
+        if (!options.ProductionCompact && options.CreateReview)
         {
             WriteJson(Path.Combine(artifactRoot, "ARENA_MAP_REVIEW_DESCRIPTOR_V01.json"), new
             {
@@ -298,6 +305,10 @@ public static class ArenaMapPackageCompilerV02
         var artifactFiles = Directory.EnumerateFiles(artifactRoot, "*", SearchOption.TopDirectoryOnly)
             .OrderBy(path => Path.GetFileName(path), StringComparer.Ordinal)
             .ToDictionary(path => Path.GetFileName(path), Sha256File, StringComparer.Ordinal);
+        // Production-compact output must be exactly the one package file and the manifest.
+        if (options.ProductionCompact && !artifactFiles.Keys.Order(StringComparer.Ordinal).SequenceEqual(
+                new[] { artifacts.Sha256ByFilename.Keys.Single(), "ARENA_MAP_PACKAGE_MANIFEST_V01.json" }.Order(StringComparer.Ordinal), StringComparer.Ordinal))
+            throw new InvalidDataException("Production-compact artifact set is not exact for " + effectiveDescriptor.MapId + ".");
         bool hashesReproduced = artifactFiles.All(pair => string.Equals(
             Sha256File(Path.Combine(artifactRoot, pair.Key)), pair.Value, StringComparison.Ordinal));
         if (!hashesReproduced) throw new InvalidDataException("Artifact hash replay failed for " + effectiveDescriptor.MapId + ".");
@@ -417,10 +428,15 @@ public static class ArenaMapPackageCompilerV02
             try
             {
                 // A failing map is journaled and skipped, so one bad record turns the summary into
-                // PARTIAL rather than stopping the atlas run.
+                // PARTIAL rather than stopping the atlas run; only IO and access failures stop it.
                 ArenaMapBuildResultV01 result = CompileOne(catalog, record, options);
                 succeeded++;
                 if (result.Resumed) resumed++;
+            }
+            catch (Exception exception) when (IsInfrastructureFailure(exception))
+            {
+                TryAppendInfrastructureAbort(runRoot, new { timestamp_utc = DateTimeOffset.UtcNow, outcome = "MAP_COMPILE_ABORTED_INFRASTRUCTURE_FAILURE", record.MapId, failure = exception.GetType().Name, detail = exception.Message });
+                throw;
             }
             catch (Exception exception)
             {
@@ -487,6 +503,11 @@ public static class ArenaMapPackageCompilerV02
                     productionCatalog, record, options, plan, settlementInteriorCatalog: settlementInteriorCatalog);
                 succeeded++;
                 if (result.Resumed) resumed++;
+            }
+            catch (Exception exception) when (IsInfrastructureFailure(exception))
+            {
+                TryAppendInfrastructureAbort(runRoot, new { timestamp_utc = DateTimeOffset.UtcNow, outcome = "SETTLEMENT_MAP_COMPILE_ABORTED_INFRASTRUCTURE_FAILURE", record.MapId, failure = exception.GetType().Name, detail = exception.Message });
+                throw;
             }
             catch (Exception exception)
             {
@@ -563,6 +584,11 @@ public static class ArenaMapPackageCompilerV02
                     randomDungeonRequest: request);
                 succeeded++;
                 if (result.Resumed) resumed++;
+            }
+            catch (Exception exception) when (IsInfrastructureFailure(exception))
+            {
+                TryAppendInfrastructureAbort(runRoot, new { timestamp_utc = DateTimeOffset.UtcNow, outcome = "PROCEDURAL_DUNGEON_MAP_COMPILE_ABORTED_INFRASTRUCTURE_FAILURE", binding.DestinationMapId, binding.LocationId, failure = exception.GetType().Name, detail = exception.Message });
+                throw;
             }
             catch (Exception exception)
             {
@@ -897,6 +923,16 @@ public static class ArenaMapPackageCompilerV02
             throw new InvalidDataException("Only CLASSIC_ORIGINAL is accepted by the V02 map package compiler.");
         if (string.IsNullOrWhiteSpace(options.RunId) || string.IsNullOrWhiteSpace(options.NormalizedRoot) || string.IsNullOrWhiteSpace(options.OutputRoot))
             throw new ArgumentException("Run ID, normalized root and output root are required.");
+    }
+
+    /// <summary>IO and access errors abort an atlas run; any other failure is recorded per map.</summary>
+    private static bool IsInfrastructureFailure(Exception exception)
+        => exception is IOException or UnauthorizedAccessException;
+
+    private static void TryAppendInfrastructureAbort(string runRoot, object value)
+    {
+        // A failure to journal is swallowed so the caller rethrows the original exception.
+        try { AppendJournal(runRoot, value); } catch { }
     }
 
     private static void WriteJson<T>(string path, T value)
