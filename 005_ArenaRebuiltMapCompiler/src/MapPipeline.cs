@@ -306,7 +306,7 @@ internal static class MapPipeline
     // Verify the manifest itself and replay full file coverage. Catalog-body
     // validation remains in the exhaustive store reader; this immediate guard
     // protects the already fixed predecessor before byte reclamation.
-    private static void VerifyPackageStore(string store, string label)
+    internal static void VerifyPackageStore(string store, string label)
     {
         string catalog = Safety.ExistingFile(Path.Combine(store, "ARENA_PRODUCTION_MAP_PACKAGE_CATALOG_V01.json"), label + "_CATALOG");
         using (var catalogDocument = JsonDocument.Parse(File.ReadAllBytes(catalog)))

@@ -107,3 +107,8 @@ internal static class MapCompilerApplication
     /// </summary>
     private static void Print(object value, TextWriter? writer = null) { (writer ?? Console.Out).Write(Encoding.UTF8.GetString(Safety.JsonBytes(value))); }
 }
+
+internal static class Program
+{
+    private static int Main(string[] arguments) => MapCompilerApplication.Run(arguments);
+}
