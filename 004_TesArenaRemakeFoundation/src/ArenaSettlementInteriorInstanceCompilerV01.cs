@@ -391,7 +391,7 @@ public static class ArenaSettlementInteriorInstanceCompilerV01
                     EncounterEnvironmentProfile =
                         ArenaNormalizedEncounterEnvironmentProfilesV01.InteriorMode4(
                             ResolveEncounterInteriorSubtype(instance.InteriorFamily),
-                            hasRoof: false, floorsEnabled: false),
+                            false, false),
                     SourceKind = "FIXED_MAP",
                     SourceDisposition = "SOURCE_ACTIVE_REQUIRED",
                     PackageVersion = "V02_LOCATION_OWNED_SETTLEMENT_INTERIOR",

@@ -143,7 +143,7 @@ public static class ArenaSettlementInteriorPackageMaterializerV01
         var manifest = DeserializeManifest(manifestJson);
         ValidateMaterialized(package, manifest, descriptor);
 
-        var canonicalPackageJson = StartingDungeonNormalizedMapImporter.SerializeCanonical(package);
+        var canonicalPackageJson = ArenaNormalizedMapImporterV02.SerializeCanonical(package);
         var canonicalManifestJson = ArenaProductionMapPackageStoreCompilerV01.SerializeCanonical(manifest);
         // The replaced text must already match the canonical serialization of its parsed form
         // character for character. The hashes below are taken over this exact text, so they match
@@ -198,7 +198,7 @@ public static class ArenaSettlementInteriorPackageMaterializerV01
         var package = DeserializePackage(packageJson);
         var manifest = DeserializeManifest(manifestJson);
         ValidateMaterialized(package, manifest, descriptor);
-        var canonicalPackageJson = StartingDungeonNormalizedMapImporter.SerializeCanonical(package);
+        var canonicalPackageJson = ArenaNormalizedMapImporterV02.SerializeCanonical(package);
         var canonicalManifestJson = ArenaProductionMapPackageStoreCompilerV01.SerializeCanonical(manifest);
         if (!string.Equals(canonicalPackageJson, packageJson, StringComparison.Ordinal)
             || !string.Equals(canonicalManifestJson, manifestJson, StringComparison.Ordinal))

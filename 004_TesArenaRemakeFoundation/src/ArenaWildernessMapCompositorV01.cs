@@ -213,19 +213,7 @@ public static class ArenaWildernessMapCompositorV01
         if (settlement is not null)
             sources.Add(new ArenaPreparedMapSupplementalSourceV01(settlement.SupplementalFilename, "WILDERNESS_GENERATED_SETTLEMENT_CITY_SKELETON", settlement.Manifest.SettlementPackageSha256,
                 new ArenaFileBlob(settlement.SupplementalFilename, "NORMALIZED_SETTLEMENT_PACKAGE", settlement.PackageBytes)));
-        var catalog = templates
-            .OrderBy(value => value.Key)
-            .Select(value => new ArenaWildernessRmdCatalogEntryV01(
-                value.Key,
-                value.Value.Decoded.SourceFilename,
-                value.Value.Decoded.SourceSha256,
-                value.Value.Decoded.SourceByteCount,
-                value.Value.Decoded.Encoding,
-                value.Value.Decoded.ConsumedByteCount,
-                value.Value.Decoded.TrailingByteCount,
-                value.Value.Decoded.TrailingBytesSha256,
-                value.Value.Decoded.Planes.Select(plane => plane.DecodedSha256).ToArray()))
-            .ToArray();
+        var catalog = BuildTemplateCatalog(templates);
         var manifest = new ArenaWildernessCompositeManifestV01(
             ManifestSchema,
             "PASS",
@@ -275,6 +263,47 @@ public static class ArenaWildernessMapCompositorV01
         var import = new ArenaPreparedMapImportV01(CompilerId, SourceAuthority, grids, sources);
         return new ArenaWildernessCompositeResultV01(manifest, import);
     }
+
+    /// <summary>
+    /// The streaming runtime composes each window exactly as Compose does, from the same cached
+    /// sources and the same settlement package.
+    /// </summary>
+    public static ArenaWildernessCompositeResultV01 ComposeStreaming(string arenaDirectory, ArenaWildernessCompositionRequestV01 request, ArenaNormalizedMapPackage settlementPackage)
+        => Compose(arenaDirectory, request, settlementPackage ?? throw new ArgumentNullException(nameof(settlementPackage)));
+
+    /// <summary>
+    /// Prepares what every window of one settlement's wilderness shares: the checked WILD.MIF base
+    /// and RMD templates, the whole template grid, and the city skeleton of the settlement package.
+    /// </summary>
+    public static ArenaWildernessStreamingCompositionV02 PrepareStreamingSource(string arenaDirectory, uint generatorSeed, string settlementBaseMifContext, ArenaNormalizedMapPackage settlementPackage)
+    {
+        if (string.IsNullOrWhiteSpace(arenaDirectory)) throw new ArgumentException("Arena directory is required.", nameof(arenaDirectory));
+        if (settlementPackage is null) throw new ArgumentNullException(nameof(settlementPackage));
+        var baseBlob = ArenaFileProvider.Open(Path.GetFullPath(arenaDirectory)).ReadAllBytes(ArenaWorldMapSourceCatalogBuilderV01.WildernessMifAssetId);
+        var source = ResolveSourceCache(arenaDirectory, ArenaWorldMapSourceCatalogBuilderV01.WildernessMifAssetId, HashBytes(baseBlob.Bytes));
+        var locationId = "ARENA-LOCATION-" + settlementPackage.Identity.MapId.Replace("ARENA-MAP-LOCATION-", "", StringComparison.Ordinal);
+        return new ArenaWildernessStreamingCompositionV02(
+            "PASS",
+            GenerateTemplateGrid(generatorSeed, settlementBaseMifContext),
+            BuildTemplateCatalog(source.Templates),
+            GenerateSettlementManifest(settlementPackage, locationId));
+    }
+
+    private static ArenaWildernessRmdCatalogEntryV01[] BuildTemplateCatalog(
+        IReadOnlyDictionary<int, (ArenaFileBlob Blob, ArenaWildernessRmdDecodeResultV01 Decoded)> templates)
+        => templates
+            .OrderBy(value => value.Key)
+            .Select(value => new ArenaWildernessRmdCatalogEntryV01(
+                value.Key,
+                value.Value.Decoded.SourceFilename,
+                value.Value.Decoded.SourceSha256,
+                value.Value.Decoded.SourceByteCount,
+                value.Value.Decoded.Encoding,
+                value.Value.Decoded.ConsumedByteCount,
+                value.Value.Decoded.TrailingByteCount,
+                value.Value.Decoded.TrailingBytesSha256,
+                value.Value.Decoded.Planes.Select(plane => plane.DecodedSha256).ToArray()))
+            .ToArray();
 
     public static ArenaWildernessGeneratedSettlementV01 GenerateSettlementManifest(ArenaNormalizedMapPackage package, string expectedLocationId)
         => GenerateSettlementBlocks(package, expectedLocationId).Manifest;
@@ -618,4 +647,20 @@ public static class ArenaWildernessMapCompositorV01
     }
 
     private static string HashBytes(byte[] bytes) => Hashing.Sha256Hex(bytes).ToLowerInvariant();
+}
+
+internal static class ArenaWildernessArrayCopyExtensionsV01
+{
+    /// <summary>
+    /// Writes source items starting at destinationIndex and will throw past the end of the array;
+    /// it does not clear the destination first.
+    /// </summary>
+    public static void CopyTo<T>(
+        this IEnumerable<T> source, T[] destination, int destinationIndex)
+    {
+        foreach (var value in source)
+        {
+            destination[destinationIndex++] = value;
+        }
+    }
 }

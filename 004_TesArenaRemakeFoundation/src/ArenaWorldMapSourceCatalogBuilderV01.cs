@@ -13,6 +13,8 @@ public static class ArenaWorldMapSourceCatalogBuilderV01
     public const string SchemaId = "ARENA_WORLD_MAP_SOURCE_CATALOG_V01";
     public const string BuilderId = "ARENA_WORLD_MAP_SOURCE_CATALOG_BUILDER_V01";
     public const string ClassicProfile = "CLASSIC_ORIGINAL";
+    public const string WildernessMifAssetId = "WILD.MIF";
+    public const string WildernessArchiveAssetId = "GLOBAL.BSA";
 
     public static ArenaWorldMapSourceCatalogV01 Build(string arenaDirectory)
     {
@@ -109,7 +111,7 @@ public static class ArenaWorldMapSourceCatalogBuilderV01
                 startingDungeon ? new[] { "RAT.DFA" } : MonsterAssetIds);
             IReadOnlyList<ArenaNormalizedUnresolvedField> unresolved = Array.Empty<ArenaNormalizedUnresolvedField>();
             string lootTable = ArenaLootTableIdentityV02.ResolveMapLootTableId(mifName, family);
-            ArenaEncounterEnvironmentProfileV02 encounterProfile = ArenaNormalizedEncounterEnvironmentProfilesV01.ForMapFamily(family, kind);
+            ArenaNormalizedEncounterEnvironmentProfileV01 encounterProfile = ArenaNormalizedEncounterEnvironmentProfilesV01.ForMapFamily(family, kind);
             // The source id joins BSA or LOOSE with the stem, so "START.MIF" read from the archive
             // becomes "ARENA-SOURCE-MIF-BSA-START".
             maps.Add(new ArenaWorldMapSourceRecordV01(
