@@ -7,6 +7,27 @@ namespace TesArenaRemake.Foundation.Population;
 public static class ArenaCitizenNameRuntimeV01
 {
     /// <summary>
+    /// Builds a name from the race's rule list, the first for males and the second for females,
+    /// drawing every chunk from one generator seeded with the name seed.
+    /// </summary>
+    public static string GenerateHumanName(int raceId, ArenaCitizenDialogueGenderV01 gender, ushort nameSeed,
+        IReadOnlyList<List<string>> chunks)
+    {
+        if ((uint)raceId >= (uint)Rules.Length) throw new ArgumentOutOfRangeException(nameof(raceId));
+        if (gender is not (ArenaCitizenDialogueGenderV01.Male or ArenaCitizenDialogueGenderV01.Female))
+            throw new ArgumentOutOfRangeException(nameof(gender));
+        var nameState = new NameState { state = nameSeed, chunks = chunks ?? throw new ArgumentNullException(nameof(chunks)) };
+        var name = new System.Text.StringBuilder();
+        foreach (var rule in Rules[raceId][(int)gender])
+        {
+            if (rule.Type == RuleType.Literal) name.Append(rule.Literal);
+            else if (rule.Type == RuleType.Chunk || NextUInt16(ref nameState) % 100 < rule.Chance)
+                name.Append(PickChunk(rule.Chunk, ref nameState));
+        }
+        return name.ToString();
+    }
+
+    /// <summary>
     /// Chance is -1 for Chunk and Literal rules; only P sets a percentage. Literal rules carry -1
     /// as Chunk.
     /// </summary>

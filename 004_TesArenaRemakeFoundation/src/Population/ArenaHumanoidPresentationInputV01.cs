@@ -11,4 +11,4 @@ public sealed record ArenaHumanoidPresentationInputV01(
     bool LeatherArmorEquipped = false,
     ArenaHumanoidWeaponOverlayV01 Weapon = ArenaHumanoidWeaponOverlayV01.None,
     bool ShieldEquipped = false,
-    ArenaHumanoidActionFamilyV01 Action = ArenaHumanoidActionFamilyV01.Idle);
+    ArenaHumanoidActionFamilyV01 Action = ArenaHumanoidActionFamilyV01.Walk);

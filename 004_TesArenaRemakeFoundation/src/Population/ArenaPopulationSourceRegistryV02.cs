@@ -90,7 +90,7 @@ public static class ArenaPopulationSourceRegistryV02
             [31] = ("WIZZ1.DFA", "CITY_WIZARD_NPC_ANCHOR"),
         };
 
-    public static IReadOnlyCollection<ArenaPopulationSourceBindingV02> MonsterBindings => MonstersByAsset.Values;
+    public static IReadOnlyCollection<ArenaPopulationSourceBindingV02> MonsterBindings => (IReadOnlyCollection<ArenaPopulationSourceBindingV02>)MonstersByAsset.Values;
 
     /// <summary>
     /// Reverse lookup uses an ordinal, case-sensitive match. SingleOrDefault throws if two monsters
