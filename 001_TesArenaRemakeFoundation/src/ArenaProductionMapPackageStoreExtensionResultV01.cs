@@ -6,13 +6,14 @@ using TesArenaRemake.Foundation;
 namespace TesArenaRemake.Foundation;
 
 /// <summary>
-/// Summary of one map package store extension, with base, added and final counts side by side.
+/// Summary of one map package store extension, with base, added, replaced and final counts side by side.
 /// Parameters are positional, so reordering them silently changes every positional construction and
 /// deconstruction.
 /// </summary>
 public sealed record ArenaProductionMapPackageStoreExtensionResultV01(
     string Schema,
     string Result,
+    string Mode,
     string CompilerId,
     string MapCompilerId,
     string PresentationProfile,
@@ -20,9 +21,11 @@ public sealed record ArenaProductionMapPackageStoreExtensionResultV01(
     string BaseFileManifestSha256,
     int BaseMapCount,
     int AddedMapCount,
+    int ReplacedMapCount,
     int FinalMapCount,
     int BaseManifestedFileCount,
     int AddedManifestedFileCount,
+    int ReplacedManifestedFileCount,
     int FinalManifestedFileCount,
     int FinalStoreFileCount,
     int BasePayloadHashReplayCount,

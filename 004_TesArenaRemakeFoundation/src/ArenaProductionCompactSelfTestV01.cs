@@ -334,10 +334,10 @@ public static class ArenaProductionCompactSelfTestV01
     {
         var loader = typeof(ArenaProductionMapPackageStoreCompilerV02).GetMethod("LoadVerified",
             System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static,
-            null, new[] { typeof((string, ArenaMapBuildResultV01)),
+            null, new[] { typeof(KeyValuePair<string, ArenaMapBuildResultV01>),
                 typeof(ArenaWorldMapSourceRecordV01) }, null)
             ?? throw new InvalidOperationException("V02 compact loader was not found.");
-        try { loader.Invoke(null, new object[] { (resultPath, result), descriptor }); }
+        try { loader.Invoke(null, new object[] { new KeyValuePair<string, ArenaMapBuildResultV01>(resultPath, result), descriptor }); }
         catch (System.Reflection.TargetInvocationException exception) when (exception.InnerException != null)
         { throw exception.InnerException; }
     }

@@ -114,7 +114,7 @@ public static class ArenaProductionMapLoaderRuntimeV01
         }
         // The restore flag must agree with the world: existing state needs RestoreExistingState,
         // and missing state forbids it.
-        bool exists = world.Maps.TryGetValue(request.MapId, out ArenaMapWorldStateV01? existing);
+        bool exists = world.Maps.TryGetValue(request.MapId, out ArenaPersistentMapStateV01? existing);
         // The plan is built first so the existing state can check its identity against it.
         ArenaProductionMapLoadPlanV01 prepared = IdentityPlan(package, manifest, request, arrivalId, arrivalPoint, exists, sourceBuildingPartialEdgeReturn);
         if (exists)

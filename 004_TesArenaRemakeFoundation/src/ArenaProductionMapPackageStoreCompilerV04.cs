@@ -37,7 +37,7 @@ public static class ArenaProductionMapPackageStoreCompilerV04
         // equal profile if its JSON was not already canonical.
         var disclosedChanged = package.Identity.EncounterEnvironmentProfile != resolved;
         var upgraded = package with { Identity = package.Identity with { EncounterEnvironmentProfile = resolved } };
-        var upgradedJson = StartingDungeonNormalizedMapImporter.SerializeCanonical(upgraded);
+        var upgradedJson = ArenaNormalizedMapImporterV02.SerializeCanonical(upgraded);
         var upgradedBytes = StrictUtf8.GetBytes(upgradedJson);
         return new(
             upgradedJson, Sha256Bytes(upgradedBytes), resolved, disclosedChanged,
