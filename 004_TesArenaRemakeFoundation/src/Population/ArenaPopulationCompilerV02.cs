@@ -160,7 +160,7 @@ public static class ArenaPopulationCompilerV02
 
         // Special bosses are built as creatures as well; any other kind, or a binding with no
         // template, stops the compile.
-        if ((binding.Kind != ArenaPopulationAnchorKindV02.Creature &&
+        if ((binding.Kind != ArenaPopulationAnchorKindV02.Monster &&
              binding.Kind != ArenaPopulationAnchorKindV02.SpecialBoss) ||
             string.IsNullOrWhiteSpace(binding.ActorTemplateId))
         {
