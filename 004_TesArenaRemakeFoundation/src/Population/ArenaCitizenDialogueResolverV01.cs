@@ -22,9 +22,10 @@ public sealed class ArenaCitizenDialogueContextV01
     public byte CurrentCityQuarter { get; init; }
     public IReadOnlyList<byte> WeatherByQuarter { get; init; } = [];
 
-    public ArenaCitizenDialogueContextV01 Set(string token, string value, ArenaCitizenDialogueGenderV01? gender = null)
+    /// <summary>A null value is written as empty text.</summary>
+    public ArenaCitizenDialogueContextV01 Set(string token, string? value, ArenaCitizenDialogueGenderV01? gender = null)
     {
-        values[token] = (value ?? throw new ArgumentNullException(nameof(value)), gender);
+        values[token] = (value ?? "", gender);
         return this;
     }
 

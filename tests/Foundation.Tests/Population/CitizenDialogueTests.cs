@@ -54,7 +54,7 @@ public class CitizenDialogueTests
         Assert.Equal((260, "east"), (far.Section, direction));
         Assert.Contains("east", far.Text);
         Assert.DoesNotContain("%", far.Text);
-        var near = bridge.ResolveWhereIs(3, "", Request(), rng);
+        var near = bridge.ResolveWhereIs(3, null!, Request(), rng);
         Assert.Equal(261, near.Section);
         Assert.Contains("Olaf Stone", near.Text);
         Assert.DoesNotContain("%", near.Text);
