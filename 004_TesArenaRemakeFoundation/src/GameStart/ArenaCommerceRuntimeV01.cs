@@ -425,7 +425,7 @@ public sealed class ArenaCommerceRuntimeV01
         foreach (string material in new[] { "plate", "chain", "leather" })
         {
             ArenaItemDefinitionV01[] rows = catalog.Definitions
-                .Where(static value => value.Family is ArenaItemFamilyV01.Helm or ArenaItemFamilyV01.Cuirass)
+                .Where(static value => value.Family is ArenaItemFamilyV01.Armor or ArenaItemFamilyV01.Shield)
                 .Where(value => value.Material.Equals(material, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(static value => value.OriginalItemId)
                 .ToArray();
@@ -569,7 +569,7 @@ public sealed class ArenaCommerceRuntimeV01
 
     private static ArenaCommerceStockKindV01 ResolveStockKind(ArenaCommerceStockEntryV01 stock)
     {
-        if (stock.StockKind != ArenaCommerceStockKindV01.Undetermined)
+        if (stock.StockKind != ArenaCommerceStockKindV01.Unspecified)
         {
             return stock.StockKind;
         }
@@ -771,7 +771,7 @@ public sealed class ArenaCommerceRuntimeV01
                 // The item is added before gold is spent. If the spend fails, both steps are
                 // discarded with the scratch copies, so the order never leaks a free item.
                 ArenaItemTransactionResultV01 add = inventory.Execute(items, new ArenaItemTransactionRequestV01 { TransactionId = request.TransactionId + ":ITEM", Kind = ArenaItemTransactionKindV01.Add, Item = purchased });
-                if (!add.Committed) return (add.Code == "INVENTORY_FULL" ? ArenaCommerceDispositionV01.Capacity : ArenaCommerceDispositionV01.InvalidItem, add.Code);
+                if (!add.Committed) return (add.Code == "INVENTORY_FULL" ? ArenaCommerceDispositionV01.InventoryFull : ArenaCommerceDispositionV01.InvalidItem, add.Code);
                 ArenaItemTransactionResultV01 spend = Spend(inventory, items, request.TransactionId, price);
                 if (!spend.Committed) return (ArenaCommerceDispositionV01.InsufficientGold, "INSUFFICIENT_GOLD");
                 // Only non-replenishing entries are consumed, and an entry reaching zero is
@@ -870,7 +870,7 @@ public sealed class ArenaCommerceRuntimeV01
         // custody.
         repaired.CurrentCondition = repaired.MaximumCondition;
         ArenaItemTransactionResultV01 add = inventory.Execute(items, new ArenaItemTransactionRequestV01 { TransactionId = request.TransactionId + ":RETRIEVE", Kind = ArenaItemTransactionKindV01.Add, Item = repaired });
-        if (!add.Committed) return (add.Code == "INVENTORY_FULL" ? ArenaCommerceDispositionV01.Capacity : ArenaCommerceDispositionV01.InvalidItem, add.Code);
+        if (!add.Committed) return (add.Code == "INVENTORY_FULL" ? ArenaCommerceDispositionV01.InventoryFull : ArenaCommerceDispositionV01.InvalidItem, add.Code);
         // The job is marked retrieved instead of removed. It stops counting toward the five-slot
         // custody limit but stays in the service record.
         job.Retrieved = true;
@@ -1064,7 +1064,7 @@ public sealed class ArenaCommerceRuntimeV01
     {
         // The hash covers the items, the RPG state and this one service, not the whole commerce
         // state. Changes to negotiations or to other services do not alter it.
-        string payload = ArenaItemPersistenceV01.Save(items) + "\n" + ArenaGlobalRpgPersistenceV01.Save(rpg) + "\n" + JsonSerializer.Serialize(service);
+        string payload = ArenaItemPersistenceV01.Save(items, false) + "\n" + ArenaGlobalRpgPersistenceV01.Save(rpg) + "\n" + JsonSerializer.Serialize(service);
         return Hashing.Sha256Hex(Encoding.UTF8.GetBytes(payload)).ToLowerInvariant();
     }
 
