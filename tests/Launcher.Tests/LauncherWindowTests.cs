@@ -51,35 +51,69 @@ public sealed class LauncherWindowTests
         window.AssertRefused(Path.Combine(install, "ARENA"));
     }
 
-    private static LauncherWindow OpenWindow()
+    [Fact]
+    public void PlayRechecksPreparesAndStartsTheEngine()
+    {
+        Environment.SetEnvironmentVariable("XDG_CACHE_HOME", NewFolder());
+        string install = MadeUpInstall(), package = PackageWithEngine();
+        var window = OpenWindow(package);
+        window.Set("selectedSource", install);
+        window.Set("validatedReceipt", ReceiptFor(install));
+
+        Gtk.gtk_button_clicked(window.Widget("playButton"));
+
+        string recorded = Path.Combine(package, "Runtime", "received-launch-receipt.json");
+        window.PumpUntil(() => File.Exists(recorded) && window.Status()!.StartsWith("Original files validated."));
+        Assert.Equal("Original files validated. Starting Arena Rebuilt...", window.Status());
+        Assert.True(File.Exists(recorded));
+        Assert.Contains("] 100% - On-demand session ready: " + ReceiptFor(install).SourceSessionIdentity, window.Details());
+    }
+
+    private static LauncherWindow OpenWindow(string? packageRoot = null)
     {
         int argc = 0;
         nint argv = 0;
         Assert.True(Gtk.gtk_init_check(ref argc, ref argv), "No display: run the tests under xvfb-run, as the README's test command does.");
-        object window = typeof(LinuxLauncherWindow).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, [typeof(string)])!.Invoke([NewFolder()]);
+        object window = typeof(LinuxLauncherWindow).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, [typeof(string)])!.Invoke([packageRoot ?? NewFolder()]);
         typeof(LinuxLauncherWindow).GetMethod("Build", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(window, null);
         return new LauncherWindow(window);
     }
 
     private sealed record LauncherWindow(object Window)
     {
-        internal nint Widget(string field) => (nint)typeof(LinuxLauncherWindow).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Window)!;
+        internal nint Widget(string field) => (nint)Field(field).GetValue(Window)!;
 
-        /// <summary>Runs the GTK loop until the status shows a failure, then checks the progress bar and the details log.</summary>
-        internal void AssertRefused(string validated)
+        internal void Set(string field, object value) => Field(field).SetValue(Window, value);
+
+        internal string? Status() => Marshal.PtrToStringUTF8(Gtk.gtk_label_get_text(Widget("statusLabel")));
+
+        internal string Details()
         {
-            nint status = Widget("statusLabel");
-            for (int tick = 0; tick < 3000 && Marshal.PtrToStringUTF8(Gtk.gtk_widget_get_name(status)) != "arena-status-failure"; tick++)
+            byte[] start = new byte[256], end = new byte[256];
+            Gtk.gtk_text_buffer_get_bounds(Widget("detailsBuffer"), start, end);
+            return Marshal.PtrToStringUTF8(Gtk.gtk_text_buffer_get_text(Widget("detailsBuffer"), start, end, false))!;
+        }
+
+        /// <summary>Runs the GTK loop, as gtk_main would, until the condition holds or 30 seconds pass.</summary>
+        internal void PumpUntil(Func<bool> done)
+        {
+            for (int tick = 0; tick < 3000 && !done(); tick++)
             {
                 while (Gtk.gtk_events_pending()) Gtk.gtk_main_iteration_do(false);
                 Thread.Sleep(10);
             }
-            Assert.Equal("Arena game files were not accepted. Select an unmodified supported Arena installation and try again.", Marshal.PtrToStringUTF8(Gtk.gtk_label_get_text(status)));
+        }
+
+        private static FieldInfo Field(string name) => typeof(LinuxLauncherWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+        /// <summary>Runs the GTK loop until the status shows a failure, then checks the progress bar and the details log.</summary>
+        internal void AssertRefused(string validated)
+        {
+            PumpUntil(() => Marshal.PtrToStringUTF8(Gtk.gtk_widget_get_name(Widget("statusLabel"))) == "arena-status-failure");
+            Assert.Equal("Arena game files were not accepted. Select an unmodified supported Arena installation and try again.", Status());
             Assert.Equal(validated, Marshal.PtrToStringUTF8(Gtk.gtk_entry_get_text(Widget("sourceEntry"))));
             Assert.Equal(0.5, Gtk.gtk_progress_bar_get_fraction(Widget("progress")));
-            byte[] start = new byte[256], end = new byte[256];
-            Gtk.gtk_text_buffer_get_bounds(Widget("detailsBuffer"), start, end);
-            string details = Marshal.PtrToStringUTF8(Gtk.gtk_text_buffer_get_text(Widget("detailsBuffer"), start, end, false))!;
+            string details = Details();
             Assert.Contains("] Validating " + validated + "\n", details);
             Assert.Contains("] GLOBAL.BSA in " + Tool.ArenaSourceDiscovery.NormalizeArenaDirectory(validated) + " is not the supported original", details);
         }
