@@ -39,7 +39,7 @@ public sealed class LauncherWindowTests
                 return true;
             }
             // The chooser takes the folder on a later loop turn; it is accepted once it has.
-            if (Gtk.gtk_file_chooser_get_filename(dialog) == 0) return true;
+            if (Marshal.PtrToStringUTF8(Gtk.gtk_file_chooser_get_filename(dialog)) != install) return true;
             Gtk.gtk_dialog_response(dialog, -3);
             return false;
         };
