@@ -47,7 +47,6 @@ public sealed record ArenaBuildingReturnPlacementV01(
     string Authority);
 
 public sealed record ArenaMapEnvironmentPolicyV01(
-    string MapFamily,
     ArenaMapEnvironmentCategoryV01 Category,
     bool IsOutdoor);
 
@@ -57,12 +56,12 @@ public static class ArenaMapEnvironmentContractV01
     public static ArenaMapEnvironmentPolicyV01 Resolve(string mapFamily) => mapFamily switch
     {
         "SETTLEMENT_CITY" or "SETTLEMENT_TOWN" or "SETTLEMENT_VILLAGE" =>
-            new(mapFamily, ArenaMapEnvironmentCategoryV01.ExteriorSettlement, true),
-        "WILDERNESS_COMPOSITION_BASE" => new(mapFamily, ArenaMapEnvironmentCategoryV01.ExteriorWilderness, true),
+            new(ArenaMapEnvironmentCategoryV01.ExteriorSettlement, true),
+        "WILDERNESS_COMPOSITION_BASE" => new(ArenaMapEnvironmentCategoryV01.ExteriorWilderness, true),
         "FIXED_STARTING_DUNGEON" or "FIXED_STORY_DUNGEON" or "RANDOM_DUNGEON_INSTANCE" =>
-            new(mapFamily, ArenaMapEnvironmentCategoryV01.Dungeon, false),
+            new(ArenaMapEnvironmentCategoryV01.Dungeon, false),
         "LOCATION_OWNED_SERVICE_INTERIOR" or "LOCATION_OWNED_PALACE_INTERIOR" =>
-            new(mapFamily, ArenaMapEnvironmentCategoryV01.Interior, false),
-        _ => new(mapFamily, ArenaMapEnvironmentCategoryV01.OtherExplicitlyProvenCategory, false)
+            new(ArenaMapEnvironmentCategoryV01.Interior, false),
+        _ => new(ArenaMapEnvironmentCategoryV01.OtherExplicitlyProvenCategory, false)
     };
 }

@@ -29,8 +29,7 @@ public static class ArenaCityData65DecoderV01
             var record = cityData65.AsSpan(province * ProvinceRecordLength, ProvinceRecordLength);
             var provinceId = $"ARENA-PROVINCE-P{province:D2}";
             provinces.Add(new ArenaProvinceDefinitionV01(
-                province, provinceId, ReadName(record[..NameLength]),
-                ReadU16(record, NameLength), ReadU16(record, NameLength + 2),
+                province, provinceId, ReadU16(record, NameLength), ReadU16(record, NameLength + 2),
                 ReadU16(record, NameLength + 4), ReadU16(record, NameLength + 6)));
             for (var slot = 0; slot < LocationsPerProvince; slot++)
             {

@@ -6,7 +6,6 @@ namespace TesArenaRemake.Foundation.GameStart;
 public sealed record ArenaProvinceDefinitionV01(
     int ProvinceIndex,
     string ProvinceId,
-    string SourceName,
     int ContinentalX,
     int ContinentalY,
     int ContinentalWidth,
