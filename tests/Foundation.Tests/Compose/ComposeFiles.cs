@@ -9,7 +9,8 @@ namespace Foundation.Tests.Compose;
 ///                                Type08 layers (detail and random-dungeon sources lack INFO or MAP2).
 ///   RandomDungeonSources()       BLANK.MIF (128x128 FLOR+MAP1), RANDOM1.MIF (32 levels of 32x32 FLOR+MAP1
 ///                                naming RD1.INF) and RD1.INF, as GLOBAL.BSA entries.
-///   CityData(fill)               a CITYDATA.65 of 9 provinces x 48 location records.
+///   WriteGlobal(root, entries)   writes root/GLOBAL.BSA holding the entries; returns root.
+///   CityData(location)           a CITYDATA.65 of 9 provinces x 48 location records.
 /// </summary>
 internal static class ComposeFiles
 {
