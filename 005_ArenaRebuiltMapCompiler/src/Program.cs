@@ -73,12 +73,12 @@ internal static class MapCompilerApplication
         // Materializing is refused unless every store check passed, so a failing store never
         // reaches the stage; audit-existing instead records the failure and returns 2.
         Safety.Require(validation.Passed, "EXISTING_MAP_STORE_VALIDATION_FAILED");
-        var evidence = MapStoreValidator.MaterializeValidated(validation, stage, proof, options.Required("--transaction-id"), registry, manifest);
         var stagePath = Path.GetFullPath(stage);
         var resultPath = Path.GetFullPath(result);
         // The result path must resolve to a portable relative path beneath the stage; a result
         // outside the stage (a "../" path) is rejected before anything is written.
         Safety.PortableRelative(Path.GetRelativePath(stagePath, resultPath).Replace('\\', '/'), "MAP_RESULT_PATH");
+        var evidence = MapStoreValidator.MaterializeValidated(validation, stage, proof, options.Required("--transaction-id"), registry, manifest);
         Safety.AtomicWriteNew(resultPath, Safety.JsonBytes(evidence));
         Print(evidence);
         return 0;

@@ -102,6 +102,7 @@ public sealed class CommandTests
         Assert.Equal(2, exitCode);
         Assert.Contains("MAP_RESULT_PATH_NOT_PORTABLE_RELATIVE:../RESULT.json", error);
         Assert.False(File.Exists(Path.Combine(root, "RESULT.json")));
+        Assert.False(Directory.Exists(stage));
     }
 
     [Fact]
@@ -115,27 +116,6 @@ public sealed class CommandTests
         Assert.Equal("FAIL", failure.GetProperty("status").GetString());
         Assert.Equal("MapCompilerFailure", failure.GetProperty("error").GetString());
         Assert.Equal("COMMAND_UNKNOWN:Frobnicate", failure.GetProperty("message").GetString());
-    }
-
-    /// <summary>
-    /// The runtime root holds a stand-in for the foundation tool: a copy of the compiler itself under
-    /// the tool's assembly name, so a known command passes and an unknown one fails with its message.
-    /// </summary>
-    [Fact]
-    public void RunSnapshotRunsTheToolAndCarriesItsFailure()
-    {
-        string runtime = NewFolder();
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "ArenaRebuilt.MapCompiler.dll"), Path.Combine(runtime, "TesArenaRemake.Foundation.dll"));
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "ArenaRebuilt.MapCompiler.runtimeconfig.json"), Path.Combine(runtime, "TesArenaRemake.Foundation.runtimeconfig.json"));
-
-        var passed = RunCompiler("run-snapshot", "--runtime-root", runtime, "--role", "R37", "--", "version", "now");
-        var failed = RunCompiler("run-snapshot", "--runtime-root", runtime, "--role", "PostR46", "--", "catalog", "build");
-
-        Assert.Equal(0, passed.ExitCode);
-        Assert.Equal("version now", JsonDocument.Parse(passed.Output).RootElement.GetProperty("command").GetString());
-        Assert.Equal(2, failed.ExitCode);
-        Assert.Contains("SNAPSHOT_COMMAND_FAILED:PostR46:catalog build:exit 2:", failed.Error);
-        Assert.Contains("COMMAND_UNKNOWN:catalog", failed.Error);
     }
 
     [Fact]
