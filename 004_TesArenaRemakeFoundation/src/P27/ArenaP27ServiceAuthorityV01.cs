@@ -13,7 +13,6 @@ public sealed record ArenaP27NegotiationProfile(ArenaP27ServiceMode Mode, byte F
 public sealed class ArenaP27NegotiationState
 {
     public ArenaP27ServiceMode Mode { get; set; }
-    public uint BasePrice { get; set; }
     public uint AskingPrice { get; set; }
     public uint LimitPrice { get; set; }
     public int OffersRemaining { get; set; }
@@ -30,11 +29,12 @@ public sealed record ArenaP27TempleBlessingOutcome(bool AppliesEffect, uint Next
 
 /// <summary>
 /// Prices, times and haggling of the shops, inns, temples and mages guilds. World times are in
-/// minutes and wrap at 2^32; a time counts as reached when the wrapped difference is not negative.
+/// minutes, as the building access policy counts them, and wrap at 2^32; a time counts as reached
+/// when the wrapped difference is not negative.
 /// </summary>
 public static class ArenaP27ServiceAuthorityV01
 {
-    public const uint MinutesPerDay = 1440;
+    private const uint MinutesPerDay = ArenaBuildingAccessPolicyRuntimeV01.MinutesPerDay;
     /// <summary>Nightly rates of the inn's rooms, by room index.</summary>
     private static readonly uint[] InnRoomBaseRates = [10, 20, 35];
 
@@ -56,20 +56,17 @@ public static class ArenaP27ServiceAuthorityV01
     /// </summary>
     public static ArenaP27NegotiationProfile GenerateNegotiationProfile(ArenaP27ServiceMode mode, byte venueValue, byte personalityPercent, ushort firstWord, ushort secondWord)
     {
-        RequireMode(mode);
         var flexibility = Math.Clamp(personalityPercent / 5 + firstWord % 11 - venueValue / 4, 0, 50);
         return new ArenaP27NegotiationProfile(mode, (byte)flexibility, (byte)(1 + secondWord % 3));
     }
 
     public static ArenaP27NegotiationState BeginNegotiation(ArenaP27ServiceMode mode, uint basePrice, ArenaP27NegotiationProfile profile)
     {
-        RequireMode(mode);
         if (profile.Mode != mode) throw new InvalidOperationException("NEGOTIATION_PROFILE_MODE_MISMATCH");
         var give = (uint)((ulong)basePrice * profile.FlexibilityPercent / 100);
         return new ArenaP27NegotiationState
         {
             Mode = mode,
-            BasePrice = basePrice,
             AskingPrice = basePrice,
             LimitPrice = mode == ArenaP27ServiceMode.InventorySale ? checked(basePrice + give) : basePrice - give,
             OffersRemaining = profile.Patience,
@@ -118,11 +115,6 @@ public static class ArenaP27ServiceAuthorityV01
         }
         state.AskingPrice = asking;
         return new ArenaP27NegotiationOutcome(ArenaP27NegotiationDisposition.Counteroffered, asking, consumed);
-    }
-
-    private static void RequireMode(ArenaP27ServiceMode mode)
-    {
-        if (!Enum.IsDefined(mode)) throw new InvalidOperationException("SERVICE_MODE_INVALID");
     }
 
     /// <summary>The value in proportion to the condition left: value 400 at 50 of 100 gives 200.</summary>

@@ -1,6 +1,9 @@
 namespace TesArenaRemake.Foundation.RpgSystems;
 
-/// <summary>HealthDelta is the recipient's actual health change: negative for damage.</summary>
+/// <summary>
+/// HealthDelta is negative for damage, counted in full even past 0 health, and positive for healing,
+/// counted only as far as the maximum health allowed.
+/// </summary>
 public sealed record ArenaCastResultV01(
     ArenaEffectResolutionV01 Resolution,
     int MagickaCost,

@@ -48,7 +48,8 @@ public sealed class CommerceTests
     {
         var service = runtime.EnsureServiceReady(commerce, rpg, Shop, ArenaServiceFamilyV01.EquipmentStore, 100);
         Assert.InRange(service.VenueValue, 1, 19);
-        Assert.True(service.Stock.Count >= 3 * 11 + 18);
+        // Past the baseline rows, a venue of 7 or more adds generated shop equipment.
+        Assert.True(service.VenueValue >= 7 && service.Stock.Count > 3 * 11 + 18);
         runtime.EnsureServiceReady(commerce, rpg, Shop, ArenaServiceFamilyV01.EquipmentStore, 1439);
         Assert.Equal(1, service.StockGenerationCount);
         runtime.EnsureServiceReady(commerce, rpg, Shop, ArenaServiceFamilyV01.EquipmentStore, 1440);
