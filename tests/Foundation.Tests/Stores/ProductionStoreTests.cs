@@ -97,6 +97,8 @@ public sealed class ProductionStoreTests : IDisposable
         Assert.Equal(("PASS", "REPLACE_DIRECT_MAPS", 1, 2), (replaced.Result, replaced.Mode, replaced.ReplacedMapCount, replaced.FinalMapCount));
         AssertMapCompilerAccepts(Path.Combine(root, "replaced"));
         Assert.Throws<InvalidDataException>(() => ArenaProductionMapPackageStoreCompilerV03.ExtendWithDirectMaps(Path.Combine(root, "extended"), maps.ResultsFor(MapB), maps.Only(MapB), Path.Combine(root, "again")));
+        // 005 moves the starting dungeon's result out of the results root because of this refusal.
+        Assert.StartsWith("Unexpected PASS result", Assert.Throws<InvalidDataException>(() => ArenaProductionMapPackageStoreCompilerV03.ReplaceDirectMaps(Path.Combine(root, "extended"), maps.ResultsRoot, maps.Only(MapB), Path.Combine(root, "again"))).Message);
     }
 
     [Fact]
@@ -178,7 +180,9 @@ public sealed class ProductionStoreTests : IDisposable
         var rows = rootElement.GetProperty("files").EnumerateArray().ToArray();
         foreach (var row in rows)
         {
-            var bytes = File.ReadAllBytes(Path.Combine(store, row.GetProperty("relative_path").GetString()!));
+            var relative = row.GetProperty("relative_path").GetString()!;
+            Assert.DoesNotMatch(@"(^|/)\.{0,2}(/|$)|[:\\]", relative); // Safety.SafeChild's portable relative path
+            var bytes = File.ReadAllBytes(Path.Combine(store, relative));
             Assert.Equal(row.GetProperty("bytes").GetInt64(), bytes.LongLength);
             Assert.Equal(row.GetProperty("sha256").GetString(), Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(bytes)));
         }
