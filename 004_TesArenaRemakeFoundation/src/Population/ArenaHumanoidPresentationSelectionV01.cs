@@ -21,8 +21,7 @@ public sealed record ArenaHumanoidPresentationSelectionV01(
     public string? ResolveWeaponOverlayAsset(int view) => WeaponTemplate is null ? null : Fill(WeaponTemplate, view);
     public string? ResolveShieldOverlayAsset(int view) => ShieldTemplate is null ? null : Fill(ShieldTemplate, view);
 
-    private static string Fill(string template, int view) =>
-        view is < 0 or > 9 ? throw new ArgumentOutOfRangeException(nameof(view)) : template.Replace("@", view.ToString());
+    private static string Fill(string template, int view) => template.Replace("@", view.ToString());
 }
 
 public sealed record ArenaHumanoidPresentationBundleV01(

@@ -1,8 +1,8 @@
 namespace TesArenaRemake.Foundation.Population;
 
 /// <summary>
-/// One map's compiled population, each list ordered by stable id. The three counts are of
-/// randomized loot, randomized encounters and queued blocking exceptions.
+/// One map's compiled population. Both compilers write 0 to the three trailing counts; their
+/// names follow the random-loot, random-content and blocking-exception rules of the V01 compiler.
 /// </summary>
 public sealed record ArenaPopulationCompilationPlanV01(
     string MapId,

@@ -20,6 +20,7 @@ public class CitizenDialogueTests
         foreach (var section in Enumerable.Range(100, 30).Append(159).Append(160))
             catalog.Sections[section.ToString("D4")] = [$"[{section}] Hello %pcf, I am %n, %g3 trade is %oc in %cn."];
         catalog.Sections["0159"] = ["They say %rf of %lp is ill; %g is old."];
+        catalog.Sections["0160"] = ["%g asks %pcn; now %g knows %g2."];
         foreach (var omitted in omittedSections) catalog.Sections.Remove(omitted);
         return catalog;
     }
@@ -46,6 +47,8 @@ public class CitizenDialogueTests
 
         var rumor = bridge.ResolveRumor(false, Request(), rng);
         Assert.Equal("They say Ahmed of Hammerfell is ill; he is old.", rumor.Text);
+        var work = bridge.ResolveRumor(true, Request(), rng);
+        Assert.Equal(("he asks Ria Silverfist; now she knows her.", ArenaCitizenDialogueGenderV01.Female), (work.Text, work.FinalGender));
 
         var (x, y) = (10 * 128, 10 * 128);
         int distance = ArenaCitizenConversationAuthorityV01.WhereIsApproximateDistanceCells(x, y, 40, 10);
