@@ -52,7 +52,7 @@ internal static class SelfTest
             Refused(() => Safety.AtomicWriteNew(written, [1]), "OUTPUT_ALREADY_EXISTS") && Directory.GetFiles(Path.GetDirectoryName(written)!).Length == 1);
 
         SourceDirectoryIdentity before = SourceDirectoryIdentity.Capture(stage);
-        Check("source-identity", before == SourceDirectoryIdentity.Capture(stage) && before.FileCount == 1);
+        Check("source-identity", before == SourceDirectoryIdentity.Capture(stage));
         File.WriteAllText(Path.Combine(stage, "x"), "y");
         Check("source-identity-change", before != SourceDirectoryIdentity.Capture(stage));
 

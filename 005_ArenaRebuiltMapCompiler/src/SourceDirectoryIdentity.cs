@@ -5,17 +5,15 @@ namespace ArenaRebuilt.MapCompiler;
 
 /// <summary>
 /// A fingerprint of every file under the Arena source folder: each file's relative path, length
-/// and SHA-256, in ordinal path order, folded into one aggregate hash. As a record of scalars, two
+/// and SHA-256, in ordinal path order, folded into one aggregate hash. As a record of that hash, two
 /// captures are equal exactly when the folder holds the same files with the same bytes.
 /// </summary>
-internal sealed record SourceDirectoryIdentity(string AggregateSha256, int FileCount, long TotalBytes)
+internal sealed record SourceDirectoryIdentity(string AggregateSha256)
 {
     public static SourceDirectoryIdentity Capture(string sourceRoot)
     {
         string root = Safety.ExistingDirectory(sourceRoot, "ARENA_SOURCE");
         using var aggregate = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        int files = 0;
-        long bytes = 0;
         var options = new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 };
         foreach (string relative in Directory.EnumerateFiles(root, "*", options)
             .Select(path => Path.GetRelativePath(root, path).Replace('\\', '/')).Order(StringComparer.Ordinal))
@@ -23,9 +21,7 @@ internal sealed record SourceDirectoryIdentity(string AggregateSha256, int FileC
             string path = Path.Combine(root, relative);
             long length = new FileInfo(path).Length;
             aggregate.AppendData(Encoding.UTF8.GetBytes(relative + "\n" + length + "\n" + Safety.Sha256File(path) + "\n"));
-            files++;
-            bytes += length;
         }
-        return new SourceDirectoryIdentity(Convert.ToHexStringLower(aggregate.GetHashAndReset()), files, bytes);
+        return new SourceDirectoryIdentity(Convert.ToHexStringLower(aggregate.GetHashAndReset()));
     }
 }
