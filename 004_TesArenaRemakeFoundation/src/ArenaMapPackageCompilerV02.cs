@@ -931,7 +931,8 @@ public static class ArenaMapPackageCompilerV02
 
     private static void TryAppendInfrastructureAbort(string runRoot, object value)
     {
-        // A failure to journal is swallowed so the caller rethrows the original exception.
+        // A failure to journal is swallowed so the caller rethrows the original infrastructure
+        // exception instead of a secondary one.
         try { AppendJournal(runRoot, value); } catch { }
     }
 

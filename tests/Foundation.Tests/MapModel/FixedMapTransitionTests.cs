@@ -50,13 +50,18 @@ public sealed class FixedMapTransitionTests : IDisposable
     }
 
     [Fact]
-    public void RegistriesRefuseAnythingButTheOriginalSixteenMapDenominators()
+    public void PinnedHashesAndFixedCountsRefuseSyntheticData()
     {
         var arena = MapModelSamples.ArenaDirectory(root, TwoLevelMif());
         var record = MapModelSamples.Record(arena, levelCount: 2);
-        var markers = ArenaFixedMapLevelTransitionCompilerV01.BuildSingleMapRuntimeMarkers(
-            arena, MapModelSamples.Catalog(arena, record), record, "ARENA-MAP-FIXED", "ARENA-LOCATION-FIXED", "TEST.MIF");
+        var catalog = MapModelSamples.Catalog(arena, record);
         var bsaSha = MapModelSamples.Sha256(File.ReadAllBytes(Path.Combine(arena, "GLOBAL.BSA")));
+        var bindings = new ArenaFixedStoryLocationBindingRegistryV01("ARENA_FIXED_STORY_LOCATION_BINDING_REGISTRY_V01", "PASS",
+            "ARENA_WORLD_DUNGEON_LOCATION_COMPILER_V02", bsaSha, bsaSha, bsaSha, 0, []);
+        Assert.Contains("source identity", Assert.Throws<InvalidDataException>(
+            () => ArenaFixedMapLevelTransitionCompilerV01.BuildRuntimeRegistry(arena, catalog, bindings)).Message);
+        var markers = ArenaFixedMapLevelTransitionCompilerV01.BuildSingleMapRuntimeMarkers(
+            arena, catalog, record, "ARENA-MAP-FIXED", "ARENA-LOCATION-FIXED", "TEST.MIF");
 
         var runtime = new ArenaFixedMapLevelTransitionRuntimeRegistryV01(
             ArenaFixedMapLevelTransitionCompilerV01.RuntimeSchema, "PASS", ArenaFixedMapLevelTransitionCompilerV01.CompilerId, bsaSha,
@@ -64,6 +69,7 @@ public sealed class FixedMapTransitionTests : IDisposable
             ArenaFixedMapLevelTransitionCompilerV01.SourceActivationContract, 256, 1, 1, 2, 2, 2, 0, 1, 0,
             [new("ARENA-MAP-FIXED", "ARENA-LOCATION-FIXED", "TEST.MIF", "TEST.MIF", 2, 2, 2, 0, 2, 0)], markers);
         Assert.Contains("denominator", Assert.Throws<InvalidDataException>(runtime.Validate).Message);
+        Assert.Contains("identity", Assert.Throws<InvalidDataException>((runtime with { OriginalExecutableSha256 = bsaSha }).Validate).Message);
 
         var audit = new ArenaFixedMapLevelTransitionAuditRegistryV01(
             ArenaFixedMapLevelTransitionCompilerV01.AuditSchema, "PASS", ArenaFixedMapLevelTransitionCompilerV01.CompilerId, bsaSha,

@@ -36,4 +36,14 @@ public sealed class NormalizedImportTests : IDisposable
         Assert.Equal(canonical, System.Text.Encoding.UTF8.GetString(
             ArenaProductionMapPackageStoreCompilerV01.DecodeCanonicalPackageArtifact("ARENA_MAP_TEST_NORMALIZED_MAP_V02.json.gz", gzip, System.Text.Encoding.UTF8.GetByteCount(canonical))));
     }
+
+    [Fact]
+    public void ImporterRefusesABadMifSignature()
+    {
+        var mif = Foundation.Tests.Synthetic.SyntheticArenaFiles.SampleMif();
+        "MHDX"u8.CopyTo(mif);
+
+        var error = Assert.Throws<InvalidDataException>(() => MapModelSamples.Import(MapModelSamples.ArenaDirectory(root, mif)));
+        Assert.Equal("MIF header tag is not MHDR.", error.Message);
+    }
 }
