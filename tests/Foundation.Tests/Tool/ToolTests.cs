@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Foundation.Tests.Stores;
 using Foundation.Tests.Synthetic;
 using TesArenaRemake.Foundation;
 using TesArenaRemake.Foundation.GameStart;
@@ -188,25 +189,23 @@ public sealed class ToolTests : IDisposable
     }
 
     [Fact]
-    public void PackageStoreBuildSharedSettlementInteriorsStopsAtTheWorldInteriorCounts()
+    public void PackageStoreBuildSharedSettlementInteriorsWritesTheSharedStore()
     {
-        string expected = ImportOne("00000001.MIF", "RUN-A");
-        // A catalog that claims all 257 settlements must hold the original world's interior counts.
-        string interiors = Path.Combine(root, "interiors.json");
-        File.WriteAllText(interiors, JsonSerializer.Serialize(new
-        {
-            schema = "ARENA_SETTLEMENT_INTERIOR_INSTANCE_CATALOG_V01", result = "PASS",
-            compiler_id = "ARENA_SETTLEMENT_INTERIOR_INSTANCE_COMPILER_V01", settlement_plan_count = 257, interior_instances = Array.Empty<object>(),
-        }));
+        // A parent map and two tavern interiors sharing one compiled template (the stores' fixture).
+        var maps = CompiledMaps.Compile(Path.Combine(root, "shared"), "10000001.MIF", "TAVERN1.MIF");
+        string parent = MapId("10000001.MIF"), direct = Path.Combine(root, "direct.json"), combined = Path.Combine(root, "combined.json");
+        var (interiors, records) = maps.CompileTavernInteriors(parent);
+        ArenaWorldMapSourceCatalogBuilderV01.Write(maps.Only(parent), direct);
+        ArenaWorldMapSourceCatalogBuilderV01.Write(maps.With(maps.Only(parent).Records.Concat(records)), combined);
 
-        var run = Run("package-store", "build-shared-settlement-interiors", "--direct-results-root", Results("RUN-A"),
-            "--direct-expected-catalog", expected, "--interior-results-root", Results("RUN-A"), "--interior-instance-catalog", interiors,
-            "--combined-expected-catalog", expected, "--output", Path.Combine(root, "store", "shared"),
+        var run = Run("package-store", "build-shared-settlement-interiors", "--direct-results-root", maps.ResultsRoot,
+            "--direct-expected-catalog", direct, "--interior-results-root", maps.ResultsRoot, "--interior-instance-catalog", interiors,
+            "--combined-expected-catalog", combined, "--output", Path.Combine(root, "store", "shared"),
             "--result-output", Path.Combine(root, "SHARED_RESULTS.json"));
 
-        Assert.Equal(1, run.Exit);
-        Assert.Contains("Settlement interior catalog identity is invalid", run.Error);
-        Assert.False(File.Exists(Path.Combine(root, "SHARED_RESULTS.json")));
+        Assert.True(run.Exit == 0, run.Error);
+        var result = Json(Path.Combine(root, "SHARED_RESULTS.json"));
+        Assert.Equal(("PASS", 3), (result.GetProperty("result").GetString(), result.GetProperty("packaged_map_count").GetInt32()));
     }
 
     [Fact]
