@@ -119,6 +119,52 @@ public sealed class SettlementTests : IDisposable
     }
 
     [Fact]
+    public void KeepsTheEmptySettlementRecordsAsUnusedSlotsWithoutMaps()
+    {
+        // Provinces 0-7 fill their 32 settlement slots, province 8 only slot 0: 257 settlements and
+        // 31 empty records, as the catalog's denominator expects.
+        var cityData = ComposeFiles.CityData((province, slot) => province == 8 && slot is > 0 and < 32 ? null : ("Place " + slot, (byte)1));
+        var fixture = new SettlementFixture(root);
+        File.WriteAllBytes(Path.Combine(fixture.Root, "CITYDATA.65"), cityData);
+        var cityDataSha = Convert.ToHexStringLower(SHA256.HashData(cityData));
+        var registry = ArenaCityData65DecoderV01.Decode(cityData, cityDataSha);
+        Assert.Equal("Settlement compiler CITYDATA.65 identity mismatch.", Assert.Throws<InvalidDataException>(
+            () => ArenaSettlementLocationCompilerV01.BuildCatalog(fixture.Root, registry, fixture.Catalog)).Message);
+
+        // Behind the pin: the registry's settlement slots, split as the compiler splits them, with a
+        // 4x4 plan of reserved cells standing for each active settlement.
+        var settlements = registry.Locations.Where(location => !location.IsBootstrapLocation && location.SourceSlot < 32).ToArray();
+        var unused = settlements.Where(location => !location.Active).Select(location => new ArenaSettlementUnusedSlotV01(location.LocationId,
+            location.DestinationMapId, location.ProvinceId, location.ProvinceIndex, location.SourceSlot, "SOURCE_UNUSED_WITH_AUTHORITY_CITYDATA_65_ZERO_RECORD")).ToArray();
+        var inf = fixture.Plan.Environment.InfSources.Single();
+        var card = new ArenaSettlementDistantLandCardV01(0, "TEMPERATE1.IMG", 0, 20000, ArenaSettlementLocationCompilerV01.DistantLandTransparencyMode, "TEST");
+        var plan = fixture.Plan with
+        {
+            MacroDimension = 4,
+            CategoryGrid = Enumerable.Repeat(1, 16).ToArray(),
+            MacroCells = Enumerable.Range(0, 16).Select(cell => new ArenaSettlementMacroCellBindingV01($"cell:{cell}", cell, cell % 4, cell / 4, 1,
+                "SOURCE_BASE_RESERVED", "", "", "", "", "", null, "", "SOURCE_BASE_RESERVED", ArenaSettlementLocationCompilerV01.BaseGeometryDisposition)).ToArray(),
+            Environment = fixture.Plan.Environment with { InfSources = new[] { "N", "R", "S", "W" }.Select(suffix => inf with { InfName = $"TC{suffix}.INF", WeatherSuffix = suffix }).ToArray() },
+            DistantLand = fixture.Plan.DistantLand with { StaticCardCount = 2, StaticCards = [card, card with { CardIndex = 1 }], GeneratorDrawCount = 5 }
+        };
+        var plans = settlements.Where(location => location.Active).Select(location => plan with
+        {
+            LocationId = location.LocationId, MapId = location.DestinationMapId, ProvinceIndex = location.ProvinceIndex, SourceSlot = location.SourceSlot,
+            DistantLand = location.ProvinceIndex != 3 ? plan.DistantLand
+                : plan.DistantLand with { MorrowindVolcano = new ArenaSettlementDistantLandVolcanoV01("VOLCANO", ["VOLCANO.IMG"], 0, 20000, 0, 0, "TEST") }
+        }).ToArray();
+        var catalog = new ArenaSettlementLocationCatalogV01(ArenaSettlementLocationCompilerV01.CatalogSchema, "PASS", ArenaSettlementLocationCompilerV01.CompilerId,
+            cityDataSha, ArenaSettlementLocationCompilerV01.TerrainSha256, fixture.Catalog.GlobalBsaSha256, 288, plans.Length, unused.Length, plans, unused);
+
+        Assert.Contains("\"disposition\": \"SOURCE_UNUSED_WITH_AUTHORITY_CITYDATA_65_ZERO_RECORD\"", ArenaSettlementLocationCompilerV01.SerializeCanonical(catalog));
+        var production = ArenaSettlementLocationCompilerV01.BuildProductionMapCatalog(catalog, fixture.Catalog);
+        Assert.Equal(257, production.Records.Count);
+        Assert.DoesNotContain(production.Records, record => record.LocationId.StartsWith("ARENA-LOCATION-P08-S") && record.LocationId != "ARENA-LOCATION-P08-S00");
+        var repeated = catalog with { UnusedSlots = [unused[0] with { LocationId = plans[0].LocationId }, .. unused[1..]] };
+        Assert.Equal("Settlement catalog contains duplicate location IDs.", Assert.Throws<InvalidDataException>(repeated.Validate).Message);
+    }
+
+    [Fact]
     public void PreparesThePalacePairOnceAndRefusesAnAmbiguousPalace()
     {
         // West edge (x = width-1): the pair swaps textures and faces 0xC0; the gate sits 3 cells inward.

@@ -105,4 +105,37 @@ public sealed class WorldDungeonTests : IDisposable
         Assert.Equal(4, composed.Manifest.LevelCount);
         Assert.Equal(6, composed.Manifest.Transitions.Count);
     }
+
+    [Fact]
+    public void BuildsThePalaceLevelMarkersBehindThePinnedImperialPalaceMif()
+    {
+        // Four 6x5 levels, each with its own INF: a *LEVELDOWN (0x0404) above a *LEVELUP (0x0303) at
+        // (3,1) or (3,3), each in a niche whose only approach is (3,2).
+        SyntheticArenaFiles.SyntheticMifLevel Level(int index, params (int Y, ushort Word)[] stairs)
+        {
+            var map1 = new ushort[30];
+            for (var y = 0; y < 5; y++)
+                for (var x = 0; x < 6; x++)
+                    if (x == 0 || y == 0 || x == 5 || y == 4 || (y is 1 or 3 && x is 2 or 4)) map1[y * 6 + x] = 0x0202;
+            foreach (var (y, word) in stairs) map1[y * 6 + 3] = word;
+            return new($"PAL{index}.INF", new ushort[30], map1, new ushort[30]);
+        }
+        var palace = SyntheticArenaFiles.Mif(6, 5, (192, 192), Level(0, (1, 0x0404)), Level(1, (1, 0x0303), (3, 0x0404)),
+            Level(2, (3, 0x0303), (1, 0x0404)), Level(3, (1, 0x0303)));
+        var dir = ComposeFiles.WriteGlobal(root, [("IMPPAL.MIF", palace),
+            .. Enumerable.Range(0, 4).Select(index => ($"PAL{index}.INF", SyntheticArenaFiles.ScrambleInf(SyntheticArenaFiles.SampleInf)))]);
+        var catalog = ArenaWorldMapSourceCatalogBuilderV01.Build(dir);
+        Assert.Equal("Imperial Palace source identity or level denominator changed.",
+            Assert.Throws<InvalidDataException>(() => ArenaQuestPalaceMapCompilerV01.BuildProductionCatalog(dir, catalog)).Message);
+
+        // Behind the pin: the palace record's own markers, as the compiler reads them.
+        var record = catalog.Records.Single();
+        Assert.Equal((4, 4), (record.Levels.Count, record.InfSources.Count));
+        var markers = ArenaFixedMapLevelTransitionCompilerV01.BuildSingleMapRuntimeMarkers(dir, catalog, record,
+            ArenaQuestPalaceMapCompilerV01.MapId, ArenaQuestPalaceMapCompilerV01.LocationId, ArenaQuestPalaceMapCompilerV01.SourceMifName);
+        Assert.Equal(6, markers.Count);
+        Assert.All(markers, marker => Assert.Equal(("VALID_LEVEL_CHANGE", "RECIPROCAL_MARKER_REQUIRED"), (marker.Disposition, marker.ReciprocityPolicy)));
+        Assert.Contains(markers, marker => marker.TransitionId == ArenaQuestPalaceMapCompilerV01.MapId + ":L002:transition:level-down:03:01"
+            && marker.DestinationId == ArenaQuestPalaceMapCompilerV01.FinalLevelId + ":cell:03:01");
+    }
 }
