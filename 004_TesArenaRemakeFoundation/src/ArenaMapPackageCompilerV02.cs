@@ -305,10 +305,15 @@ public static class ArenaMapPackageCompilerV02
         var artifactFiles = Directory.EnumerateFiles(artifactRoot, "*", SearchOption.TopDirectoryOnly)
             .OrderBy(path => Path.GetFileName(path), StringComparer.Ordinal)
             .ToDictionary(path => Path.GetFileName(path), Sha256File, StringComparer.Ordinal);
-        // Production-compact output must be exactly the one package file and the manifest.
-        if (options.ProductionCompact && !artifactFiles.Keys.Order(StringComparer.Ordinal).SequenceEqual(
-                new[] { artifacts.Sha256ByFilename.Keys.Single(), "ARENA_MAP_PACKAGE_MANIFEST_V01.json" }.Order(StringComparer.Ordinal), StringComparer.Ordinal))
-            throw new InvalidDataException("Production-compact artifact set is not exact for " + effectiveDescriptor.MapId + ".");
+        if (options.ProductionCompact)
+        {
+            // Production-compact output must be exactly one normalized package file plus the
+            // manifest. Single() throws if the importer wrote anything other than one hashed file,
+            // and any extra file in the folder fails the comparison.
+            var expectedProductionFiles = new[] { artifacts.Sha256ByFilename.Keys.Single(), "ARENA_MAP_PACKAGE_MANIFEST_V01.json" };
+            if (!artifactFiles.Keys.Order(StringComparer.Ordinal).SequenceEqual(expectedProductionFiles.Order(StringComparer.Ordinal), StringComparer.Ordinal))
+                throw new InvalidDataException("Production-compact artifact set is not exact for " + effectiveDescriptor.MapId + ".");
+        }
         bool hashesReproduced = artifactFiles.All(pair => string.Equals(
             Sha256File(Path.Combine(artifactRoot, pair.Key)), pair.Value, StringComparison.Ordinal));
         if (!hashesReproduced) throw new InvalidDataException("Artifact hash replay failed for " + effectiveDescriptor.MapId + ".");
