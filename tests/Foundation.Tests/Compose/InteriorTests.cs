@@ -63,6 +63,9 @@ public sealed class InteriorTests : IDisposable
         Assert.Equal(("LOCATION_OWNED_SERVICE_INTERIOR", "INTERIOR_EXIT"), (record.MapFamily, record.TransitionRules.Single().Kind));
 
         var package = ArenaNormalizedMapImporterV02.Import(ArenaWorldMapSourceCatalogBuilderV01.ToImportRequest(production, record, settlement.Root));
+        // Inside, the return door's approach is the floor cell in front of it.
+        var exit = ArenaBuildingEntranceApproachResolverV01.ResolveAll(package).Values.Single().SelectedApproaches.Single();
+        Assert.Equal((0, 3, 1, 3, "E"), (exit.FacadeX, exit.FacadeY, exit.ApproachX, exit.ApproachY, exit.Direction));
         var manifest = ArenaMapPackageCompilerV02.BuildRuntimeManifest(record, package);
         var descriptor = ArenaSettlementInteriorPackageMaterializerV01.Describe(template, target,
             package.SourceRecords.Single(value => value.Role == "PRIMARY_MAP").SourceId);
