@@ -82,11 +82,14 @@ internal static class DirectSourcePreparation
         report.ValidationChecksExpected = files.Count;
         Dictionary<string, string> hashes = new(StringComparer.Ordinal);
         StringBuilder manifest = new();
+        report.SourceReadOnly = true;
         foreach (string name in files)
         {
             string path = Path.Combine(original, name);
             string hash = ArenaGameFiles.Sha256(path);
-            long length = new FileInfo(path).Length;
+            FileInfo info = new(path);
+            long length = info.Length;
+            report.SourceReadOnly &= info.IsReadOnly;
             hashes[name] = hash;
             manifest.Append(name).Append('\t').Append(length).Append('\t').Append(hash).Append('\n');
             report.SourceFiles++;
