@@ -35,8 +35,8 @@ internal static class DirectSourcePreparation
     }
 
     /// <summary>
-    /// Discovery over the user's home folder (whose ARENA, ArenaSetup and Games/Bethesda Softworks
-    /// layouts NormalizeArenaDirectory probes), the Steam library and TES_ARENA_DIR.
+    /// Discovery over the user's home folder (whose layouts NormalizeArenaDirectory probes), the
+    /// Steam library and TES_ARENA_DIR.
     /// </summary>
     internal static string? AutoDetectArenaDirectory()
     {
