@@ -140,7 +140,7 @@ internal static class MapStoreValidator
         Safety.ValidateTransactionId(transactionId);
         string stageRoot = fixedTransactionLayout ? Safety.NewDirectory(stage, "MAP_STAGE") : Safety.ExistingDirectory(stage, "MAP_STAGE");
         string proofPath = Path.GetFullPath(proof);
-        Safety.PortableRelative(Path.GetRelativePath(stageRoot, proofPath).Replace('\\', '/'), "MAP_PROOF");
+        string proofRelative = Safety.PortableRelative(Path.GetRelativePath(stageRoot, proofPath).Replace('\\', '/'), "MAP_PROOF");
         string worldStore = validation.WorldStore, questStore = validation.QuestStore;
         if (fixedTransactionLayout)
         {
@@ -171,7 +171,7 @@ internal static class MapStoreValidator
             result = "PASS",
             transaction_id = transactionId,
             fixed_transaction_layout = fixedTransactionLayout,
-            proof_relative_path = Path.GetRelativePath(stageRoot, proofPath).Replace('\\', '/'),
+            proof_relative_path = proofRelative,
             proof_sha256 = Safety.Sha256File(proofPath),
             world_store_relative_path = worldRelative,
             quest_store_relative_path = questRelative,
