@@ -75,6 +75,7 @@ internal static class StartingDungeonSupport
         string packagePath = Path.Combine(publish, packageNames[0]);
         Safety.AtomicWriteNew(packagePath, stored);
         string packageRelative = Relative(stage, packagePath);
+        string packageSha256 = Safety.Sha256File(packagePath);
         var contract = new
         {
             schema = "ARENA_REBUILT_0_9_0_STARTING_DUNGEON_CONSUMER_CONTRACT_V01",
@@ -100,6 +101,7 @@ internal static class StartingDungeonSupport
             consumer_contract = contract,
             consumer_contract_sha256 = contractSha256,
         }));
+        string proofSha256 = Safety.Sha256File(proofPath);
         string resultPath = Path.Combine(publish, "STARTING_DUNGEON_PRODUCTION_RESULTS_V01.json");
         Safety.AtomicWriteNew(resultPath, Safety.JsonBytes(new
         {
@@ -108,13 +110,13 @@ internal static class StartingDungeonSupport
             transaction_id = transactionId,
             map_id = MapId,
             package_relative_path = packageRelative,
-            package_sha256 = Safety.Sha256File(packagePath),
+            package_sha256 = packageSha256,
             replay_relative_path = Relative(stage, proofPath),
-            replay_sha256 = Safety.Sha256File(proofPath),
+            replay_sha256 = proofSha256,
             consumer_contract_sha256 = contractSha256,
         }));
         return new StartingDungeonSupportBinding(Relative(stage, resultPath), Safety.Sha256File(resultPath), Relative(stage, proofPath),
-            Safety.Sha256File(proofPath), packageRelative, Safety.Sha256File(packagePath), contractSha256);
+            proofSha256, packageRelative, packageSha256, contractSha256);
     }
 
     private static byte[] Decompress(byte[] stored)
