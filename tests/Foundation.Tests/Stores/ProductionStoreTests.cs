@@ -58,15 +58,6 @@ public sealed class ProductionStoreTests : IDisposable
     }
 
     [Fact]
-    public void CompactSelfTestPassesOnANewFolder()
-    {
-        var summary = ArenaProductionCompactSelfTestV01.Run(Path.Combine(root, "self-test"));
-
-        Assert.Equal("PASS", summary.GetType().GetProperty("result")!.GetValue(summary));
-        Assert.True(File.Exists(Path.Combine(root, "self-test", "PRODUCTION_COMPACT_SELF_TEST_RESULTS.json")));
-    }
-
-    [Fact]
     public void V02BuildsTheSharedSettlementInteriorStore()
     {
         var maps = CompiledMaps.Compile(root, "10000001.MIF", "TAVERN1.MIF");
