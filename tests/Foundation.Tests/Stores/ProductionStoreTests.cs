@@ -58,22 +58,6 @@ public sealed class ProductionStoreTests : IDisposable
     }
 
     [Fact]
-    public void V02BuildsTheSharedSettlementInteriorStore()
-    {
-        var maps = CompiledMaps.Compile(root, "10000001.MIF", "TAVERN1.MIF");
-        var (instanceCatalog, interiors) = maps.CompileTavernInteriors(MapA);
-        var combined = Path.Combine(root, "combined.json");
-        ArenaWorldMapSourceCatalogBuilderV01.Write(maps.With(maps.Only(MapA).Records.Concat(interiors)), combined);
-        var store = Path.Combine(root, "store");
-
-        var result = ArenaProductionMapPackageStoreCompilerV02.BuildSharedSettlementInteriors(
-            maps.ResultsRoot, maps.Only(MapA), maps.ResultsRoot, instanceCatalog, combined, store);
-
-        Assert.Equal(("PASS", 3, 1, 2, 2), (result.Result, result.PackagedMapCount, result.DirectMapCount, result.MaterializedMapCount, result.StoredPackageIdentityCount));
-        AssertMapCompilerAccepts(store);
-    }
-
-    [Fact]
     public void V03ExtendsAStoreAndReplacesMapsInIt()
     {
         var maps = CompiledMaps.Compile(root, "10000001.MIF", "10000002.MIF");
@@ -160,7 +144,7 @@ public sealed class ProductionStoreTests : IDisposable
     }
 
     /// <summary>The checks 005's MapPipeline makes on every store it hands on.</summary>
-    private static void AssertMapCompilerAccepts(string store)
+    internal static void AssertMapCompilerAccepts(string store)
     {
         using var catalog = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(store, "ARENA_PRODUCTION_MAP_PACKAGE_CATALOG_V01.json")));
         Assert.Equal("ARENA_PRODUCTION_MAP_PACKAGE_CATALOG_V01", catalog.RootElement.GetProperty("schema_id").GetString());

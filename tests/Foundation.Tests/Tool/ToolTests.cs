@@ -205,7 +205,10 @@ public sealed class ToolTests : IDisposable
 
         Assert.True(run.Exit == 0, run.Error);
         var result = Json(Path.Combine(root, "SHARED_RESULTS.json"));
-        Assert.Equal(("PASS", 3), (result.GetProperty("result").GetString(), result.GetProperty("packaged_map_count").GetInt32()));
+        Assert.Equal(("PASS", 3, 1, 2, 2), (result.GetProperty("result").GetString(), result.GetProperty("packaged_map_count").GetInt32(),
+            result.GetProperty("direct_map_count").GetInt32(), result.GetProperty("materialized_map_count").GetInt32(),
+            result.GetProperty("stored_package_identity_count").GetInt32()));
+        ProductionStoreTests.AssertMapCompilerAccepts(Path.Combine(root, "store", "shared"));
     }
 
     [Fact]
