@@ -229,7 +229,7 @@ internal static class DirectSourcePreparation
 
     private static string Sha256Hex(string text) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
 
-    private static string Sha256IfPresent(string path) => File.Exists(path) ? ArenaGameFiles.Sha256(path) : string.Empty;
+    internal static string Sha256IfPresent(string path) => File.Exists(path) ? ArenaGameFiles.Sha256(path) : string.Empty;
 
     /// <summary>Written through a per-process temporary file and moved into place, owner read/write only, as SaveSource does.</summary>
     private static void WritePrivateJson<T>(string path, T value)

@@ -1,5 +1,3 @@
-using FenviZa.ArenaRebuilt.Tool.Game;
-
 namespace FenviZa.ArenaRebuilt.Bootstrap;
 
 /// <summary>
@@ -41,8 +39,7 @@ internal sealed record LauncherValidatedSourceReceiptV01(
         foreach ((string name, string expected) in CriticalFiles())
         {
             string path = Path.Combine(OriginalSourceRoot, name);
-            string actual = File.Exists(path) ? ArenaGameFiles.Sha256(path) : string.Empty;
-            if (actual != expected)
+            if (DirectSourcePreparation.Sha256IfPresent(path) != expected)
             {
                 invalid = name + " changed since validation: " + path;
                 return false;

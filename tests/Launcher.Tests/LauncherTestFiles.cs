@@ -33,7 +33,7 @@ internal static class LauncherTestFiles
     internal static LauncherValidatedSourceReceiptV01 ReceiptFor(string root)
     {
         string arena = Path.Combine(root, "ARENA");
-        string Hash(string name) => File.Exists(Path.Combine(arena, name)) ? Tool.Game.ArenaGameFiles.Sha256(Path.Combine(arena, name)) : string.Empty;
+        string Hash(string name) => DirectSourcePreparation.Sha256IfPresent(Path.Combine(arena, name));
         return new LauncherValidatedSourceReceiptV01(root, arena, new string('a', 64), new string('b', 64),
             Hash("START.MIF"), Hash("GLOBAL.BSA"), Hash("ACD.EXE"), 2, 44);
     }
