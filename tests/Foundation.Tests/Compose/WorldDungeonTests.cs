@@ -70,8 +70,8 @@ public sealed class WorldDungeonTests : IDisposable
         Assert.Equal((true, "Story 33"), (story.SpecialNamed, story.SourceName));
         var town = registry.Locations.Single(location => location.ProvinceIndex == 4 && location.SourceSlot == 9);
         Assert.Equal((ArenaWorldLocationClassV02.Town, 19, 24, 1, (uint)((19 << 16) | 24)), (town.LocationClass, town.WorldX, town.WorldY, town.AuthoredFlags, town.SourceSeed));
-        Assert.Equal((40, 80, 100, 50), (registry.RequireProvince("ARENA-PROVINCE-P04").ContinentalX, registry.RequireProvince("ARENA-PROVINCE-P04").ContinentalY,
-            registry.RequireProvince("ARENA-PROVINCE-P04").ContinentalWidth, registry.RequireProvince("ARENA-PROVINCE-P04").ContinentalHeight));
+        var province = registry.RequireProvince("ARENA-PROVINCE-P04");
+        Assert.Equal((40, 80, 100, 50), (province.ContinentalX, province.ContinentalY, province.ContinentalWidth, province.ContinentalHeight));
 
         var blank = catalog.Records.Single(record => record.MifName == "BLANK.MIF");
         var rooms = catalog.Records.Single(record => record.MifName == "RANDOM1.MIF");
