@@ -21,7 +21,7 @@ public sealed class AccessAndInteriorTests : IDisposable
         var approach = resolutions[tavern.TransitionId].SelectedApproaches.Single();
         Assert.Equal((tavern.X, tavern.Y, 1), (approach.FacadeX, approach.FacadeY, approach.SourceToApproachDistance));
         Assert.Equal((approach.FacadeX + approach.DeltaX, approach.FacadeY + approach.DeltaY), (approach.ApproachX, approach.ApproachY));
-        Assert.Same(resolutions[tavern.TransitionId], resolutions[ArenaBuildingEntranceApproachResolverV01.Resolve(window, tavern).TransitionId]);
+        Assert.Equal(tavern.TransitionId, ArenaBuildingEntranceApproachResolverV01.Resolve(window, tavern).TransitionId);
         var placement = ArenaBuildingEntranceApproachResolverV01.ResolveReciprocalReturnPlacement(approach);
         Assert.Equal((approach.ApproachX * 128 + 64, ArenaBuildingEntranceApproachResolverV01.FacingAwayFromFacadeHeading512(approach.Direction)),
             (placement.ArenaX, placement.Heading512));
