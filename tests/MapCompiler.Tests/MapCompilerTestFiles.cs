@@ -16,13 +16,10 @@ internal static class MapCompilerTestFiles
         Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "map-compiler-tests", Guid.NewGuid().ToString("N"))).FullName;
 
     /// <summary>Starts the built compiler the way the README does: dotnet ArenaRebuilt.MapCompiler.dll ARGS.</summary>
-    internal static (int ExitCode, string Output, string Error) RunCompiler(params string[] args) =>
-        RunDotnet(Path.Combine(AppContext.BaseDirectory, "ArenaRebuilt.MapCompiler.dll"), args);
-
-    internal static (int ExitCode, string Output, string Error) RunDotnet(string assembly, string[] args)
+    internal static (int ExitCode, string Output, string Error) RunCompiler(params string[] args)
     {
         var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(assembly);
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ArenaRebuilt.MapCompiler.dll"));
         foreach (string value in args) start.ArgumentList.Add(value);
         using Process process = Process.Start(start)!;
         Task<string> output = process.StandardOutput.ReadToEndAsync();
