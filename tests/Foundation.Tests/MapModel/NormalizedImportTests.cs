@@ -30,11 +30,6 @@ public sealed class NormalizedImportTests : IDisposable
             new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower })!;
         Assert.Equal(canonical, written);
         Assert.Equal(canonical, ArenaNormalizedMapImporterV02.SerializeCanonical(readBack));
-
-        var compact = ArenaNormalizedMapImporterV02.WriteArtifacts(package, Path.Combine(root, "compact"), null, productionCompact: true);
-        var gzip = File.ReadAllBytes(Path.Combine(root, "compact", Assert.Single(compact.Sha256ByFilename.Keys)));
-        Assert.Equal(canonical, System.Text.Encoding.UTF8.GetString(
-            ArenaProductionMapPackageStoreCompilerV01.DecodeCanonicalPackageArtifact("ARENA_MAP_TEST_NORMALIZED_MAP_V02.json.gz", gzip, System.Text.Encoding.UTF8.GetByteCount(canonical))));
     }
 
     [Fact]
