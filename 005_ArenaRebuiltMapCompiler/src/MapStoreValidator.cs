@@ -184,7 +184,7 @@ internal static class MapStoreValidator
         {
             check();
         }
-        catch (Exception error) when (error is MapCompilerFailure or JsonException or IOException or InvalidOperationException or KeyNotFoundException)
+        catch (Exception error) when (error is MapCompilerFailure or JsonException or IOException or InvalidDataException or InvalidOperationException or KeyNotFoundException)
         {
             failures.Add(error.Message);
         }

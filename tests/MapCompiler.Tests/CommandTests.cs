@@ -69,6 +69,27 @@ public sealed class CommandTests
     }
 
     [Fact]
+    public void AuditExistingOnAPackageThatCannotBeDecompressedStillWritesItsFailEvidence()
+    {
+        string root = NewFolder();
+        var stores = WriteStores(root);
+        string package = Path.Combine(stores.World, "maps", "ARENA-MAP-A.json.gz");
+        byte[] stored = File.ReadAllBytes(package);
+        Array.Fill(stored, (byte)0xFF, 10, 8);
+        File.WriteAllBytes(package, stored);
+        string result = Path.Combine(root, "AUDIT.json");
+
+        var (exitCode, output, _) = RunCompiler("audit-existing", "--world-store", stores.World, "--quest-store", stores.Quest,
+            "--runtime-registry", stores.Registry, "--target-manifest", stores.Manifest, "--result", result);
+
+        Assert.Equal(2, exitCode);
+        JsonElement audit = ReadJson(result);
+        Assert.Equal("FAIL", audit.GetProperty("result").GetString());
+        Assert.Equal("world:maps/ARENA-MAP-A.json.gz", Assert.Single(audit.GetProperty("normalized_replay_mismatch_ids").EnumerateArray()).GetString());
+        Assert.Equal(File.ReadAllText(result), output);
+    }
+
+    [Fact]
     public void MaterializeExistingWritesProofAndResultUnderTheStage()
     {
         string root = NewFolder();
