@@ -49,33 +49,17 @@ public sealed class CommandTests
         Assert.Equal(File.ReadAllText(result), output);
     }
 
-    [Fact]
-    public void AuditExistingOnAStoreWithChangedBytesExitsTwoAndStillWritesItsResult()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void AuditExistingOnAStoreWithChangedBytesExitsTwoAndStillWritesItsResult(bool compressedBytesCorrupted)
     {
         string root = NewFolder();
         var stores = WriteStores(root);
-        File.WriteAllBytes(Path.Combine(stores.World, "maps", "ARENA-MAP-A.json.gz"), Gzip("{\"map\":\"changed\"}"));
-        string result = Path.Combine(root, "AUDIT.json");
-
-        var (exitCode, _, _) = RunCompiler("audit-existing", "--world-store", stores.World, "--quest-store", stores.Quest,
-            "--runtime-registry", stores.Registry, "--target-manifest", stores.Manifest, "--result", result);
-
-        Assert.Equal(2, exitCode);
-        JsonElement audit = ReadJson(result);
-        Assert.Equal("FAIL", audit.GetProperty("result").GetString());
-        Assert.Equal("world:maps/ARENA-MAP-A.json.gz", Assert.Single(audit.GetProperty("normalized_replay_mismatch_ids").EnumerateArray()).GetString());
-        Assert.Contains(audit.GetProperty("failures").EnumerateArray(), failure =>
-            failure.GetString() == "WORLD_STORE_FILE_HASH_REPLAY_FAILED:maps/ARENA-MAP-A.json.gz");
-    }
-
-    [Fact]
-    public void AuditExistingOnAPackageThatCannotBeDecompressedStillWritesItsFailEvidence()
-    {
-        string root = NewFolder();
-        var stores = WriteStores(root);
+        // Either a package of other valid JSON, or one whose deflate data can no longer be decompressed.
         string package = Path.Combine(stores.World, "maps", "ARENA-MAP-A.json.gz");
-        byte[] stored = File.ReadAllBytes(package);
-        Array.Fill(stored, (byte)0xFF, 10, 8);
+        byte[] stored = compressedBytesCorrupted ? File.ReadAllBytes(package) : Gzip("{\"map\":\"changed\"}");
+        if (compressedBytesCorrupted) Array.Fill(stored, (byte)0xFF, 10, 8);
         File.WriteAllBytes(package, stored);
         string result = Path.Combine(root, "AUDIT.json");
 
@@ -86,6 +70,8 @@ public sealed class CommandTests
         JsonElement audit = ReadJson(result);
         Assert.Equal("FAIL", audit.GetProperty("result").GetString());
         Assert.Equal("world:maps/ARENA-MAP-A.json.gz", Assert.Single(audit.GetProperty("normalized_replay_mismatch_ids").EnumerateArray()).GetString());
+        Assert.Contains(audit.GetProperty("failures").EnumerateArray(), failure =>
+            failure.GetString() == "WORLD_STORE_FILE_HASH_REPLAY_FAILED:maps/ARENA-MAP-A.json.gz");
         Assert.Equal(File.ReadAllText(result), output);
     }
 
