@@ -352,6 +352,9 @@ public static class ArenaRandomDungeonMapCompositorV01
     {
         uint savedState = rng.State;
         int savedDraws = rng.DrawCount;
+        // Bits above bit 16 never reach bit 16 under the multiply, so the low 17 bits alone decide
+        // every later selector; once they repeat, the selectors repeat too.
+        uint lowBitsBefore = savedState & 0x1FFFF;
         rejected = 0;
         int selector;
         do
@@ -363,7 +366,12 @@ public static class ArenaRandomDungeonMapCompositorV01
             int blockRow = rng.NextUInt16() % heightBlocks;
             int blockColumn = rng.NextUInt16() % widthBlocks;
             selector = blockRow * 8 + blockColumn * 2;
-            if (previous is not null && selector == previous.Value) rejected++;
+            if (previous is not null && selector == previous.Value)
+            {
+                rejected++;
+                if ((rng.State & 0x1FFFF) == lowBitsBefore)
+                    throw new InvalidDataException("Random-dungeon generator state cannot yield a different connector selector.");
+            }
         } while (previous is not null && selector == previous.Value);
         var (x, y) = ResolveConnectorCoordinate(selector);
         return new ArenaRandomDungeonConnectorSelectionV01(

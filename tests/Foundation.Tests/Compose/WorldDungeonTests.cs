@@ -107,6 +107,15 @@ public sealed class WorldDungeonTests : IDisposable
     }
 
     [Fact]
+    public async Task RandomDungeonPlanRefusesAGeneratorStateThatCanNeverTurnUpAnotherConnector()
+    {
+        // From state 0 every draw is 0, so each outgoing connector would repeat the incoming one.
+        var refusal = await Assert.ThrowsAsync<InvalidDataException>(() => Task.Run(() =>
+            ArenaRandomDungeonMapCompositorV01.GeneratePlan(0, false, false, "NOT_APPLICABLE")).WaitAsync(TimeSpan.FromSeconds(30)));
+        Assert.Contains("cannot yield a different connector selector", refusal.Message);
+    }
+
+    [Fact]
     public void BuildsThePalaceLevelMarkersBehindThePinnedImperialPalaceMif()
     {
         // Four 6x5 levels, each with its own INF: a *LEVELDOWN (0x0404) above a *LEVELUP (0x0303) at
