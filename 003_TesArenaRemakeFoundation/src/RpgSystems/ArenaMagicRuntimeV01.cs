@@ -49,7 +49,10 @@ public static class ArenaMagicRuntimeV01
 			// before each call. This leaves exactly one net debit, however many recipients there
 			// are. With no recipients the single debit at line 46 still stands.
 			caster.Magicka += cost;
-			results.Add(Cast(registry, caster, spell, recipient.State));
+			ArenaCastResultV01 recipientResult = Cast(registry, caster, spell, recipient.State);
+			if (recipientResult.Resolution is ArenaEffectResolutionV01.RejectedSilenced or ArenaEffectResolutionV01.RejectedNoMagicka or ArenaEffectResolutionV01.RejectedInvalidTarget)
+				caster.Magicka -= cost;
+			results.Add(recipientResult);
 		}
 
 		// With no recipients the cast still counts as Applied, because the magicka is already

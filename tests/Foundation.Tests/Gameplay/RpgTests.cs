@@ -74,6 +74,12 @@ public sealed class RpgTests : IDisposable
         var health = target.Health;
         Assert.Equal(ArenaEffectResolutionV01.Resisted, ArenaMagicRuntimeV01.Cast(registry, caster, FireBolt, target).Resolution);
         Assert.Equal((80, health), (caster.Magicka, target.Health));
+
+        // A weak resistance on a recipient five levels below the caster gives no threshold, not a wrapped one.
+        caster.StoredLevel = 5;
+        caster.Magicka = 100;
+        target.ActiveEffects[^1].Magnitude = 1;
+        Assert.Equal(ArenaEffectResolutionV01.Applied, ArenaMagicRuntimeV01.Cast(registry, caster, FireBolt, target).Resolution);
     }
 
     [Fact]
