@@ -195,6 +195,7 @@ internal static class Type08Decompressor
         private const int NodeCount = SymbolCount * 2 - 1;
         private const int LeafBase = NodeCount;
         private const int Root = NodeCount - 1;
+        private const int MaxFrequency = 0x8000;
 
         /// <summary>
         /// There are 627 nodes: 314 leaf slots and 313 internal. Parent also holds 314 extra
@@ -253,6 +254,11 @@ internal static class Type08Decompressor
         /// </summary>
         private void Promote(int symbol)
         {
+            if (frequency[Root] >= MaxFrequency)
+            {
+                Rebuild();
+            }
+
             var node = parent[LeafBase + symbol];
             do
             {
@@ -276,6 +282,46 @@ internal static class Type08Decompressor
                 node = parent[node];
             }
             while (node != 0);
+        }
+
+        /// <summary>
+        /// Gathers the leaves into the low slots with halved counts (rounded up), then rebuilds the
+        /// internal nodes in frequency order and relinks every parent.
+        /// </summary>
+        private void Rebuild()
+        {
+            var leafCursor = 0;
+            for (var node = 0; node < NodeCount; node++)
+            {
+                if (firstChild[node] >= NodeCount)
+                {
+                    frequency[leafCursor] = (frequency[node] + 1) / 2;
+                    firstChild[leafCursor] = firstChild[node];
+                    leafCursor++;
+                }
+            }
+
+            var child = 0;
+            for (var node = SymbolCount; node < NodeCount; node++)
+            {
+                var sum = frequency[child] + frequency[child + 1];
+                var insertAt = node;
+                while (insertAt > 0 && frequency[insertAt - 1] > sum)
+                {
+                    insertAt--;
+                }
+
+                Array.Copy(frequency, insertAt, frequency, insertAt + 1, node - insertAt);
+                Array.Copy(firstChild, insertAt, firstChild, insertAt + 1, node - insertAt);
+                frequency[insertAt] = sum;
+                firstChild[insertAt] = child;
+                child += 2;
+            }
+
+            for (var node = 0; node < NodeCount; node++)
+            {
+                AssignParent(firstChild[node], node);
+            }
         }
 
         private void ExchangeBranches(int first, int second)

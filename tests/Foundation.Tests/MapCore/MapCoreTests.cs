@@ -147,6 +147,14 @@ public sealed class MapCoreTests : IDisposable
     }
 
     [Fact]
+    public void Type08KeepsDecodingOnceTheRootCountReachesTheLimitAndTheTreeIsRebuilt()
+    {
+        // 314 leaves start at count 1, so the root reaches 0x8000 after 32454 symbols.
+        var data = Enumerable.Range(0, 33000).Select(index => (byte)(index * 7)).ToArray();
+        Assert.Equal(data, Type08Decompressor.Decode(SyntheticArenaFiles.Type08(data), data.Length));
+    }
+
+    [Fact]
     public void ReadersRefuseMalformedInfRmdAndBsa()
     {
         ArenaFileBlob Loose(string name, byte[] bytes) => new(name, "loose", bytes);

@@ -213,6 +213,30 @@ public static class SyntheticArenaFiles
                 bits.Add(path.Pop());
             bits.AddRange(rawBits.Select(bit => bit - '0'));
 
+            if (frequency[root] >= 0x8000)
+            {
+                // At the frequency limit the leaves keep half their counts and the tree is rebuilt.
+                var leaf = 0;
+                for (var node = 0; node < nodes; node++)
+                    if (firstChild[node] >= nodes)
+                        (frequency[leaf], firstChild[leaf++]) = ((frequency[node] + 1) / 2, firstChild[node]);
+                for (int node = symbols, child = 0; node < nodes; node++, child += 2)
+                {
+                    var sum = frequency[child] + frequency[child + 1];
+                    var at = node;
+                    while (at > 0 && frequency[at - 1] > sum)
+                        at--;
+                    Array.Copy(frequency, at, frequency, at + 1, node - at);
+                    Array.Copy(firstChild, at, firstChild, at + 1, node - at);
+                    (frequency[at], firstChild[at]) = (sum, child);
+                }
+                for (var node = 0; node < nodes; node++)
+                {
+                    parent[firstChild[node]] = node;
+                    if (firstChild[node] < nodes) parent[firstChild[node] + 1] = node;
+                }
+            }
+
             var current = parent[leafBase + value];
             do
             {
