@@ -515,6 +515,9 @@ public static class ArenaRandomDungeonMapCompositorV01
     {
         uint stateBefore = rng.State;
         int drawBefore = rng.DrawCount;
+        // Bits above bit 16 never reach bit 16 under the multiply, so the low 17 bits alone decide
+        // every later selector; once they repeat, the selectors repeat too.
+        uint lowBitsBefore = stateBefore & 0x1FFFF;
         rejected = 0;
         int selector;
         do
@@ -532,6 +535,10 @@ public static class ArenaRandomDungeonMapCompositorV01
             if (previous.HasValue && selector == previous.Value)
             {
                 rejected++;
+                if ((rng.State & 0x1FFFF) == lowBitsBefore)
+                {
+                    throw new InvalidDataException("Random-dungeon generator state cannot yield a different connector selector.");
+                }
             }
         }
         while (previous.HasValue && selector == previous.Value);
