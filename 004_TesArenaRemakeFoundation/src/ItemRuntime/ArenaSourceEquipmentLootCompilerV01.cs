@@ -216,6 +216,7 @@ public sealed class ArenaSourceEquipmentLootCompilerV01
                 continue;
             }
 
+            consecutiveFailures = 0;
             offers.Add(offer);
         }
 

@@ -1,5 +1,6 @@
 using TesArenaRemake.Foundation;
 using TesArenaRemake.Foundation.ItemRuntime;
+using TesArenaRemake.Foundation.RpgSystems;
 using static Foundation.Tests.Gameplay.GameplayFixtures;
 
 namespace Foundation.Tests.Gameplay;
@@ -121,6 +122,14 @@ public sealed class ItemAndLootTests
         Assert.True(corpse.LootGenerated && !corpse.Looted);
         Assert.Equal("CREATURE_STANDARD_LOOT_INAPPLICABLE", Assert.Throws<InvalidOperationException>(() =>
             compiler.GenerateCreature(Container("ghost"), new ArenaCreatureLootProfileV01 { StandardPathApplicable = false })).Message);
+    }
+
+    [Fact]
+    public void MagesGuildStockFillsALargeVenueThoughDuplicateOffersRecurOverTheRun()
+    {
+        // Only a run of 200 failed offers in a row gives up; failures spread between accepted offers do not add up.
+        var offers = new ArenaSourceEquipmentLootCompilerV01(catalog).GenerateMagesGuildMagicStock("GUILD-1", 120, new ArenaRpgRngV01(12345));
+        Assert.Equal(120, offers.Select(offer => offer.CompositeIdentity).Distinct().Count());
     }
 
     [Fact]
