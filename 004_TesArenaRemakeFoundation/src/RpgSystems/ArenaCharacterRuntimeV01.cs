@@ -136,7 +136,7 @@ public static class ArenaCharacterRuntimeV01
             // For example, HitDie 8, draw 4 and encPercent 13 add 18 maximum health for that
             // level.
             var addend = 1 + rng.NextBelow(Math.Max(1, arenaClass.HitDie)) + encPercent;
-            state.Derived.MaximumHealth = (ushort)(state.Derived.MaximumHealth + addend);
+            state.Derived.MaximumHealth = (ushort)Math.Max(1, state.Derived.MaximumHealth + addend);
         }
         // The pool is drawn after all health draws. Reordering them changes every result for a
         // given seed.

@@ -47,6 +47,16 @@ public sealed class RpgTests : IDisposable
     }
 
     [Fact]
+    public void ALevelUpWithPoorEnduranceKeepsMaximumHealthAtOneInsteadOfWrapping()
+    {
+        var state = Character();
+        state.AttributesEncoded["Endurance"] = 0;
+        state.Derived.MaximumHealth = 10;
+        ArenaCharacterRuntimeV01.AwardExperience(state, registry.Class(MageClass), 900);
+        Assert.Equal((2, 1), (state.DisplayLevel, (int)state.Derived.MaximumHealth));
+    }
+
+    [Fact]
     public void CastsASpellUnlessSilencedOutOfMagickaOrResisted()
     {
         var caster = Character();
