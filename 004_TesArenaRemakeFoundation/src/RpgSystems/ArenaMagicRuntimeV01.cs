@@ -378,7 +378,7 @@ public static class ArenaMagicRuntimeV01
         var levelDelta = unchecked((sbyte)((targetStoredLevel + 1) - (casterStoredLevel + 1)));
         // Each level the recipient has above the caster adds 5. Strength 40, target level 5,
         // caster level 3: 40 + 10 + 1 = 51, which gives a 51% chance against a roll in 0..99.
-        return unchecked((ushort)(statusStrength + levelDelta * 5 + 1));
+        return unchecked((ushort)Math.Max(0, statusStrength + levelDelta * 5 + 1));
     }
     private static bool Intercepts(ArenaGlobalRpgStateV01 recipient, byte effectId, byte casterStoredLevel,
                                    ArenaRpgRngV01 rng)
