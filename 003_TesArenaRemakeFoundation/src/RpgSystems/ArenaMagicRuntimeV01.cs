@@ -334,11 +334,11 @@ public static class ArenaMagicRuntimeV01
 	/// <summary>Computes the exact 16-bit raw percentage threshold before the source's post-extract 0..100 coercions.</summary>
 	public static ushort CalculateInterceptThreshold(ushort statusStrength, byte targetStoredLevel, byte casterStoredLevel)
 	{
-		// The level difference is taken as a signed byte, then the total is cut to 16 bits, so a
-		// negative total wraps to a large value. Example: strength 30, target level 5, caster
+		// The level difference is taken as a signed byte, then the total is cut to 16 bits, and a
+		// negative total stays 0 rather than wrapping. Example: strength 30, target level 5, caster
 		// level 3 gives 30 + 2 * 5 + 1 = 41, which intercepts on rolls 0 to 40.
 		int standing = (sbyte)((targetStoredLevel + 1) - (casterStoredLevel + 1));
-		return (ushort)(statusStrength + standing * 5 + 1);
+		return (ushort)Math.Max(0, statusStrength + standing * 5 + 1);
 	}
 
 	private static bool Intercepts(ArenaGlobalRpgStateV01 recipient, byte effectId, byte casterStoredLevel,
