@@ -72,7 +72,7 @@ public sealed class ProductionStoreTests : IDisposable
         Assert.Equal(("PASS", "REPLACE_DIRECT_MAPS", 1, 2), (replaced.Result, replaced.Mode, replaced.ReplacedMapCount, replaced.FinalMapCount));
         AssertMapCompilerAccepts(Path.Combine(root, "replaced"));
         Assert.Throws<InvalidDataException>(() => ArenaProductionMapPackageStoreCompilerV03.ExtendWithDirectMaps(Path.Combine(root, "extended"), maps.ResultsFor(MapB), maps.Only(MapB), Path.Combine(root, "again")));
-        // 005 moves the starting dungeon's result out of the results root because of this refusal.
+        // The map compiler moves the starting dungeon's result out of the results root because of this refusal.
         Assert.StartsWith("Unexpected PASS result", Assert.Throws<InvalidDataException>(() => ArenaProductionMapPackageStoreCompilerV03.ReplaceDirectMaps(Path.Combine(root, "extended"), maps.ResultsRoot, maps.Only(MapB), Path.Combine(root, "again"))).Message);
     }
 
@@ -143,7 +143,7 @@ public sealed class ProductionStoreTests : IDisposable
         return state;
     }
 
-    /// <summary>The checks 005's MapPipeline makes on every store it hands on.</summary>
+    /// <summary>The checks the map compiler's MapPipeline makes on every store it hands on.</summary>
     internal static void AssertMapCompilerAccepts(string store)
     {
         using var catalog = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(store, "ARENA_PRODUCTION_MAP_PACKAGE_CATALOG_V01.json")));

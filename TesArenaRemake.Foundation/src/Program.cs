@@ -5,7 +5,7 @@ using TesArenaRemake.Foundation.GameStart;
 namespace TesArenaRemake.Foundation;
 
 /// <summary>
-/// The foundation tool: the commands that the map compiler (005 MapPipeline) runs through its
+/// The foundation tool: the commands that the map compiler's MapPipeline runs through its
 /// snapshot runtime, and "self-test --output DIR". Each command hands its options to the foundation
 /// classes that do the work and prints their result as JSON. Any failure, a map that fails to
 /// compile included, prints its message on standard error and exits 1.
