@@ -6,7 +6,7 @@ using TesArenaRemake.Foundation.RpgSystems;
 namespace TesArenaRemake.Foundation.ItemRuntime;
 
 /// <summary>
-/// Row 37's two exact source-order generators. One owns shop equipment; one owns
+/// The two exact source-order generators. One owns shop equipment; one owns
 /// fresh mundane, magical, gold, and potion container loot.
 /// </summary>
 public sealed class ArenaSourceEquipmentLootCompilerV01

@@ -9,7 +9,7 @@ namespace Foundation.Tests.Tool;
 /// <summary>
 /// The foundation tool's commands run through Program.Main on a synthetic Arena folder: two fixed-story
 /// MIFs compile and go into stores for real; the world, dungeon and palace commands stop at the
-/// first-commit pins of the original files.
+/// pinned hashes of the original files.
 /// </summary>
 public sealed class ToolTests : IDisposable
 {
