@@ -186,8 +186,8 @@ internal static class MapPipeline
         {
             // This check runs even when a step throws, so a source change is still reported; if
             // both fail, this exception replaces the original one.
-            SourceDirectoryIdentity _ = SourceDirectoryIdentity.Capture(source);
-            Safety.Require(before.Equals(_), "ARENA_SOURCE_CHANGED_DURING_MAP_COMPILATION");
+            SourceDirectoryIdentity finalIdentity = SourceDirectoryIdentity.Capture(source);
+            Safety.Require(before.Equals(finalIdentity), "ARENA_SOURCE_CHANGED_DURING_MAP_COMPILATION");
         }
     }
 

@@ -134,9 +134,9 @@ public static partial class ArenaSourceDiscovery
 
         // On a 64-bit system these variables can name the same folder, and the resulting
         // duplicates are removed in Discover.
-        foreach (string? envName in new[] { "ProgramFiles(x86)", "ProgramFiles", "ProgramW6432" })
+        foreach (string envName in new[] { "ProgramFiles(x86)", "ProgramFiles", "ProgramW6432" })
         {
-            string? root = Environment.GetEnvironmentVariable(envName!);
+            string? root = Environment.GetEnvironmentVariable(envName);
             if (string.IsNullOrWhiteSpace(root)) continue;
 
             candidates.Add(("STEAM_DEFAULT", Path.Combine(root, "Steam", "steamapps", "common", "The Elder Scrolls Arena", "ARENA")));
@@ -168,8 +168,8 @@ public static partial class ArenaSourceDiscovery
                     // leaving the method.
                     if (string.IsNullOrWhiteSpace(steamPath)) continue;
 
-                    AddSteamLibrary(candidates, steamPath!, "STEAM_REGISTRY");
-                    string vdf = Path.Combine(steamPath!, "steamapps", "libraryfolders.vdf");
+                    AddSteamLibrary(candidates, steamPath, "STEAM_REGISTRY");
+                    string vdf = Path.Combine(steamPath, "steamapps", "libraryfolders.vdf");
                     if (!File.Exists(vdf)) continue;
 
                     foreach (Match match in VdfPathRegex().Matches(File.ReadAllText(vdf)))

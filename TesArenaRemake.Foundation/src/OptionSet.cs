@@ -15,14 +15,14 @@ internal sealed record OptionSet(IReadOnlyDictionary<string, string> Values, IRe
         return value;
     }
 
-    public static OptionSet Parse(string[] values)
+    public static OptionSet Parse(string[] arguments)
     {
         var options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var switches = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-        for (var index = 0; index < values.Length; index++)
+        for (var index = 0; index < arguments.Length; index++)
         {
-            var current = values[index];
+            var current = arguments[index];
             if (!current.StartsWith("--", StringComparison.Ordinal))
             {
                 throw new ArgumentException("Options must use --name syntax: " + current);
@@ -30,9 +30,9 @@ internal sealed record OptionSet(IReadOnlyDictionary<string, string> Values, IRe
 
             // A following token without "--" becomes the value. A repeated option keeps its last
             // value, and no value can itself begin with "--".
-            if (index + 1 < values.Length && !values[index + 1].StartsWith("--", StringComparison.Ordinal))
+            if (index + 1 < arguments.Length && !arguments[index + 1].StartsWith("--", StringComparison.Ordinal))
             {
-                options[current] = values[++index];
+                options[current] = arguments[++index];
             }
             else
             {
