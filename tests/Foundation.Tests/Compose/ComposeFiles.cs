@@ -1,5 +1,6 @@
 using System.Text;
 using Foundation.Tests.Synthetic;
+using TesArenaRemake.Foundation.GameStart;
 
 namespace Foundation.Tests.Compose;
 
@@ -69,19 +70,19 @@ internal static class ComposeFiles
     /// <summary>Province p's record: name "PROVINCE p", extent (10p, 20p, 100, 50); location s: name or empty, x = 10 + s, y = 20 + p, flags.</summary>
     public static byte[] CityData(Func<int, int, (string Name, byte Flags)?> location)
     {
-        var bytes = new byte[9 * 1228];
-        for (var province = 0; province < 9; province++)
+        var bytes = new byte[ArenaCityData65DecoderV01.FileLength];
+        for (var province = 0; province < ArenaCityData65DecoderV01.ProvinceCount; province++)
         {
-            var offset = province * 1228;
+            var offset = province * ArenaCityData65DecoderV01.ProvinceRecordLength;
             Encoding.ASCII.GetBytes("PROVINCE " + province).CopyTo(bytes, offset);
             BitConverter.GetBytes((ushort)(10 * province)).CopyTo(bytes, offset + 20);
             BitConverter.GetBytes((ushort)(20 * province)).CopyTo(bytes, offset + 22);
             BitConverter.GetBytes((ushort)100).CopyTo(bytes, offset + 24);
             BitConverter.GetBytes((ushort)50).CopyTo(bytes, offset + 26);
-            for (var slot = 0; slot < 48; slot++)
+            for (var slot = 0; slot < ArenaCityData65DecoderV01.LocationsPerProvince; slot++)
             {
                 if (location(province, slot) is not { } value) continue;
-                var record = offset + 28 + slot * 25;
+                var record = offset + 28 + slot * ArenaCityData65DecoderV01.LocationRecordLength;
                 Encoding.ASCII.GetBytes(value.Name).CopyTo(bytes, record);
                 BitConverter.GetBytes((ushort)(10 + slot)).CopyTo(bytes, record + 20);
                 BitConverter.GetBytes((ushort)(20 + province)).CopyTo(bytes, record + 22);

@@ -109,12 +109,12 @@ public sealed class SettlementTests : IDisposable
         var overlay = manifest.Overlays.Single();
         Assert.Equal((1, 1, 0), (overlay.DestinationX, overlay.DestinationY, overlay.IgnoredTrailingSourceRows));
         var layers = composed.PreparedImport.LayerGrids.ToDictionary(grid => grid.LayerTag);
-        Assert.Equal(0x0d00, layers["FLOR"].Words[1 * 24 + 1]);
-        Assert.Equal(0x0100, layers["FLOR"].Words[20 * 24 + 20]);
-        Assert.Equal(0, layers["FLOR"].Words[21 * 24 + 21]);
-        Assert.Equal(0x0202, layers["MAP1"].Words[6 * 24 + 6]);
+        Assert.Equal(0x0d00, layers["FLOR"].Words[1 * SettlementFixture.Size + 1]);
+        Assert.Equal(0x0100, layers["FLOR"].Words[20 * SettlementFixture.Size + 20]);
+        Assert.Equal(0, layers["FLOR"].Words[21 * SettlementFixture.Size + 21]);
+        Assert.Equal(0x0202, layers["MAP1"].Words[6 * SettlementFixture.Size + 6]);
         // The south palace pair is rewritten facing out; the gate words stay.
-        Assert.Equal((0xA534, 0xA535, 0xA033), (layers["MAP1"].Words[23 * 24 + 10], layers["MAP1"].Words[23 * 24 + 11], layers["MAP1"].Words[21 * 24 + 10]));
+        Assert.Equal((0xA534, 0xA535, 0xA033), (layers["MAP1"].Words[23 * SettlementFixture.Size + 10], layers["MAP1"].Words[23 * SettlementFixture.Size + 11], layers["MAP1"].Words[21 * SettlementFixture.Size + 10]));
         Assert.Equal(["EQBD1A.MIF"], composed.PreparedImport.SupplementalSources.Select(source => source.Filename));
     }
 

@@ -136,7 +136,7 @@ public sealed class MapCoreTests : IDisposable
     [Fact]
     public void Type08MatchesCopyFromTheSpaceFilledWindowAndNeverOverrun()
     {
-        var history = Enumerable.Range(0, 70).Select(value => ((int)value, "")).ToList();
+        var history = Enumerable.Range(0, 70).Select(value => (value, "")).ToList();
         // Prefix 0x02 plus bit 1 is distance 5; prefix 0x20 plus bits 00 is distance 64.
         Assert.Equal("ABCDEFABC"u8.ToArray(), Type08Decompressor.Decode(SyntheticArenaFiles.Type08Stream(
             [.. "ABCDEF".Select(letter => ((int)letter, "")), (256, "000000101")]), 9));
