@@ -42,12 +42,12 @@ public static class ArenaProductionCompactSelfTestV01
         var compactSecond = InvokeCompactArtifactWriter(package, compactB);
         // Single fails unless exactly one full artifact is the normalized map and not its schema.
         // The compact file name is derived from it by adding ".gz".
-        var compactName = full.Sha256ByFilename.Keys.Single(value =>
+        var fullPackageName = full.Sha256ByFilename.Keys.Single(value =>
             value.Contains("_NORMALIZED_MAP_", StringComparison.Ordinal)
             && !value.Contains("_SCHEMA_", StringComparison.Ordinal));
-        var expectedCompactName = compactName + ".gz";
+        var expectedCompactName = fullPackageName + ".gz";
         Require(compact.Sha256ByFilename.Keys.Single() == expectedCompactName, "COMPACT_PACKAGE_FILENAME_MISMATCH");
-        var fullBytes = File.ReadAllBytes(Path.Combine(fullA, compactName));
+        var fullBytes = File.ReadAllBytes(Path.Combine(fullA, fullPackageName));
         var storedGzip = File.ReadAllBytes(Path.Combine(compactA, expectedCompactName));
         var decoded = ArenaProductionMapPackageStoreCompilerV01.DecodeCanonicalPackageArtifact(
             expectedCompactName, storedGzip, canonical.Length);
@@ -84,7 +84,7 @@ public static class ArenaProductionCompactSelfTestV01
             "COMPACT_ATTEMPT_ARTIFACT_SET_NOT_EXACT");
         evidence.Add("COMPACT_EXACT_PACKAGE_AND_MANIFEST_ONLY");
 
-        var legacyFileArtifact = compactName;
+        var legacyFileArtifact = fullPackageName;
         // For the plain JSON name, a declared size of 0 is accepted as well as the exact length.
         // For the .gz name, 0 is rejected a few lines below, so a compact package must always
         // carry its true size.
@@ -134,9 +134,9 @@ public static class ArenaProductionCompactSelfTestV01
         var invalidRoot = Path.Combine(root, "invalid-utf8-attempt");
         Directory.CreateDirectory(invalidRoot);
         File.WriteAllBytes(Path.Combine(invalidRoot, "ARENA_MAP_SELF_TEST_NORMALIZED_MAP_V02.json.gz"), invalidGzip);
-        var invalidBytes = Encoding.UTF8.GetBytes(
+        var invalidAttemptManifestBytes = Encoding.UTF8.GetBytes(
             ArenaProductionMapPackageStoreCompilerV01.SerializeCanonical(CreateManifest(package)));
-        File.WriteAllBytes(Path.Combine(invalidRoot, "ARENA_MAP_PACKAGE_MANIFEST_V01.json"), invalidBytes);
+        File.WriteAllBytes(Path.Combine(invalidRoot, "ARENA_MAP_PACKAGE_MANIFEST_V01.json"), invalidAttemptManifestBytes);
         // Hashes are taken from the files as written, so stored-hash checks pass and only the
         // content decode can make the loader fail.
         var invalidHashes = Directory.EnumerateFiles(invalidRoot)

@@ -116,7 +116,7 @@ public static class ArenaProductionMapPackageStoreCompilerV01
                     manifestHash,
                     package.Levels.Select(static value => value.LevelId).ToArray(),
                     package.PlayerStartAnchors.Select(static value => value.AnchorId).OrderBy(static value => value, StringComparer.Ordinal).ToArray(),
-                    (ArenaProductionMapPackageMaterializationBuildV01?)null));
+                    null));
                 totalCanonical += packageBytes.LongLength;
                 totalCompressed += compressed.LongLength;
                 totalManifest += manifestBytes.LongLength;
@@ -142,12 +142,12 @@ public static class ArenaProductionMapPackageStoreCompilerV01
             File.WriteAllBytes(Path.Combine(staging, FileManifestName), fileManifestBytes);
             // Every listed file is read back from staging and its length and hash re-checked
             // before the move. The manifest file itself is not listed, so it is not checked here.
-            var resultHash = orderedFiles.All(value =>
+            var outputHashReplay = orderedFiles.All(value =>
             {
                 var path = Path.Combine(staging, value.RelativePath.Replace('/', Path.DirectorySeparatorChar));
                 return File.Exists(path) && new FileInfo(path).Length == value.Bytes && string.Equals(Sha256Bytes(File.ReadAllBytes(path)), value.Sha256, StringComparison.Ordinal);
             });
-            if (!resultHash) throw new InvalidDataException("Package-store output hash replay failed.");
+            if (!outputHashReplay) throw new InvalidDataException("Package-store output hash replay failed.");
             Directory.Move(staging, outputRootPath);
             return new ArenaProductionMapPackageStoreBuildResultV01(
                 "ARENA_PRODUCTION_MAP_PACKAGE_STORE_BUILD_RESULT_V01",
@@ -165,7 +165,7 @@ public static class ArenaProductionMapPackageStoreCompilerV01
                 Sha256Bytes(catalogBytes),
                 Sha256Bytes(fileManifestBytes),
                 deterministicCompressionReplay,
-                resultHash,
+                outputHashReplay,
                 outputRootPath) { DirectMapCount = catalogRecords.Count, MaterializedMapCount = 0, StoredPackageIdentityCount = catalogRecords.Count };
         }
         catch (Exception error)
@@ -191,10 +191,10 @@ public static class ArenaProductionMapPackageStoreCompilerV01
         // Fixed 10-byte gzip header: deflate method, no flags, zero mtime, XFL 2 and OS 255. With
         // no timestamp or filename, equal input always yields equal bytes.
         output.Write(new byte[] { 0x1F, 0x8B, 8, 0, 0, 0, 0, 0, 2, 255 });
-        using (var ignored = new MemoryStream())
+        using (var zlibOutput = new MemoryStream())
         {
-            using (var zlib = new ZLibStream(ignored, CompressionLevel.Optimal, leaveOpen: true)) zlib.Write(input);
-            var all = ignored.ToArray();
+            using (var zlib = new ZLibStream(zlibOutput, CompressionLevel.Optimal, leaveOpen: true)) zlib.Write(input);
+            var all = zlibOutput.ToArray();
             // Fewer than 6 bytes cannot hold a header and trailer, so the slice on the next step
             // would have a negative length.
             if (all.Length < 6) throw new InvalidDataException("Zlib output is truncated.");

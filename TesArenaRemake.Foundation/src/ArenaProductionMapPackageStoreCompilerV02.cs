@@ -160,14 +160,14 @@ public static class ArenaProductionMapPackageStoreCompilerV02
         // instances and 16 source groups. Any other direct size may have 1 to 16 groups and at
         // least one instance.
         var expectedShared = direct.Count == 257;
-        if (expectedShared && expectedInteriorInstanceCount != 70601
+        if (expectedShared && expectedInteriorInstanceCount != ArenaSettlementInteriorInstanceCompilerV01.ExpectedInteriorInstanceCount
             || !expectedShared && expectedInteriorInstanceCount < 1)
         {
             throw new InvalidDataException("Settlement interior-instance catalog payload count changed.");
         }
 
-        if (expectedShared && interiorSourceGroupCount != 16
-            || !expectedShared && (interiorSourceGroupCount < 1 || interiorSourceGroupCount > 16))
+        if (expectedShared && interiorSourceGroupCount != ArenaSettlementInteriorInstanceCompilerV01.ExpectedUsedSourceTemplateCount
+            || !expectedShared && (interiorSourceGroupCount < 1 || interiorSourceGroupCount > ArenaSettlementInteriorInstanceCompilerV01.ExpectedUsedSourceTemplateCount))
         {
             throw new InvalidDataException("Settlement interior source-template count changed.");
         }
@@ -275,10 +275,9 @@ public static class ArenaProductionMapPackageStoreCompilerV02
             .OrderBy(pair => pair.Key, StringComparer.OrdinalIgnoreCase)
             .Select(pair => pair.Value[0])
             .ToArray();
-        var expectedInteriorSourceTemplateCount = expectedInteriorTemplates.Length;
-        var expectedInteriorSharedTemplateCount = expectedInteriorSourceTemplateCount;
-        if ((direct.Count == 257 && expectedInteriorSharedTemplateCount != 16)
-            || (direct.Count != 257 && (expectedInteriorSharedTemplateCount < 1 || expectedInteriorSharedTemplateCount > 16)))
+        var expectedInteriorSharedTemplateCount = expectedInteriorTemplates.Length;
+        if ((direct.Count == 257 && expectedInteriorSharedTemplateCount != ArenaSettlementInteriorInstanceCompilerV01.ExpectedUsedSourceTemplateCount)
+            || (direct.Count != 257 && (expectedInteriorSharedTemplateCount < 1 || expectedInteriorSharedTemplateCount > ArenaSettlementInteriorInstanceCompilerV01.ExpectedUsedSourceTemplateCount)))
             throw new InvalidDataException("Settlement interior shared-template denominator changed.");
 
         // Direct results and interior-template results live in separate roots, but both are
@@ -376,14 +375,13 @@ public static class ArenaProductionMapPackageStoreCompilerV02
                     "LOOSE" => "ARENA_ORIGINAL/" + expected.SourceMifName,
                     _ => throw new InvalidDataException("Settlement interior template has an unsupported source container: " + source.Descriptor.SourceContainer + ":" + expected.InteriorMapId),
                 };
-                var sourceMifIdentity = sourceContainerIdentity;
                 var selectedPrimarySources = source.Manifest.SourceRecords.Where(value => value.Role == "PRIMARY_MAP").ToArray();
                 if (selectedPrimarySources.Length != 1)
                     throw new InvalidDataException("Selected settlement interior template does not own exactly one primary source: " + expected.InteriorMapId);
                 var selectedPrimarySource = selectedPrimarySources[0];
                 if (source.Package.Identity.MapId != expected.InteriorMapId
                     || source.Manifest.LocationId != expected.InteriorLocationId
-                    || !selectedPrimarySource.SourceId.Equals(sourceMifIdentity, StringComparison.OrdinalIgnoreCase)
+                    || !selectedPrimarySource.SourceId.Equals(sourceContainerIdentity, StringComparison.OrdinalIgnoreCase)
                     || selectedPrimarySource.Sha256 != expected.SourceMifSha256)
                     throw new InvalidDataException("Selected settlement interior template has the wrong source identity: " + expected.InteriorMapId);
 
@@ -414,23 +412,22 @@ public static class ArenaProductionMapPackageStoreCompilerV02
                 // instance of its group in ordinal map-id order or a synthetic probe when the
                 // group has one instance. This checks that the template's IDs really move with the
                 // identity, and that the probe's entry anchor exists after projection.
-                var boundedCrossInstance = probeInstance;
                 var boundedCrossMetadata = ArenaSettlementInteriorPackageMaterializerV01.MaterializeMetadata(
                     source.PackageUtf8,
                     source.ManifestUtf8,
                     source.Package,
                     source.Manifest,
-                    Describe(expected, boundedCrossInstance, selectedPrimarySource.SourceId));
+                    Describe(expected, probeInstance, selectedPrimarySource.SourceId));
                 // The probe must keep the template's level and anchor counts and contain its entry
                 // anchor, yet its package and manifest hashes must both differ from the
                 // template's. Equal hashes would mean the materializer ignored the target
                 // identity, so instances could not be told apart.
-                if (!boundedCrossMetadata.ArrivalAnchorIds.Contains(boundedCrossInstance.EntryArrivalAnchorId, StringComparer.Ordinal)
+                if (!boundedCrossMetadata.ArrivalAnchorIds.Contains(probeInstance.EntryArrivalAnchorId, StringComparer.Ordinal)
                     || templateLevelIds.Length != boundedCrossMetadata.LevelIds.Count
                     || templateAnchorIds.Length != boundedCrossMetadata.ArrivalAnchorIds.Count
                     || boundedCrossMetadata.PackageSha256.Equals(source.PackageSha256, StringComparison.Ordinal)
                     || boundedCrossMetadata.ManifestSha256.Equals(source.ManifestSha256, StringComparison.Ordinal))
-                    throw new InvalidDataException("Shared settlement cross-instance probe failed: " + boundedCrossInstance.InteriorMapId);
+                    throw new InvalidDataException("Shared settlement cross-instance probe failed: " + probeInstance.InteriorMapId);
 
                 var gzip = ArenaProductionMapPackageStoreCompilerV01.EncodeDeterministicGzip(source.PackageUtf8);
                 compressionReplay &= gzip.AsSpan().SequenceEqual(
@@ -684,7 +681,7 @@ public static class ArenaProductionMapPackageStoreCompilerV02
         var fullWorld = catalog.SettlementPlanCount == 257;
         if (catalog.SettlementPlanCount < 1 || catalog.SettlementPlanCount > 257 || catalog.MenuSurfaceCount != catalog.InteriorEntranceCount + catalog.SpecialGateSurfaceCount + catalog.SourceNoOpSurfaceCount
             || catalog.InteriorInstanceCount != catalog.PalaceInstanceCount + catalog.OrdinaryInteriorInstanceCount
-            || fullWorld && (catalog.MenuSurfaceCount != 72440 || catalog.InteriorEntranceCount != 71376 || catalog.SpecialGateSurfaceCount != 1064 || catalog.SourceNoOpSurfaceCount != 0 || catalog.InteriorInstanceCount != 70601 || catalog.PalaceInstanceCount != 257 || catalog.OrdinaryInteriorInstanceCount != 70344))
+            || fullWorld && (catalog.MenuSurfaceCount != ArenaSettlementInteriorInstanceCompilerV01.ExpectedMenuSurfaceCount || catalog.InteriorEntranceCount != ArenaSettlementInteriorInstanceCompilerV01.ExpectedInteriorEntranceCount || catalog.SpecialGateSurfaceCount != ArenaSettlementInteriorInstanceCompilerV01.ExpectedSpecialGateSurfaceCount || catalog.SourceNoOpSurfaceCount != ArenaSettlementInteriorInstanceCompilerV01.ExpectedSourceNoOpSurfaceCount || catalog.InteriorInstanceCount != ArenaSettlementInteriorInstanceCompilerV01.ExpectedInteriorInstanceCount || catalog.PalaceInstanceCount != ArenaSettlementInteriorInstanceCompilerV01.ExpectedPalaceInstanceCount || catalog.OrdinaryInteriorInstanceCount != ArenaSettlementInteriorInstanceCompilerV01.ExpectedOrdinaryInteriorInstanceCount))
             throw new InvalidDataException("Settlement interior catalog identity is invalid: " + path);
         if (catalog.InteriorInstanceCount != catalog.InteriorInstances.Count)
             throw new InvalidDataException("Settlement interior catalog count mismatch: " + path);

@@ -133,12 +133,12 @@ public static class ArenaProductionMapPackageStoreCompilerV03
                     throw new InvalidDataException("Direct-map merge payload path collides: " + mapId);
                 WriteOwned(staging, packagePath, gzip);
                 WriteOwned(staging, manifestRelativePath, direct.ManifestUtf8);
-                string packageSha256 = Sha256Bytes(gzip);
+                string storedPackageSha256 = Sha256Bytes(gzip);
                 string manifestSha256 = Sha256Bytes(direct.ManifestUtf8);
-                files.Add(new ArenaProductionMapPackageStoreFileV01(packagePath, gzip.LongLength, packageSha256, "COMPRESSED_NORMALIZED_MAP"));
+                files.Add(new ArenaProductionMapPackageStoreFileV01(packagePath, gzip.LongLength, storedPackageSha256, "COMPRESSED_NORMALIZED_MAP"));
                 files.Add(new ArenaProductionMapPackageStoreFileV01(manifestRelativePath, direct.ManifestUtf8.LongLength, manifestSha256, "MAP_PACKAGE_MANIFEST"));
                 entries.Add(new ArenaProductionMapPackageCatalogBuildEntryV01(
-                    mapId, direct.Descriptor.LocationId, packagePath, manifestRelativePath, "GZIP_UTF8", direct.PackageSha256, packageSha256, manifestSha256,
+                    mapId, direct.Descriptor.LocationId, packagePath, manifestRelativePath, "GZIP_UTF8", direct.PackageSha256, storedPackageSha256, manifestSha256,
                     direct.Package.Levels.Select(value => value.LevelId).ToArray(),
                     direct.Package.PlayerStartAnchors.Select(value => value.AnchorId).OrderBy(value => value, StringComparer.Ordinal).ToArray(), null));
                 expandedPackageBytes += direct.PackageUtf8.Length;
@@ -218,10 +218,10 @@ public static class ArenaProductionMapPackageStoreCompilerV03
         string packageName = result.ArtifactHashes.Keys.Single(value => value.Contains("_NORMALIZED_MAP_", StringComparison.Ordinal) && !value.Contains("_SCHEMA_", StringComparison.Ordinal));
         if (!result.ArtifactHashes.ContainsKey("ARENA_MAP_PACKAGE_MANIFEST_V01.json"))
             throw new InvalidDataException("Direct-map package manifest is absent: " + descriptor.MapId);
-        byte[] packageUtf8 = File.ReadAllBytes(OwnedArtifactPath(result.ArtifactDirectory, packageName));
+        byte[] storedPackage = File.ReadAllBytes(OwnedArtifactPath(result.ArtifactDirectory, packageName));
         // Hashes below are computed over the decoded canonical bytes, not the artifact file as
         // stored.
-        byte[] canonicalPackage = ArenaProductionMapPackageStoreCompilerV01.DecodeCanonicalPackageArtifact(packageName, packageUtf8, result.PackageBytes);
+        byte[] canonicalPackage = ArenaProductionMapPackageStoreCompilerV01.DecodeCanonicalPackageArtifact(packageName, storedPackage, result.PackageBytes);
         byte[] manifestUtf8 = File.ReadAllBytes(OwnedArtifactPath(result.ArtifactDirectory, "ARENA_MAP_PACKAGE_MANIFEST_V01.json"));
         StrictUtf8.GetString(canonicalPackage);
         StrictUtf8.GetString(manifestUtf8);

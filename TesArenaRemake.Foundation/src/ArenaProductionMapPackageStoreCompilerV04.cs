@@ -51,18 +51,18 @@ public static class ArenaProductionMapPackageStoreCompilerV04
     private static ArenaNormalizedEncounterEnvironmentProfileV01 ResolveExpectedProfile(
         ArenaNormalizedMapPackage package)
     {
-        var expected = package.Identity.EncounterEnvironmentProfile;
-        var wholeMap = ArenaNormalizedEncounterEnvironmentProfilesV01.ForMapFamily(
+        var stored = package.Identity.EncounterEnvironmentProfile;
+        var familyDefault = ArenaNormalizedEncounterEnvironmentProfilesV01.ForMapFamily(
             package.Identity.MapFamily, package.Identity.SourceKind);
         if (package.Identity.MapFamily is "LOCATION_OWNED_SERVICE_INTERIOR" or "LOCATION_OWNED_PALACE_INTERIOR")
         {
             // A location-owned interior that already has mode 4 and a non-negative subtype keeps
             // its profile, after validation.
-            if (expected.EnvironmentMode05E6 == 4
-                && expected.InteriorSubtype0D48 >= 0)
+            if (stored.EnvironmentMode05E6 == 4
+                && stored.InteriorSubtype0D48 >= 0)
             {
-                expected.Validate();
-                return expected;
+                stored.Validate();
+                return stored;
             }
 
             var provenance = package.Provenance.PrimarySource;
@@ -77,18 +77,18 @@ public static class ArenaProductionMapPackageStoreCompilerV04
             // Availability and source flag are carried over from the stored profile; only the
             // subtype is derived.
             return ArenaNormalizedEncounterEnvironmentProfilesV01.InteriorMode4(
-                subtype, expected.Mode4Availability191D, expected.SourceFlag1013);
+                subtype, stored.Mode4Availability191D, stored.SourceFlag1013);
         }
         // A stored profile is kept only when the family has a real mode, the modes agree and it is
         // not marked fail-closed; otherwise the family default replaces it.
-        if (wholeMap.EnvironmentMode05E6 >= 0 &&
-            expected.EnvironmentMode05E6 == wholeMap.EnvironmentMode05E6 &&
-            !expected.ProductDisposition.Contains("FAIL_CLOSED", StringComparison.Ordinal))
+        if (familyDefault.EnvironmentMode05E6 >= 0 &&
+            stored.EnvironmentMode05E6 == familyDefault.EnvironmentMode05E6 &&
+            !stored.ProductDisposition.Contains("FAIL_CLOSED", StringComparison.Ordinal))
         {
-            expected.Validate();
-            return expected;
+            stored.Validate();
+            return stored;
         }
-        return wholeMap;
+        return familyDefault;
     }
 
     public static ArenaProductionMapPackageStoreProfileUpgradeResultV01 UpgradeEncounterProfiles(
@@ -110,7 +110,7 @@ public static class ArenaProductionMapPackageStoreCompilerV04
             ?? throw new InvalidDataException("Base runtime catalog is null.");
         var baseManifest = JsonSerializer.Deserialize<ArenaProductionMapPackageStoreFileManifestV01>(baseFileManifestBytes, ReadOptions)
             ?? throw new InvalidDataException("Base file manifest is null.");
-        var basePackageWorldValues = ValidateBaseStore(baseStore, baseCatalog, baseManifest, Sha256Bytes(baseBytes));
+        var basePayloadHashReplayCount = ValidateBaseStore(baseStore, baseCatalog, baseManifest, Sha256Bytes(baseBytes));
         var byPackage = baseCatalog.Entries
             .GroupBy(value => value.PackageRelativePath, StringComparer.Ordinal)
             .ToDictionary(group => group.Key, group => group.OrderBy(value => value.MapId, StringComparer.Ordinal).ToArray(), StringComparer.Ordinal);
@@ -234,7 +234,7 @@ public static class ArenaProductionMapPackageStoreCompilerV04
             return new(ResultSchema, "PASS", CompilerId, baseManifest.CompilerId, upgradedEntries.Length,
                 upgradedEntries.Count(value => value.Materialization != null), rewrites.Count,
                 changedPackages, modePackages, roomPackages, interiorPackages,
-                basePackageWorldValues, materializationProbeCount,
+                basePayloadHashReplayCount, materializationProbeCount,
                 sortedFiles.Length, actualFiles.Length, Sha256Bytes(catalogBytes),
                 Sha256Bytes(fileManifestBytes), canonicallyStable, reopened, output);
         }
@@ -318,15 +318,15 @@ public static class ArenaProductionMapPackageStoreCompilerV04
             manifest.PayloadBytes != manifest.Files.Sum(value => value.Bytes) ||
             manifest.Files.Select(value => value.RelativePath).Distinct(StringComparer.Ordinal).Count() != manifest.Files.Count)
             throw new InvalidDataException("Base file manifest identity or denominator is invalid.");
-        var baseCatalogRole = manifest.Files.ToDictionary(value => value.RelativePath, StringComparer.Ordinal);
-        if (!baseCatalogRole.TryGetValue("ARENA_PRODUCTION_MAP_PACKAGE_CATALOG_V01.json", out var catalogFile) ||
+        var filesByPath = manifest.Files.ToDictionary(value => value.RelativePath, StringComparer.Ordinal);
+        if (!filesByPath.TryGetValue("ARENA_PRODUCTION_MAP_PACKAGE_CATALOG_V01.json", out var catalogFile) ||
             catalogFile.Role != "RUNTIME_CATALOG" || catalogFile.Sha256 != catalogSha256)
             throw new InvalidDataException("Base catalog is not owned by its file manifest.");
-        var basePackageWorldValues = 0;
+        var basePayloadHashReplayCount = 0;
         foreach (var file in manifest.Files)
         {
             if (!ReplayOwned(baseStore, file)) throw new InvalidDataException("Base file hash replay failed: " + file.RelativePath);
-            basePackageWorldValues++;
+            basePayloadHashReplayCount++;
         }
         var actualFiles = Directory.EnumerateFiles(baseStore, "*", SearchOption.AllDirectories)
             .Select(value => Path.GetRelativePath(baseStore, value).Replace('\\', '/'))
@@ -334,7 +334,7 @@ public static class ArenaProductionMapPackageStoreCompilerV04
         var expectedFiles = manifest.Files.Select(value => value.RelativePath)
             .Append("ARENA_PRODUCTION_MAP_PACKAGE_STORE_FILE_MANIFEST_V01.json").OrderBy(value => value, StringComparer.Ordinal).ToArray();
         if (!actualFiles.SequenceEqual(expectedFiles, StringComparer.Ordinal)) throw new InvalidDataException("Base store contains missing or unowned physical files.");
-        return basePackageWorldValues;
+        return basePayloadHashReplayCount;
     }
 
     private static bool ReplayOwned(string root, ArenaProductionMapPackageStoreFileV01 file)

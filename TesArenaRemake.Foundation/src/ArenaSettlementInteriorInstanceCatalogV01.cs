@@ -46,13 +46,13 @@ public sealed record ArenaSettlementInteriorInstanceCatalogV01(
                 InteriorInstances.Count(value => value.InteriorFamily is "PALACE" or "TOWNPAL" or "VILPAL") ||
             OrdinaryInteriorInstanceCount + PalaceInstanceCount != InteriorInstanceCount ||
             (SettlementPlanCount == 257 &&
-             (MenuSurfaceCount != 72440 ||
-              InteriorEntranceCount != 71376 ||
-              SpecialGateSurfaceCount != 1064 ||
-              SourceNoOpSurfaceCount != 0 ||
-              InteriorInstanceCount != 70601 ||
-              PalaceInstanceCount != 257 ||
-              OrdinaryInteriorInstanceCount != 70344)))
+             (MenuSurfaceCount != ArenaSettlementInteriorInstanceCompilerV01.ExpectedMenuSurfaceCount ||
+              InteriorEntranceCount != ArenaSettlementInteriorInstanceCompilerV01.ExpectedInteriorEntranceCount ||
+              SpecialGateSurfaceCount != ArenaSettlementInteriorInstanceCompilerV01.ExpectedSpecialGateSurfaceCount ||
+              SourceNoOpSurfaceCount != ArenaSettlementInteriorInstanceCompilerV01.ExpectedSourceNoOpSurfaceCount ||
+              InteriorInstanceCount != ArenaSettlementInteriorInstanceCompilerV01.ExpectedInteriorInstanceCount ||
+              PalaceInstanceCount != ArenaSettlementInteriorInstanceCompilerV01.ExpectedPalaceInstanceCount ||
+              OrdinaryInteriorInstanceCount != ArenaSettlementInteriorInstanceCompilerV01.ExpectedOrdinaryInteriorInstanceCount)))
         {
             throw new InvalidDataException(
                 "Settlement interior-instance catalog identity or denominator is invalid.");
@@ -115,8 +115,8 @@ public sealed record ArenaSettlementInteriorInstanceCatalogV01(
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .Count();
         // The full catalog must use exactly 16 templates; a partial catalog may use 1 to 16.
-        if ((SettlementPlanCount == 257 && templateCount != 16) ||
-            (SettlementPlanCount != 257 && templateCount is < 1 or > 16))
+        if ((SettlementPlanCount == 257 && templateCount != ArenaSettlementInteriorInstanceCompilerV01.ExpectedUsedSourceTemplateCount) ||
+            (SettlementPlanCount != 257 && templateCount is < 1 or > ArenaSettlementInteriorInstanceCompilerV01.ExpectedUsedSourceTemplateCount))
         {
             throw new InvalidDataException(
                 "Settlement interior source-template denominator changed.");
