@@ -35,7 +35,7 @@ public sealed record ArenaFixedMapLevelTransitionAuditRegistryV01(
 
         // The sixteen maps must have distinct MapId and LocationId values under ordinal
         // comparison, so no map or location is counted twice.
-        if (BindingCount != 16 ||
+        if (BindingCount != ArenaWorldDungeonLocationCompilerV01.FixedStoryCount ||
             MapCount != BindingCount ||
             Maps.Count != MapCount ||
             Maps.Select(value => value.MapId).Distinct(StringComparer.Ordinal).Count() != MapCount ||

@@ -354,22 +354,22 @@ public static class ArenaFixedMapLevelTransitionCompilerV01
                 // A target level is valid when it lies in [0, level count).
                 var valid = targetLevel >= 0
                     && targetLevel < package.Levels.Count;
-                var reciprocal = marker.Kind == "LevelUp"
+                var transitionKind = marker.Kind == "LevelUp"
                     ? "LEVEL_UP"
                     : "LEVEL_DOWN";
                 // The runtime id takes the form "<mapId>:L<source
                 // level>:transition:<level-up|level-down>:X:Y". It stays empty when the target is
                 // boundary blocked.
-                var destinationMarkerId = valid
+                var transitionId = valid
                     ? marker.MapId + ":L" + marker.LevelIndex.ToString("D3")
-                        + ":transition:" + reciprocal.ToLowerInvariant()
+                        + ":transition:" + transitionKind.ToLowerInvariant()
                             .Replace('_', '-') + ":"
                         + marker.X.ToString("D2") + ":"
                         + marker.Y.ToString("D2")
                     : "";
                 // In this path the destination cell is always the same X,Y on the target level. No
                 // offset pairing is attempted.
-                var destinationApproach = valid
+                var destinationCellId = valid
                     ? marker.MapId + ":L" + targetLevel.ToString("D3")
                         + ":cell:" + marker.X.ToString("D2") + ":"
                         + marker.Y.ToString("D2")
@@ -395,7 +395,7 @@ public static class ArenaFixedMapLevelTransitionCompilerV01
                         : "RECIPROCAL_MARKER_REQUIRED";
                 markers.Add(new ArenaFixedMapLevelTransitionRuntimeMarkerV01(
                     SourceMarkerId: marker.MarkerId,
-                    TransitionId: destinationMarkerId,
+                    TransitionId: transitionId,
                     MapId: marker.MapId,
                     LocationId: marker.LocationId,
                     SourceRecordId: marker.SourceRecordId,
@@ -412,7 +412,7 @@ public static class ArenaFixedMapLevelTransitionCompilerV01
                     Disposition: valid
                         ? ValidDisposition
                         : BoundaryBlockedDisposition,
-                    DestinationId: destinationApproach,
+                    DestinationId: destinationCellId,
                     SourceApproachX: approach.X,
                     SourceApproachY: approach.Y,
                     SourceApproachDirection: forwardDirection,
@@ -692,7 +692,7 @@ public static class ArenaFixedMapLevelTransitionCompilerV01
             var approach = valid
                 ? sourceApproaches[marker.MarkerId]
                 : null;
-            var reciprocal = marker.Kind == "LevelUp"
+            var transitionKind = marker.Kind == "LevelUp"
                 ? "LEVEL_UP"
                 : "LEVEL_DOWN";
             var destination = valid
@@ -712,7 +712,7 @@ public static class ArenaFixedMapLevelTransitionCompilerV01
             // such candidate is rejected rather than guessed.
             if (valid && destination == null)
             {
-                var exactXy = sourceMarkers.Where(value =>
+                var offsetPartners = sourceMarkers.Where(value =>
                     value.LevelIndex == targetLevel
                     && value.Kind == (marker.Kind == "LevelUp"
                         ? "LevelDown"
@@ -732,11 +732,11 @@ public static class ArenaFixedMapLevelTransitionCompilerV01
                                 && approach.Y == value.Y);
                     })
                     .ToArray();
-                if (exactXy.Length > 1)
+                if (offsetPartners.Length > 1)
                     throw new InvalidDataException(
                         "Single fixed-map offset transition pairing is "
                         + "ambiguous: " + marker.MarkerId);
-                destination = exactXy.SingleOrDefault();
+                destination = offsetPartners.SingleOrDefault();
             }
             // With no destination, the destination approach cell falls back to the marker's own
             // X,Y on the target level. When an offset partner was found, the partner's X,Y is used
@@ -749,7 +749,7 @@ public static class ArenaFixedMapLevelTransitionCompilerV01
                     TransitionId: valid
                         ? destinationMapId + ":L"
                             + marker.LevelIndex.ToString("D3")
-                            + ":transition:" + reciprocal.ToLowerInvariant()
+                            + ":transition:" + transitionKind.ToLowerInvariant()
                                 .Replace('_', '-') + ":"
                             + marker.X.ToString("D2") + ":"
                             + marker.Y.ToString("D2")

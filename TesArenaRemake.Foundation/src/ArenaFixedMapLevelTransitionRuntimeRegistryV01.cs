@@ -31,14 +31,14 @@ public sealed record ArenaFixedMapLevelTransitionRuntimeRegistryV01(
             SpecialWallConsumerPhysicalOffset != "0x1F76F" ||
             ForwardWallLookupPhysicalOffset != "0x0FDAA" ||
             ActivationContract != "ATTEMPT_FORWARD_MOVEMENT_INTO_FACED_SPECIAL_MAP1_WALL" ||
-            HeadingDelta512 != 256)
+            HeadingDelta512 != ArenaFixedMapLevelTransitionCompilerV01.SourceHeadingDelta512)
         {
             throw new InvalidDataException("Fixed-map runtime transition registry identity is invalid.");
         }
-        if (BindingCount != 16 || MapCount != 16 || LevelCount != 39 ||
-            SourceMarkerCount != 75 || ValidTransitionCount != 59 ||
-            BoundaryBlockedCount != 16 || ReciprocalPairCount != 29 ||
-            SourceValidOneWayCount != 1 || Maps.Count != MapCount || Markers.Count != SourceMarkerCount)
+        if (BindingCount != ArenaWorldDungeonLocationCompilerV01.FixedStoryCount || MapCount != ArenaFixedMapLevelTransitionCompilerV01.ExpectedMapCount || LevelCount != ArenaFixedMapLevelTransitionCompilerV01.ExpectedLevelCount ||
+            SourceMarkerCount != ArenaFixedMapLevelTransitionCompilerV01.ExpectedSourceMarkerCount || ValidTransitionCount != ArenaFixedMapLevelTransitionCompilerV01.ExpectedValidTransitionCount ||
+            BoundaryBlockedCount != ArenaFixedMapLevelTransitionCompilerV01.ExpectedBoundaryBlockedCount || ReciprocalPairCount != ArenaFixedMapLevelTransitionCompilerV01.ExpectedReciprocalPairCount ||
+            SourceValidOneWayCount != ArenaFixedMapLevelTransitionCompilerV01.ExpectedSourceValidOneWayCount || Maps.Count != MapCount || Markers.Count != SourceMarkerCount)
         {
             throw new InvalidDataException("Fixed-map runtime transition registry denominator is invalid.");
         }
@@ -102,7 +102,7 @@ public sealed record ArenaFixedMapLevelTransitionRuntimeRegistryV01(
                     marker.TransitionId != transition ||
                     marker.DestinationId != destination ||
                     marker.ActivationPolicy != "FORWARD_COLLISION_SPECIAL_WALL" ||
-                    marker.HeadingDelta512 != 256 ||
+                    marker.HeadingDelta512 != ArenaFixedMapLevelTransitionCompilerV01.SourceHeadingDelta512 ||
                     marker.ReciprocityPolicy is not "RECIPROCAL_MARKER_REQUIRED" and not "SOURCE_VALID_ONE_WAY")
                 {
                     throw new InvalidDataException("Fixed-map valid runtime transition is invalid.");

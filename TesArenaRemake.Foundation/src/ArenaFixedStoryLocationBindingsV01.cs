@@ -50,7 +50,7 @@ public sealed record ArenaFixedStoryLocationBindingRegistryV01(
             throw new InvalidDataException("Fixed-story location binding source identity is invalid.");
         }
         // The declared count and the actual list length must both be 16.
-        if (BindingCount != 16
+        if (BindingCount != ArenaWorldDungeonLocationCompilerV01.FixedStoryCount
             || Bindings.Count != BindingCount)
         {
             throw new InvalidDataException("Fixed-story location binding denominator is invalid.");

@@ -709,7 +709,7 @@ public static class ArenaMapPackageCompilerV02
                         || transition.SourceApproachDirection is not ("N" or "E" or "S" or "W")
                         || Math.Abs(transition.SourceApproachX.Value - transition.X)
                             + Math.Abs(transition.SourceApproachY.Value - transition.Y) != 1
-                        || transition.HeadingDelta512 != 256
+                        || transition.HeadingDelta512 != ArenaFixedMapLevelTransitionCompilerV01.SourceHeadingDelta512
                         || transition.ReciprocityPolicy is not ("RECIPROCAL_MARKER_REQUIRED" or "SOURCE_VALID_ONE_WAY"))
                         throw new InvalidDataException("LEVEL_TRANSITION_SOURCE_WALL_METADATA_INVALID:" + transition.TransitionId);
                 }

@@ -296,7 +296,7 @@ public static class ArenaNormalizedMapImporterV02
             EncounterEnvironmentProfile = request.EncounterEnvironmentProfile,
             DistantLandProfile = request.DistantLandProfile,
         }, new ArenaNormalizedMapProvenance(DecoderId, mifSource.SourceId, mifSource.Sha256, provenance, request.DataBoundary), provenance, levels, dimensions,
-            new ArenaNormalizedCoordinateSystem("normalized_cell", "northwest cell corner; integer X/Y identify cells", "+X east", "+Y south", 128d),
+            new ArenaNormalizedCoordinateSystem("normalized_cell", "northwest cell corner; integer X/Y identify cells", "+X east", "+Y south", ArenaCoordinateBridgeV01.ArenaUnitsPerCanonicalCell),
             cells, cells, new ArenaNormalizedTopologyGraph(regions, topologyEdges.OrderBy(value => value.EdgeId, StringComparer.Ordinal).ToArray()),
             bindings.GroupBy(value => value.SurfaceBindingId, StringComparer.Ordinal).Select(value => value.First()).OrderBy(value => value.SurfaceBindingId, StringComparer.Ordinal).ToArray(),
             walls, AssignLiquidRegions(floors), ceilings, doors, transitions, transitions, playerStarts, monsters, npcs, items, loot, quests, triggers, collisions, normalizedInteractions, automap,
@@ -503,8 +503,8 @@ public static class ArenaNormalizedMapImporterV02
                 continue;
             }
             var endpoints = SelectDoorEndpoints(door, neighbors);
-            var accessibleId = EnsureDoorEndpointRegion(endpoints.First, regionByCell, regions);
-            var blockerId = EnsureDoorEndpointRegion(endpoints.Second, regionByCell, regions);
+            var endpointARegionId = EnsureDoorEndpointRegion(endpoints.First, regionByCell, regions);
+            var endpointBRegionId = EnsureDoorEndpointRegion(endpoints.Second, regionByCell, regions);
             // A door is hazardous when either endpoint is a chasm candidate. Its edge then falls
             // outside IsOrdinaryReachabilityEdge.
             var hazardous = !endpoints.First.WalkableWithoutDoors || !endpoints.Second.WalkableWithoutDoors;
@@ -515,7 +515,7 @@ public static class ArenaNormalizedMapImporterV02
             var visualFamilyId = TextureIdentity(primaryTexture);
             var movementFamilyId = "ARENA_DOOR_MOVEMENT_" + (door.Reference.DoorType ?? "UNKNOWN").ToUpperInvariant();
             doors.Add(new ArenaNormalizedDoor(doorId, levelId, door.X, door.Y, door.Reference.DoorType ?? "UNKNOWN",
-                endpoints.Orientation, endpoints.First.CellId, endpoints.Second.CellId, accessibleId, blockerId,
+                endpoints.Orientation, endpoints.First.CellId, endpoints.Second.CellId, endpointARegionId, endpointBRegionId,
                 "CLOSED_FOR_VALIDATION", lockLevel, mifAuthority + " MAP1 door word; " + infAuthority + " texture table; orientation derived from valid opposite neighbors")
             { OriginalSourceWord = door.Reference.HexValue, VisualFamilyId = visualFamilyId, MovementFamilyId = movementFamilyId, HingeEndpoint = "ENDPOINT_A_LEFT" });
             edges.Add(new ArenaNormalizedTopologyEdge("edge:" + doorId, levelId, endpoints.First.CellId, endpoints.Second.CellId,
@@ -891,7 +891,7 @@ public static class ArenaNormalizedMapImporterV02
     }
 
     private static void BuildTriggers(string mapId, string levelId, int levelIndex, IReadOnlyList<MifInteractionMetadata> interactions,
-        string mifName, List<ArenaNormalizedAnchor> triggerAnchors, List<ArenaNormalizedInteraction> normalizedInteractions)
+        string authority, List<ArenaNormalizedAnchor> triggerAnchors, List<ArenaNormalizedInteraction> normalizedInteractions)
     {
         var index = 0;
         foreach (var trigger in interactions.Where(value => value.LevelIndex == levelIndex).SelectMany(value => value.Triggers).OrderBy(value => value.Y).ThenBy(value => value.X).ThenBy(value => value.TextIndex).ThenBy(value => value.SoundIndex))
@@ -900,11 +900,11 @@ public static class ArenaNormalizedMapImporterV02
             // sort renumbers the trigger ids.
             var id = trigger.X.ToString("D2") + ":" + trigger.Y.ToString("D2") + ":" + index.ToString("D2");
             var anchorId = mapId + ":L" + levelIndex.ToString("D3") + ":anchor:trigger:" + id;
-            triggerAnchors.Add(new ArenaNormalizedAnchor(anchorId, levelId, trigger.X, trigger.Y, "TRIGGER", "TRIGGER", "TRIG#" + index, mifName.ToUpperInvariant() + " TRIG record", false, "source callback selectors preserved; quest/dialogue and mode-owned runtime actions intentionally deferred")
+            triggerAnchors.Add(new ArenaNormalizedAnchor(anchorId, levelId, trigger.X, trigger.Y, "TRIGGER", "TRIGGER", "TRIG#" + index, authority.ToUpperInvariant() + " TRIG record", false, "source callback selectors preserved; quest/dialogue and mode-owned runtime actions intentionally deferred")
             { SubcellX = 0.5f, SubcellY = 0.5f, SourceTriggerCallbackASelector = trigger.TextIndex < 0 ? null : trigger.TextIndex,
               SourceTriggerCallbackBSelector = trigger.SoundIndex < 0 ? null : trigger.SoundIndex,
               SourceTriggerBindingDisposition = "SOURCE_CALLBACK_SELECTORS_PRESERVED_RUNTIME_ACTION_DEFERRED" });
-            normalizedInteractions.Add(new ArenaNormalizedInteraction("interaction:" + anchorId, levelId, trigger.X, trigger.Y, "TRIGGER", "TRIG#" + index, "SOURCE_SELECTORS_PRESERVED_ACTION_DEFERRED", mifName.ToUpperInvariant() + " TRIG record"));
+            normalizedInteractions.Add(new ArenaNormalizedInteraction("interaction:" + anchorId, levelId, trigger.X, trigger.Y, "TRIGGER", "TRIG#" + index, "SOURCE_SELECTORS_PRESERVED_ACTION_DEFERRED", authority.ToUpperInvariant() + " TRIG record"));
             index++;
         }
     }
@@ -1089,7 +1089,7 @@ public static class ArenaNormalizedMapImporterV02
         if (transition.ActivationPolicy != "FORWARD_COLLISION_SPECIAL_WALL") return;
         // Special-wall rules must also carry a heading delta of 256 out of 512, which is a
         // 180-degree turn.
-        if (transition.LevelIndex is null || transition.X is null || transition.Y is null || transition.SourceApproachX is null || transition.SourceApproachY is null || transition.HeadingDelta512 != 256)
+        if (transition.LevelIndex is null || transition.X is null || transition.Y is null || transition.SourceApproachX is null || transition.SourceApproachY is null || transition.HeadingDelta512 != ArenaFixedMapLevelTransitionCompilerV01.SourceHeadingDelta512)
             throw new ArgumentException("Source special-wall transitions require exact level, cell, approach and 180-degree heading metadata.");
         var dx = transition.SourceApproachX.Value - transition.X.Value;
         var dy = transition.SourceApproachY.Value - transition.Y.Value;
@@ -1149,7 +1149,7 @@ public static class ArenaNormalizedMapImporterV02
         foreach (var start in logicalMap.StartPoints)
         {
             if (start.Index is < 0 or > 3 || start.X < 0 || start.Y < 0
-                || start.X >= logicalMap.Width * 128 || start.Y >= logicalMap.Height * 128
+                || start.X >= logicalMap.Width * ArenaCoordinateBridgeV01.ArenaUnitsPerCanonicalCell || start.Y >= logicalMap.Height * ArenaCoordinateBridgeV01.ArenaUnitsPerCanonicalCell
                 || Math.Abs(start.UnityX - Math.Round(ArenaCoordinateBridgeV01.ArenaUnitsToCanonicalCellCoordinate(start.X), 6)) > 0.000001
                 || Math.Abs(start.UnityY - Math.Round(ArenaCoordinateBridgeV01.ArenaUnitsToCanonicalCellCoordinate(start.Y), 6)) > 0.000001)
                 throw new InvalidDataException("Prepared logical-map start point is outside the logical map or internally inconsistent.");

@@ -38,7 +38,7 @@ public sealed record ArenaProceduralDungeonLocationBindingRegistryV01(
             throw new InvalidDataException("Procedural-dungeon binding source identity is invalid.");
         }
         // 126 is 9 provinces times 14 slots.
-        const int expected = 126;
+        const int expected = ArenaWorldDungeonLocationCompilerV01.ProceduralDungeonCount;
         // The null test must come before Bindings.Count; the || short-circuit keeps Count from
         // running on null.
         if (BindingCount != expected ||
@@ -69,7 +69,7 @@ public sealed record ArenaProceduralDungeonLocationBindingRegistryV01(
         // world X/Y, so changing the coordinates without the stored seed fails here.
         if (Bindings.Any(static value =>
             value.ProvinceIndex is < 0 or >= 9 ||
-            value.SourceSlot is < 34 or > 47 ||
+            value.SourceSlot is < ArenaWorldDungeonLocationCompilerV01.ProceduralSlotMinimum or > ArenaWorldDungeonLocationCompilerV01.ProceduralSlotMaximum ||
             value.SourceName.Length != 0 ||
             value.AuthoredFlags != 0 ||
             value.HasSecondBlockRow ||
@@ -96,7 +96,7 @@ public sealed record ArenaProceduralDungeonLocationBindingRegistryV01(
         // With slots limited to 34–47 and province/slot pairs already distinct, 14 per province
         // over 9 provinces means each of the 126 pairs appears exactly once.
         if (Enumerable.Range(0, 9).Any(province =>
-            Bindings.Count(value => value.ProvinceIndex == province) != 14))
+            Bindings.Count(value => value.ProvinceIndex == province) != ArenaWorldDungeonLocationCompilerV01.ProceduralSlotsPerProvince))
         {
             throw new InvalidDataException(
                 "Procedural-dungeon binding registry does not cover every province/slot pair.");

@@ -69,8 +69,8 @@ public static class ArenaProductionMapLoaderRuntimeV01
             // Subcell offsets must fall in 0..127.
             if (!string.Equals(request.ArrivalAnchorId, targetCell.CellId, StringComparison.Ordinal) ||
                 explicitArrival.X < 0 || explicitArrival.Y < 0 ||
-                subcellX < 0 || subcellX >= 128 ||
-                subcellY < 0 || subcellY >= 128 ||
+                subcellX < 0 || subcellX >= ArenaCoordinateBridgeV01.ArenaUnitsPerCanonicalCell ||
+                subcellY < 0 || subcellY >= ArenaCoordinateBridgeV01.ArenaUnitsPerCanonicalCell ||
                 (!walkable && !sourceBuildingPartialEdgeReturn))
             {
                 throw new InvalidOperationException("MAP_LOAD_EXPLICIT_ARRIVAL_INVALID");
