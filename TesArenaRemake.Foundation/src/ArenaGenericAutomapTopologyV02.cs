@@ -24,17 +24,17 @@ public static class ArenaGenericAutomapTopologyV02
     /// Rows run along Y and columns along X; the full grade covers the 3x3 core, medium the ring
     /// around it, and dim the outer rim with the corners cut.
     /// </summary>
-    private static readonly byte[] RevealKernelV31 =
+    private static readonly byte[] RevealKernel =
     [
-        0, 0, 0, R37, R37, R37, 0, 0, 0,
-        0, R37, R37, R14, R14, R14, R37, R37, 0,
-        0, R37, R14, R14, R14, R14, R14, R37, 0,
-        R37, R37, R14, R21, R21, R21, R14, R37, R37,
-        R37, R37, R14, R21, R21, R21, R14, R37, R37,
-        R37, R37, R14, R21, R21, R21, R14, R37, R37,
-        0, R37, R14, R14, R14, R14, R14, R37, 0,
-        0, R37, R37, R37, R37, R37, R37, R37, 0,
-        0, 0, 0, R37, R37, R37, 0, 0, 0
+        0, 0, 0, R07, R07, R07, 0, 0, 0,
+        0, R07, R07, R14, R14, R14, R07, R07, 0,
+        0, R07, R14, R14, R14, R14, R14, R07, 0,
+        R07, R07, R14, R21, R21, R21, R14, R07, R07,
+        R07, R07, R14, R21, R21, R21, R14, R07, R07,
+        R07, R07, R14, R21, R21, R21, R14, R07, R07,
+        0, R07, R14, R14, R14, R14, R14, R07, 0,
+        0, R07, R07, R07, R07, R07, R07, R07, 0,
+        0, 0, 0, R07, R07, R07, 0, 0, 0
     ];
     /// <summary>
     /// These aliases only shorten the kernel table; const values are fixed at compile time, so
@@ -42,7 +42,7 @@ public static class ArenaGenericAutomapTopologyV02
     /// </summary>
     private const byte R14 = RevealGradeMedium;
     private const byte R21 = RevealGradeFull;
-    private const byte R37 = RevealGradeDim;
+    private const byte R07 = RevealGradeDim;
     private static readonly ConditionalWeakTable<object, ArenaAutomapCellIndexV02> RevealCellIndexByRegistry = new();
 
     public static ArenaAutomapPackageV02 Compile(ArenaNormalizedMapPackage package)
@@ -157,12 +157,12 @@ public static class ArenaGenericAutomapTopologyV02
         if (persistentState.ExploredCellIds.Count > persistentState.AutomapRevealGradeByCellId.Count) MigrateLegacyExploration(persistentState);
         // Environment mode 4 reveals every cell of the level at full grade; any other mode applies
         // the 9x9 kernel around the player.
-        bool initialized = package.Identity.EncounterEnvironmentProfile.EnvironmentMode05E6 == 4
+        bool improved = package.Identity.EncounterEnvironmentProfile.EnvironmentMode05E6 == 4
             ? RevealWholeLevel(cellIndex.Values, persistentState)
             : ApplyRevealKernel(cellIndex, persistentState, playerCellX, playerCellY);
         // Revealed means at least one cell's grade went up on this call; AlreadyRevealed means
         // nothing changed.
-        return new(initialized ? ArenaAutomapRevealStatusV02.Revealed : ArenaAutomapRevealStatusV02.AlreadyRevealed, package.Identity.MapId, levelId, currentCell.CellId, playerCellX, playerCellY);
+        return new(improved ? ArenaAutomapRevealStatusV02.Revealed : ArenaAutomapRevealStatusV02.AlreadyRevealed, package.Identity.MapId, levelId, currentCell.CellId, playerCellX, playerCellY);
     }
 
     public static void RecordVisitedLevel(IList<ArenaAutomapVisitedLevelV02> history, string mapId, string levelId, long visitSequence)
@@ -188,14 +188,14 @@ public static class ArenaGenericAutomapTopologyV02
         bool improved = false;
         // The kernel is a 9x9 grid centred on the player: offset index 4 is the player's own cell,
         // so indexes 0..8 map to -4..+4 in each axis.
-        for (int zOffset = 0; zOffset < 9; zOffset++)
+        for (int yOffset = 0; yOffset < 9; yOffset++)
             for (int xOffset = 0; xOffset < 9; xOffset++)
             {
-                byte grade = RevealKernelV31[zOffset * 9 + xOffset];
+                byte grade = RevealKernel[yOffset * 9 + xOffset];
                 // Zero entries are outside the reveal shape, and offsets that land off the level's
                 // cell index are skipped, so cells near an edge get a clipped kernel instead of an
                 // error.
-                if (grade == 0 || !levelCells.TryGetValue((playerCellX + xOffset - 4, playerCellY + zOffset - 4), out ArenaNormalizedCell? cell)) continue;
+                if (grade == 0 || !levelCells.TryGetValue((playerCellX + xOffset - 4, playerCellY + yOffset - 4), out ArenaNormalizedCell? cell)) continue;
                 improved |= RaiseRevealGrade(cell.CellId, grade, persistentState);
             }
         return improved;

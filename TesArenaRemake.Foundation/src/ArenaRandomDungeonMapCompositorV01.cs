@@ -658,12 +658,12 @@ public static class ArenaRandomDungeonMapCompositorV01
     {
         // The floor tile is the high byte of the FLOR word; tiles 12 and 14 count as not walkable.
         int tile = (floorWord >> 8) & 0xFF;
-        bool floorType = tile != 12 && tile != 14;
+        bool floorWalkable = tile != 12 && tile != 14;
         int upperNibble = (mapWord >> 12) & 0xF;
         // A MAP1 cell is passable when it is zero or its top nibble is 8 or 11. A 0x1D1D stairs
         // word has a top nibble of 1, so it is not passable.
-        bool mapEmptyOrUp = mapWord == 0 || upperNibble == 8 || upperNibble == 11;
-        return floorType && mapEmptyOrUp;
+        bool mapPassable = mapWord == 0 || upperNibble == 8 || upperNibble == 11;
+        return floorWalkable && mapPassable;
     }
 
     private static MifLayerGridMetadata BuildGrid(

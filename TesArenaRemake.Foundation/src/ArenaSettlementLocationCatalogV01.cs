@@ -131,7 +131,7 @@ public sealed record ArenaSettlementLocationCatalogV01(
                 || (!distantLand.StaticCards.Select(static value => value.CardIndex).SequenceEqual(Enumerable.Range(0, distantLand.StaticCardCount)))
                 || distantLand.StaticCards.Any(value =>
                     value.Angle512 is < 0 or > 511
-                    || value.RadiusArenaUnits != 20000
+                    || value.RadiusArenaUnits != ArenaSettlementLocationCompilerV01.DistantLandRadiusArenaUnits
                     || value.TransparencyMode != "INDEX_0_BINARY_CUTOUT"
                     || string.IsNullOrWhiteSpace(value.TextureIdentity))
                 || distantLand.GeneratorDrawCount != 1 + (distantLand.StaticCardCount * 2)
@@ -166,9 +166,9 @@ public sealed record ArenaSettlementLocationCatalogV01(
             // 18.
             if (volcano is not null
                 && (volcano.Angle512 is < 0 or > 511
-                    || volcano.RadiusArenaUnits != 20000
+                    || volcano.RadiusArenaUnits != ArenaSettlementLocationCompilerV01.DistantLandRadiusArenaUnits
                     || volcano.FrameTextureIdentities.Count is not 1 and not 7
-                    || volcano.FrameRate is not 0 and not 18))
+                    || volcano.FrameRate is not 0 and not ArenaSettlementLocationCompilerV01.MorrowindVolcanoFrameRate))
             {
                 throw new InvalidDataException($"Settlement Morrowind volcano profile is invalid: {plan.MapId}.");
             }

@@ -57,27 +57,27 @@ public static class ArenaSettlementLocationCompilerV01
             [7] = ("TSBD", 11),
             [8] = ("BSBD", 20)
         };
-    private static readonly (byte StrictNeighborMask, byte LooseNeighborMask)[] CityPairs =
+    private static readonly (byte OriginX, byte OriginY)[] CityPairs =
     [
         (4, 4), (5, 1), (2, 4), (3, 3), (2, 4)
     ];
-    private static readonly (byte StrictNeighborMask, byte LooseNeighborMask)[] CityWallPairs =
+    private static readonly (byte OriginX, byte OriginY)[] CityWallPairs =
     [
         (3, 3), (3, 3), (3, 5)
     ];
-    private static readonly (byte StrictNeighborMask, byte LooseNeighborMask)[] TownPairs =
+    private static readonly (byte OriginX, byte OriginY)[] TownPairs =
     [
         (3, 4), (3, 6), (18, 20), (4, 3), (3, 4)
     ];
-    private static readonly (byte StrictNeighborMask, byte LooseNeighborMask)[] TownWallPairs =
+    private static readonly (byte OriginX, byte OriginY)[] TownWallPairs =
     [
         (3, 6), (18, 20)
     ];
-    private static readonly (byte StrictNeighborMask, byte LooseNeighborMask)[] VillagePairs =
+    private static readonly (byte OriginX, byte OriginY)[] VillagePairs =
     [
         (4, 4), (3, 3), (3, 1), (13, 13), (4, 8)
     ];
-    private static readonly (byte StrictNeighborMask, byte LooseNeighborMask)[] VillageWallPairs =
+    private static readonly (byte OriginX, byte OriginY)[] VillageWallPairs =
     [
         (4, 4), (13, 13)
     ];
@@ -202,9 +202,9 @@ public static class ArenaSettlementLocationCompilerV01
             .ThenBy(static value => value.SourceSlot)
             .Select(plan =>
             {
-                if (!sourceByMif.TryGetValue(plan.BaseMifName, out var base0) ||
-                    base0.MifSha256 != plan.BaseMifSha256 ||
-                    base0.SourceRecordId != plan.BaseSourceRecordId)
+                if (!sourceByMif.TryGetValue(plan.BaseMifName, out var baseRecord) ||
+                    baseRecord.MifSha256 != plan.BaseMifSha256 ||
+                    baseRecord.SourceRecordId != plan.BaseSourceRecordId)
                     throw new InvalidDataException("Settlement base MIF does not resolve to the canonical source catalog: " + plan.MapId + ".");
                 var neutral = plan.Environment.InfSources.Single(
                     value => value.InfName == plan.Environment.NeutralInfName && value.SourceAvailable);
@@ -222,9 +222,9 @@ public static class ArenaSettlementLocationCompilerV01
                     plan.SourceName.Length == 0 ? plan.LocationId : plan.SourceName,
                     plan.BaseMifName,
                     plan.BaseMifSha256,
-                    base0.SourceContainer,
-                    base0.ArchiveRecordIndex,
-                    base0.ArchiveOffset,
+                    baseRecord.SourceContainer,
+                    baseRecord.ArchiveRecordIndex,
+                    baseRecord.ArchiveOffset,
                     locationFamily,
                     "FIXED_MAP",
                     "SOURCE_ACTIVE_REQUIRED",
@@ -232,9 +232,9 @@ public static class ArenaSettlementLocationCompilerV01
                     "V03_SETTLEMENT_DISTANT_LAND_PRESENTATION_PACKAGE",
                     "SOURCE_LOCATION_BOUND_BY_CITYDATA_65_AND_SETTLEMENT_PLAN_V03",
                     [new ArenaNormalizedSourceExpectation(neutral.InfName, neutral.Sha256, "SETTLEMENT_NEUTRAL_ENVIRONMENT_TABLE")],
-                    base0.Levels.Select(level => level with { InfoReferences = [neutral.InfName] }).ToArray(),
+                    baseRecord.Levels.Select(level => level with { InfoReferences = [neutral.InfName] }).ToArray(),
                     [],
-                    base0.EntityClassification,
+                    baseRecord.EntityClassification,
                     [],
                     true,
                     [],
@@ -301,7 +301,7 @@ public static class ArenaSettlementLocationCompilerV01
         while (labels.Any(static value => value == 0))
         {
             var draw = rng.Next();
-            int remaining = draw switch
+            int label = draw switch
             {
                 <= 0x7333 => 8,
                 <= 0xa666 => 6,
@@ -314,7 +314,7 @@ public static class ArenaSettlementLocationCompilerV01
             {
                 index = (int)(rng.Next() % cellCount);
             } while (labels[index] != 0);
-            labels[index] = remaining;
+            labels[index] = label;
         }
 
         var macroCells = new List<ArenaSettlementMacroCellBindingV01>(cellCount);
@@ -322,25 +322,25 @@ public static class ArenaSettlementLocationCompilerV01
         {
             var category = labels[cellIndex];
             var macroX = cellIndex % family.GridSize;
-            var macroZ = cellIndex / family.GridSize;
-            var interiorMapId = $"{location.DestinationMapId}:interior:macro:{macroZ:D2}:{macroX:D2}";
+            var macroY = cellIndex / family.GridSize;
+            var interiorMapId = $"{location.DestinationMapId}:interior:macro:{macroY:D2}:{macroX:D2}";
             if (category == 1)
             {
                 macroCells.Add(new ArenaSettlementMacroCellBindingV01(
-                    interiorMapId, cellIndex, macroX, macroZ, category, "SOURCE_BASE_RESERVED",
+                    interiorMapId, cellIndex, macroX, macroY, category, "SOURCE_BASE_RESERVED",
                     "", "", "", "", "", null, "", "SOURCE_BASE_RESERVED", BaseGeometryDisposition));
                 continue;
             }
             var detailFamily = InteriorFamilies[category];
-            var workspace = (char)('A' + (rng.Next() & 3));
+            var orientationLetter = (char)('A' + (rng.Next() & 3));
             var detailSlot = rng.Next() % detailFamily.Count;
             if (detailSlot == 0) detailSlot = 1;
-            var detailMif = $"{detailFamily.Family}{detailSlot}{workspace}.MIF";
+            var detailMif = $"{detailFamily.Family}{detailSlot}{orientationLetter}.MIF";
             var detailRecord = RequireMif(sourcesByMif, detailMif);
             macroCells.Add(new ArenaSettlementMacroCellBindingV01(
-                interiorMapId, cellIndex, macroX, macroZ, category, "SOURCE_CATEGORY_GRID_EXACT",
+                interiorMapId, cellIndex, macroX, macroY, category, "SOURCE_CATEGORY_GRID_EXACT",
                 detailRecord.MifName, detailRecord.MapId, detailRecord.SourceRecordId,
-                detailRecord.MifSha256, detailFamily.Family, detailSlot, workspace.ToString(),
+                detailRecord.MifSha256, detailFamily.Family, detailSlot, orientationLetter.ToString(),
                 "SOURCE_BUILDING_DETAIL_GEOMETRY_AND_POPULATION_BINDING", DetailGeometryDisposition));
         }
 
@@ -370,12 +370,12 @@ public static class ArenaSettlementLocationCompilerV01
             baseSlot,
             family.GridSize,
             new ArenaSettlementSourcePairV01(
-                pair.StrictNeighborMask,
-                pair.LooseNeighborMask,
+                pair.OriginX,
+                pair.OriginY,
                 "EXACT_SETTLEMENT_COMPOSITOR_ORIGIN_X_Y_BYTES"),
-            pair.StrictNeighborMask,
-            pair.LooseNeighborMask,
-            pair.StrictNeighborMask * 2 + pair.LooseNeighborMask * 256,
+            pair.OriginX,
+            pair.OriginY,
+            pair.OriginX * 2 + pair.OriginY * 256,
             reservedIndex,
             reservedCells,
             labels,
@@ -441,9 +441,9 @@ public static class ArenaSettlementLocationCompilerV01
             var deltaX = Math.Abs(132 - continentalX);
             var deltaY = Math.Abs(52 - continentalY);
             var distance = Math.Max(deltaX, deltaY) + (Math.Min(deltaX, deltaY) / 4);
-            var v2 = distance < 150;
-            var asset = v2 ? "VOLCANO2.DFA" : "VOLCANO3.IMG";
-            var selectedFrames = v2
+            var animatedVolcano = distance < 150;
+            var asset = animatedVolcano ? "VOLCANO2.DFA" : "VOLCANO3.IMG";
+            var selectedFrames = animatedVolcano
                 ? Enumerable.Range(0, 7).Select(index => $"VOLCANO2.DFA#frame:{index}").ToArray()
                 : ["VOLCANO3.IMG#frame:0"];
             volcano = new ArenaSettlementDistantLandVolcanoV01(
@@ -452,7 +452,7 @@ public static class ArenaSettlementLocationCompilerV01
                 ExactAngle512(continentalX, continentalY, 132, 52),
                 DistantLandRadiusArenaUnits,
                 distance,
-                v2 ? MorrowindVolcanoFrameRate : 0,
+                animatedVolcano ? MorrowindVolcanoFrameRate : 0,
                 "ACD_UNPACKED_EXE_FUN_3000_954A_AND_FUN_1000_E06A_E084_EXACT");
         }
         return new ArenaSettlementDistantLandProfileV01(
@@ -570,7 +570,7 @@ public static class ArenaSettlementLocationCompilerV01
             "ACD_CITY_INF_POINTER_TABLE_N_R_S_W_CLIMATE3_S_TO_W_REMAP_DCS_LOGICAL_ENTRY_ABSENT_FROM_VERIFIED_STEAM_GLOBAL_BSA_NO_GUESSED_SUBSTITUTION");
     }
 
-    private static (string Family, int Count, int GridSize, (byte StrictNeighborMask, byte LooseNeighborMask)[] Pairs) ResolveBaseFamily(
+    private static (string Family, int Count, int GridSize, (byte OriginX, byte OriginY)[] Pairs) ResolveBaseFamily(
         ArenaWorldLocationClassV02 locationClass,
         bool special) => locationClass switch
     {

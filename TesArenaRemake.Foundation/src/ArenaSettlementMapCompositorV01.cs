@@ -511,14 +511,14 @@ public static class ArenaSettlementMapCompositorV01
     {
         // Overlays are counted here as category 2 or higher, while composition copies every
         // category other than 1. A plan with category 0 or negative cells fails this check.
-        var disk = plan.MacroCells.Count(value => value.CategoryId >= 2);
+        var expectedOverlayCount = plan.MacroCells.Count(value => value.CategoryId >= 2);
         if (manifest.Schema != ManifestSchema || manifest.Result != "PASS" || manifest.CompilerId != CompilerId
-            || manifest.MapId != plan.MapId || manifest.DetailOverlayCount != disk
+            || manifest.MapId != plan.MapId || manifest.DetailOverlayCount != expectedOverlayCount
             || manifest.BaseMap1PostprocessDisposition != BaseMap1PostprocessDisposition
             || manifest.ReservedCellCount + manifest.DetailOverlayCount != plan.MacroCells.Count
             || manifest.UniqueDetailSourceCount != supplementalSources.Count
             || grids.Count != RequiredLayerTags.Length || manifest.Layers.Count != RequiredLayerTags.Length
-            || manifest.Overlays.Count != disk
+            || manifest.Overlays.Count != expectedOverlayCount
             || manifest.Overlays.Any(value =>
                 value.Width != DetailExtent || value.Height != DetailExtent || value.SourceLogicalWidth != DetailExtent
                 || value.SourceLogicalHeight < DetailExtent || value.SourceLogicalHeight > MaximumDetailSourceHeight

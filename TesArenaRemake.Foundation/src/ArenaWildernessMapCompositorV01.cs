@@ -402,8 +402,8 @@ public static class ArenaWildernessMapCompositorV01
         }
         // The package hash is taken over its canonical serialization, so the manifest hash matches
         // the supplemental bytes recorded as a source.
-        var package_bytes = Encoding.UTF8.GetBytes(ArenaNormalizedMapImporterV02.SerializeCanonical(package));
-        var packageHash = HashBytes(package_bytes);
+        var packageBytes = Encoding.UTF8.GetBytes(ArenaNormalizedMapImporterV02.SerializeCanonical(package));
+        var packageHash = HashBytes(packageBytes);
         var supplementalFilename = $"SETTLEMENT-CITY-SKELETON-{expectedLocationId}.JSON";
         return new GeneratedSettlementBlocks(new ArenaWildernessGeneratedSettlementV01(
             GeneratedSettlementSchema, "PASS", GeneratedSettlementGeneratorId,
@@ -412,7 +412,7 @@ public static class ArenaWildernessMapCompositorV01
             quarters.Values.OrderBy(value => value.TemplateId).Select(value => new ArenaWildernessGeneratedSettlementQuarterV01(
                 value.TemplateId, value.SourceX, value.SourceY,
                 value.Planes.Select(HashWords).ToArray(), value.CombinedSha256)).ToArray(),
-            GeneratedSettlementSourceAuthority), quarters, package_bytes, supplementalFilename);
+            GeneratedSettlementSourceAuthority), quarters, packageBytes, supplementalFilename);
     }
 
     private static int ParseSourceWord(string sourceWord, string layer)
@@ -558,7 +558,7 @@ public static class ArenaWildernessMapCompositorV01
             var templates = new Dictionary<int, (ArenaFileBlob Blob, ArenaWildernessRmdDecodeResultV01 Decoded)>();
             // All 70 templates are read and decoded here. ValidateManifest expects exactly 70
             // catalog entries and ids 1 to 70 in order.
-            for (var templateId = 1; templateId <= 70; templateId++)
+            for (var templateId = 1; templateId <= ArenaWildernessRmdCodecV01.TemplateMaximum; templateId++)
             {
                 var blob = provider.ReadAllBytes($"WILD{templateId:D3}.RMD");
                 templates.Add(templateId, (blob, ArenaWildernessRmdCodecV01.Decode(blob)));
@@ -582,7 +582,7 @@ public static class ArenaWildernessMapCompositorV01
             || grid.Height != TemplateGridHeight
             || grid.TemplateIds.Count != TemplateGridCellCount
             || grid.RngDrawCount != 8192
-            || grid.TemplateIds.Any(value => value is < 1 or > 70)
+            || grid.TemplateIds.Any(value => value is < ArenaWildernessRmdCodecV01.TemplateMinimum or > ArenaWildernessRmdCodecV01.TemplateMaximum)
             || grid.BucketSelectionCounts.Sum(value => value.SelectionCount) != TemplateGridCellCount
             || grid.FinalTemplateCounts.Sum(value => value.SelectionCount) != TemplateGridCellCount
             || grid.ForcedTemplates.Any(value =>
@@ -594,18 +594,18 @@ public static class ArenaWildernessMapCompositorV01
         IReadOnlyList<MifLayerGridMetadata> grids, IReadOnlyList<ArenaPreparedMapSupplementalSourceV01> sources)
     {
         // There is one source per template, plus one more when a settlement package was supplied.
-        var expectedSources = 70 + (manifest.GeneratedSettlement is null ? 0 : 1);
+        var expectedSources = ArenaWildernessRmdCodecV01.TemplateMaximum + (manifest.GeneratedSettlement is null ? 0 : 1);
         if (manifest.Schema != ManifestSchema
             || manifest.Result != "PASS"
             || manifest.CompilerId != CompilerId
             || manifest.MapId != request.MapId
             || manifest.LocationId != request.LocationId
-            || manifest.TemplateCatalog.Count != 70
-            || !manifest.TemplateCatalog.Select(value => value.TemplateId).SequenceEqual(Enumerable.Range(1, 70))
+            || manifest.TemplateCatalog.Count != ArenaWildernessRmdCodecV01.TemplateMaximum
+            || !manifest.TemplateCatalog.Select(value => value.TemplateId).SequenceEqual(Enumerable.Range(1, ArenaWildernessRmdCodecV01.TemplateMaximum))
             || sources.Count != expectedSources
             || manifest.Overlays.Count != 4
             || grids.Count != 3
-            || grids.Any(value => value.Width != 128 || value.Height != 128)
+            || grids.Any(value => value.Width != WindowWidth || value.Height != WindowHeight)
             || manifest.Overlays.Any(value => value.TemplateId != manifest.TemplateGrid.TemplateIds[value.SourceBlockY * TemplateGridWidth + value.SourceBlockX]))
             throw new InvalidDataException("Wilderness composite manifest failed validation.");
         var settlement = manifest.GeneratedSettlement;

@@ -78,8 +78,8 @@ public static class ArenaWorldMapSourceCatalogBuilderV01
                 grids,
                 infs);
             string family = MapFamily(mifName);
-            bool serviceInterior = family is "FIXED_STARTING_DUNGEON" or "FIXED_STORY_DUNGEON";
-            string kind = serviceInterior ? "FIXED_MAP" : "SOURCE_TEMPLATE";
+            bool fixedMap = family is "FIXED_STARTING_DUNGEON" or "FIXED_STORY_DUNGEON";
+            string kind = fixedMap ? "FIXED_MAP" : "SOURCE_TEMPLATE";
             string mapId = StableMapId(mifName, family);
             string locationId = StableLocationId(mifName, family);
             bool startingDungeon = mifName.Equals("START.MIF", StringComparison.OrdinalIgnoreCase);
@@ -133,9 +133,6 @@ public static class ArenaWorldMapSourceCatalogBuilderV01
                 sources,
                 exactLevelStructure.OrderBy(level => level.LevelIndex).Select(level =>
                 {
-                    int index = level.LevelIndex;
-                    int width = level.Width;
-                    int height = level.Height;
                     // A level built from the structure may lack matching MIF level metadata; it
                     // then gets an empty reference list instead of failing.
                     MifLevelMetadata? metadata = mif.Levels.FirstOrDefault(candidate => candidate.Index == level.LevelIndex);
@@ -143,7 +140,7 @@ public static class ArenaWorldMapSourceCatalogBuilderV01
                         ? Array.Empty<string>()
                         : metadata.InfoReferences.Select(NormalizeInfoName).Distinct(StringComparer.OrdinalIgnoreCase)
                             .OrderBy(name => name, StringComparer.Ordinal).ToArray();
-                    return new ArenaWorldMapSourceLevelV01(index, width, height, references);
+                    return new ArenaWorldMapSourceLevelV01(level.LevelIndex, level.Width, level.Height, references);
                 }).ToArray(),
                 transitions,
                 entities,
