@@ -323,7 +323,7 @@ public sealed class ArenaCommerceRuntimeV01
             : throw new InvalidOperationException("ITEM_NOT_REPAIRABLE");
 
     public static uint QuoteInnRoom(int roomIndex, ushort durationDays)
-        => checked((uint)P27.ArenaP27ServiceAuthorityV01.RequireInnRoomBaseRate(roomIndex) * durationDays);
+        => checked(P27.ArenaP27ServiceAuthorityV01.RequireInnRoomBaseRate(roomIndex) * durationDays);
 
     public static uint QuoteTempleHeal(ArenaGlobalRpgStateV01 rpg)
         => P27.ArenaP27ServiceAuthorityV01.ComputeTempleHealingBasePrice(rpg.StoredLevel);
@@ -369,7 +369,7 @@ public sealed class ArenaCommerceRuntimeV01
         }
         // The venue value caps the spell price. Venue 4 allows spells whose base price is at most
         // 1000.
-        uint ceiling = checked((uint)service.VenueValue * 250u);
+        uint ceiling = checked(service.VenueValue * 250u);
         return rpgRegistry.Spells
             .Where(spell => !rpg.Spellbook.Contains(spell.OriginalId))
             .Where(spell => P27.ArenaP27ServiceAuthorityV01.ComputeMagesGuildSpellBasePrice(spell.StoredPointCost) <= ceiling)
@@ -763,8 +763,8 @@ public sealed class ArenaCommerceRuntimeV01
                 // A quantity of zero or less is treated as 1.
                 int amount = Math.Max(1, request.Quantity);
                 if (stock == null || stock.Quantity < amount) return (ArenaCommerceDispositionV01.InvalidItem, "STALE_OR_MISSING_STOCK");
-                uint unitPrice = checked(stock.UnitPrice * (uint)amount);
-                uint price = ResolveTransactionPrice(commerce, service, request, unitPrice, "STALE_QUOTE");
+                uint basePrice = checked(stock.UnitPrice * (uint)amount);
+                uint price = ResolveTransactionPrice(commerce, service, request, basePrice, "STALE_QUOTE");
                 ArenaItemInstanceV01 purchased = stock.Item.Clone();
                 purchased.ItemInstanceId = request.TransactionId + ":PURCHASE";
                 purchased.Quantity = amount;
@@ -881,7 +881,7 @@ public sealed class ArenaCommerceRuntimeV01
     {
         if (service.Family != ArenaServiceFamilyV01.Inn) return (ArenaCommerceDispositionV01.InvalidService, "ROOM_NOT_SUPPORTED_BY_SERVICE");
         // The price is the nightly rate times the number of days, checked against uint overflow.
-        uint basePrice = checked((uint)P27.ArenaP27ServiceAuthorityV01.RequireInnRoomBaseRate(request.RoomIndex) * request.DurationDays);
+        uint basePrice = checked(P27.ArenaP27ServiceAuthorityV01.RequireInnRoomBaseRate(request.RoomIndex) * request.DurationDays);
         uint price = ResolveTransactionPrice(commerce, service, request, basePrice, "STALE_ROOM_QUOTE");
         ArenaItemTransactionResultV01 spend = Spend(inventory, items, request.TransactionId, price);
         if (!spend.Committed) return (ArenaCommerceDispositionV01.InsufficientGold, "INSUFFICIENT_GOLD");
@@ -993,7 +993,7 @@ public sealed class ArenaCommerceRuntimeV01
         catch (InvalidOperationException) { return (ArenaCommerceDispositionV01.AuthorityPendingFailClosed, "CLASS_REGISTRY_REQUIRED"); }
         if (!actorClass.SpellCapable) return (ArenaCommerceDispositionV01.Rejected, "CLASS_CANNOT_CREATE_SPELLS");
         // A character can hold at most 32 custom spell records.
-        if (rpg.CustomSpellRecordsBase64.Count >= 32)
+        if (rpg.CustomSpellRecordsBase64.Count >= ArenaGlobalRpgAuthorityV01.CustomSpellCapacity)
             return (ArenaCommerceDispositionV01.Rejected, "CUSTOM_SPELL_CAPACITY_REACHED");
         ArenaCustomSpellSpecificationV01 specification;
         string canonical;

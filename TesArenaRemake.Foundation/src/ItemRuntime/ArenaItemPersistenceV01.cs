@@ -62,7 +62,7 @@ public static class ArenaItemPersistenceV01
         if (state.SchemaId != "ARENA_INVENTORY_PERSISTENCE_V01")
         { throw new InvalidOperationException("ITEM_SCHEMA_MISMATCH"); }
         // Capacity is fixed at 40, and item count may not exceed it.
-        if (state.Inventory.Capacity != 40 || state.Inventory.Items.Count > state.Inventory.Capacity)
+        if (state.Inventory.Capacity != ArenaInventoryStateV01.OriginalRecordCapacity || state.Inventory.Items.Count > state.Inventory.Capacity)
         { throw new InvalidOperationException("INVENTORY_CAPACITY_INVALID"); }
         var items = AllItems(state).ToArray();
         // Instance ids across inventory, uncollected world items and container contents must be

@@ -54,7 +54,7 @@ public sealed class ArenaItemInstanceV01{public string ItemInstanceId{get;set;}=
 /// Capacity starts at 40 but can be set independently of OriginalRecordCapacity. Quantity sums
 /// every stack of one definition and returns 0 when there are none.
 /// </summary>
-public sealed class ArenaInventoryStateV01{public const int OriginalRecordCapacity=40; public int Capacity{get;set;}=40; public int Gold{get;set;} public List<ArenaItemInstanceV01> Items{get;set;}=new(); public int Quantity(string definitionId)=>Items.Where(x=>x.ItemDefinitionId==definitionId).Sum(x=>x.Quantity);}
+public sealed class ArenaInventoryStateV01{public const int OriginalRecordCapacity=40; public int Capacity{get;set;}=OriginalRecordCapacity; public int Gold{get;set;} public List<ArenaItemInstanceV01> Items{get;set;}=new(); public int Quantity(string definitionId)=>Items.Where(x=>x.ItemDefinitionId==definitionId).Sum(x=>x.Quantity);}
 /// <summary>
 /// Maps each slot to an instance id, and IsEquipped compares those ids ordinally.
 /// </summary>

@@ -252,7 +252,7 @@ public sealed class ArenaSourceEquipmentLootCompilerV01
                     MagicEffectId =
                         $"SOURCE-MAGIC-FAMILY-{effectFamily}-ROW-{effectRow:00}-EFFECT-" +
                         $"{ChargedEffectIds[effectFamily][effectRow]:000}",
-                    GeneratedValue = (int)(value >> 2) * 3,
+                    GeneratedValue = (value >> 2) * 3,
                     Identified = true,
                 },
                 (uint)value,
@@ -277,7 +277,7 @@ public sealed class ArenaSourceEquipmentLootCompilerV01
                     ItemDefinitionId = definition.ItemDefinitionId,
                     Quantity = 1,
                     MagicEffectId = $"SOURCE-CONSTANT-EFFECT-{effectRow:00}",
-                    GeneratedValue = (int)(value >> 2) * 3,
+                    GeneratedValue = (value >> 2) * 3,
                     Identified = true,
                 },
                 (uint)value,
@@ -295,7 +295,7 @@ public sealed class ArenaSourceEquipmentLootCompilerV01
                 ItemDefinitionId = materialDefinition.ItemDefinitionId,
                 Quantity = 1,
                 QualityId = Materials[materialIndex + 3].ToUpperInvariant(),
-                GeneratedValue = (int)(materialValue >> 2) * 3,
+                GeneratedValue = (materialValue >> 2) * 3,
                 Identified = true,
             },
             (uint)materialValue,
@@ -487,7 +487,7 @@ public sealed class ArenaSourceEquipmentLootCompilerV01
                 MaximumCharges = charges,
                 MagicEffectId = $"SOURCE-MAGIC-FAMILY-{effectFamily}-ROW-" +
                     $"{effectRow:00}-EFFECT-{ChargedEffectIds[effectFamily][effectRow]:000}",
-                GeneratedValue = (int)(value >> 2) * 3,
+                GeneratedValue = (value >> 2) * 3,
             };
         }
 
@@ -508,7 +508,7 @@ public sealed class ArenaSourceEquipmentLootCompilerV01
                 ItemDefinitionId = definition.ItemDefinitionId,
                 Quantity = 1,
                 MagicEffectId = $"SOURCE-CONSTANT-EFFECT-{effectRow:00}",
-                GeneratedValue = (int)(value >> 2) * 3,
+                GeneratedValue = (value >> 2) * 3,
             };
         }
 
@@ -522,7 +522,7 @@ public sealed class ArenaSourceEquipmentLootCompilerV01
             ItemDefinitionId = materialDefinition.ItemDefinitionId,
             Quantity = 1,
             QualityId = Materials[materialIndex + 3].ToUpperInvariant(),
-            GeneratedValue = (int)(materialValue >> 2) * 3,
+            GeneratedValue = (materialValue >> 2) * 3,
         };
     }
 
