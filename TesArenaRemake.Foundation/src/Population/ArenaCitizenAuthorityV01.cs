@@ -158,14 +158,14 @@ public static class ArenaCitizenAuthorityV01
         bool requireInsideActiveRange, out float elevation, out int rejected)
     {
         if (ordinal is < 0 or >= CitizenPoolCapacity) throw new ArgumentOutOfRangeException(nameof(ordinal));
-        int rejection = 0;
+        int attempts = 0;
         rejected = 0;
         int x, y;
         while (true)
         {
             // Caps the attempts at 4096 so that a map with no accepted cell in reach throws
             // instead of looping forever.
-            if (++rejection > 4096) throw new InvalidOperationException("CITIZEN_SOURCE_PLACEMENT_EXHAUSTED");
+            if (++attempts > 4096) throw new InvalidOperationException("CITIZEN_SOURCE_PLACEMENT_EXHAUSTED");
             short direction = (short)(rng.NextUInt16() & 0x1ff);
             // Each distance is 2048 plus a 10-bit draw, so it lies between 2048 and 3071, inside
             // the 3072 active range on its major axis.
@@ -201,8 +201,8 @@ public static class ArenaCitizenAuthorityV01
 
         // One draw provides both the facing and the stored 15-bit seed; masking with 0x0180 leaves
         // 0, 128, 256 or 384.
-        ushort base5bits = rng.NextUInt16();
-        var angle = (ushort)(base5bits & 0x0180); // Generation yields only N/E/S/W.
+        ushort facingAndSeedDraw = rng.NextUInt16();
+        var angle = (ushort)(facingAndSeedDraw & 0x0180); // Generation yields only N/E/S/W.
         bool female = (rng.NextUInt16() & 1) != 0;
         var gender = female ? ArenaCitizenGenderV01.Female : ArenaCitizenGenderV01.Male;
         var flags = (ushort)(BaseFlags | (female ? FemaleFlag : 0));
@@ -214,7 +214,7 @@ public static class ArenaCitizenAuthorityV01
         return new ArenaCitizenStateV01
         {
             Identity = new ArenaCitizenIdentityV01(stableId, gender, asset, source, flags,
-                (ushort)(base5bits & 0x7fff), angle, ordinal),
+                (ushort)(facingAndSeedDraw & 0x7fff), angle, ordinal),
             X = x, Y = y, Angle = angle, Frame = 0, Flags = flags
         };
     }

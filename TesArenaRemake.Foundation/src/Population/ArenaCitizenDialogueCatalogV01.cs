@@ -52,9 +52,8 @@ public sealed class ArenaCitizenDialogueCatalogV01
             Sections.Where(pair => expected.Contains(pair.Key, StringComparer.Ordinal))
                     .Any(pair => pair.Value.Count == 0 || pair.Value.Any(string.IsNullOrWhiteSpace)))
             throw new InvalidOperationException("CITIZEN_DIALOGUE_TEMPLATE_SECTIONS_INCOMPLETE");
-        int composedSections = NameChunks.Count;
         // More than 58 chunk lists are allowed, but only the first 58 must be non-empty.
-        if (composedSections < 58 || NameChunks.Take(58).Any(chunk => chunk.Count == 0))
+        if (NameChunks.Count < 58 || NameChunks.Take(58).Any(chunk => chunk.Count == 0))
             throw new InvalidOperationException("CITIZEN_NAME_CHUNKS_INCOMPLETE");
         if (Occupations.Count != 100 || Occupations.Any(string.IsNullOrWhiteSpace) ||
             OccupationDescriptions.Count != 100 ||

@@ -102,12 +102,12 @@ public static class ArenaGuardResponseAuthorityV01
         if (rng is null) throw new ArgumentNullException(nameof(rng));
         // Each guard type has two sprites, numbered from 1, so type 2 gives GUARD05 or GUARD06;
         // this draw comes before the combat draws.
-        int spriteType = batch.GuardType * 2 + (int)(rng.NextUInt16() & 1) + 1;
+        int spriteType = batch.GuardType * 2 + (rng.NextUInt16() & 1) + 1;
         string stableId = $"{mapId}:L{levelIndex:D3}:citizen-guard:{eventSequence:D8}";
         // The generator is copied in as a seed and then moved forward by the combat generator's
         // result, keeping the shared sequence in step.
         uint preState = rng.State;
-        var combat = ArenaHumanoidCombatProfileGeneratorV01.Generate(stableId, 16,
+        var combat = ArenaHumanoidCombatProfileGeneratorV01.Generate(stableId, GuardClassId,
             batch.GuardLevel, preState, "SOURCE_GUARD_CITY_TYPE_LEVEL_TABLE_EXACT");
         rng.State = combat.ConstructorFullRngPoststate;
         rng.ConsumptionCount += combat.ConstructorFullRngConsumptionCount;

@@ -65,7 +65,7 @@ public static class ArenaHumanoidCombatProfileGeneratorV01
         if (string.IsNullOrWhiteSpace(stableInstanceId)) throw new ArgumentException("Stable actor identity is required for deterministic bounded generation.", nameof(stableInstanceId));
         // 32-bit FNV-1a over UTF-16 code units. Zero is mapped to 1 because the multiplicative
         // generator would stay at zero forever.
-        uint h = unchecked((uint)0x811C9DC5); foreach (char c in stableInstanceId) { h ^= c; unchecked { h *= 16777619u; } } return h != 0 ? h : 1u;
+        uint h = 0x811C9DC5; foreach (char c in stableInstanceId) { h ^= c; unchecked { h *= 16777619u; } } return h != 0 ? h : 1u;
     }
 
     public static ArenaHumanoidCombatProfileV01 Generate(string stableInstanceId, int originalClassId, int sourceActorLevel, uint rngPrestate, string levelAuthorityStatus)
@@ -82,15 +82,15 @@ public static class ArenaHumanoidCombatProfileGeneratorV01
         // This is a separate roll on attribute 1's base. It is not reused in the loop, and it
         // shifts the stream by at least one draw.
         int derivedBase = checked(BaseAttribute(race, sex, 1) + PercentToRaw(RollBoundedMaximum(rng, 20) + 1));
-        var base8 = new byte[AttributeCount];
+        var baseAttributes = new byte[AttributeCount];
         // The bounded roll gives 0..20, so the bonus is PercentToRaw(1..21), which is at most 54.
         // The largest value is 128 + 54 = 182, which fits a byte.
-        for (int i = 0; i < AttributeCount; i++) { int raw = checked(BaseAttribute(race, sex, i) + PercentToRaw(RollBoundedMaximum(rng, 20) + 1)); base8[i] = checked((byte)raw); }
+        for (int i = 0; i < AttributeCount; i++) { int raw = checked(BaseAttribute(race, sex, i) + PercentToRaw(RollBoundedMaximum(rng, 20) + 1)); baseAttributes[i] = checked((byte)raw); }
         // Rolls level + 1 hit dice on top of 25 health. Each die adds at least 1.
         int health = 25; for (int level = 0; level < sourceActorLevel + 1; level++) health = checked(health + Math.Max(1, RollBoundedMaximum(rng, hitDie)));
         // At level 1 the boost is PercentToRaw(12) = 31. At level 255 it is 681, so every
         // attribute is clamped to 255.
-        int boost = PercentToRaw(sourceActorLevel + 11); var effective8 = new byte[AttributeCount]; for (int i = 0; i < AttributeCount; i++) effective8[i] = (byte)Math.Min(0xff, base8[i] + boost);
+        int boost = PercentToRaw(sourceActorLevel + 11); var effectiveAttributes = new byte[AttributeCount]; for (int i = 0; i < AttributeCount; i++) effectiveAttributes[i] = (byte)Math.Min(0xff, baseAttributes[i] + boost);
         // Codes carrying the 0x80 flag are at least 128 and always use 25. Level 255 gives 65025 *
         // 25 = 1,625,625 experience.
         int divisor = classCode < 6 ? 15 : classCode < 12 ? 20 : 25; uint experience = checked((uint)(sourceActorLevel * sourceActorLevel * divisor));
@@ -103,7 +103,7 @@ public static class ArenaHumanoidCombatProfileGeneratorV01
         string status = deferred.Length == 0 ? "SOURCE_CONSTRUCTOR_GOLD_EQUIPMENT_AND_BASE_WEAPON_DAMAGE_EXACT_GLOBAL_MAGIC_UNIQUENESS_BOUNDED" : "SOURCE_CONSTRUCTOR_GOLD_AND_ORDINARY_EQUIPMENT_EXACT_MAGIC_WEAPON_FAIL_CLOSED";
         return new ArenaHumanoidCombatProfileV01(
             GeneratorId, stableInstanceId, originalClassId, classCode, hitDie, sourceActorLevel, sex, race,
-            derivedBase, base8, effective8, effective8[SpeedAttributeIndex], health, experience, minimum, maximum,
+            derivedBase, baseAttributes, effectiveAttributes, effectiveAttributes[SpeedAttributeIndex], health, experience, minimum, maximum,
             gold, equipment, deferred, rngPrestate, prestateAfterAttributes, prestateDraws, rng.State, rng.ConsumptionCount, levelAuthorityStatus, status,
             [
             "normalized.module.raw.bin@0x1504C-0x1508D race/sex attribute generation","normalized.module.raw.bin@0x150BB-0x150DE source hit-die roll","normalized.module.raw.bin@0x151A9-0x151F8 attribute/health construction and +25","normalized.module.raw.bin@0x151F9-0x1525E class/level/sex/race construction order","normalized.module.raw.bin@0x152DA-0x1530C source experience calculation","normalized.module.raw.bin@0x161D2-0x1621A bounded dice routine","normalized.module.raw.bin@0x16E97-0x16EAD percent comparison","normalized.module.raw.bin@0x16EE7-0x16EF1 range wrapper","normalized.module.raw.bin@0x17474-0x17497 percent-to-raw rounding","normalized.module.raw.bin@0x1A5E5-0x1A61E level attribute boost","normalized.module.raw.bin@0x24FED-0x25028 class gold chance and amount","normalized.module.raw.bin@0x252B3-0x25428 class equipment constructor","normalized.module.raw.bin@0x1955D-0x195A8 class/level armor material selector","normalized.module.raw.bin@0x201F2-0x20261 ordinary fixed weapon constructor","normalized.module.raw.bin@0x20262-0x2028D magical fixed weapon constructor","normalized.module.raw.bin@0x20542-0x2062C magical weapon generation","normalized.module.raw.bin@0x361C3-0x36242 race/sex attribute base table","normalized.module.raw.bin@0x3E450-0x3E461 full class codes","normalized.module.raw.bin@0x3E5D5-0x3E5E6 hit-die table","normalized.module.raw.bin@0x3FB9D-0x3FB9F experience multipliers"]);

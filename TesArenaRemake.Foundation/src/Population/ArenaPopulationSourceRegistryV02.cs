@@ -186,7 +186,7 @@ public static class ArenaPopulationSourceRegistryV02
                 "exact MIF entity/flat word joined to referenced INF flat-table entry; accepted P2.7 guard authority; unresolved lifecycle branches fail closed");
         // A null index means a plain placement with no INF entry, which becomes a decorative
         // fixture. Any index not listed, such as 0 or 9..12, is blocked.
-        ArenaPopulationSourceBindingV02 result = originalEntityIndex switch
+        return originalEntityIndex switch
         {
             null => new(normalizedAsset, null, ArenaPopulationAnchorKindV02.DecorativeFixture,
                 "DECORATIVE_FIXTURE", null, "ARENA-ENTITY-STATIC-FIXTURE-V01", "GENERATED_EXACT", PlacementAuthority),
@@ -203,7 +203,6 @@ public static class ArenaPopulationSourceRegistryV02
                 "exact MIF entity/flat word joined to referenced INF flat-table entry; non-quest musician uses BB-NPC-01 section 0112/0127 dialogue"),
             _ => Blocking(normalizedAsset, originalEntityIndex, "unregistered INF entity index"),
         };
-        return result;
     }
 
     /// <summary>

@@ -282,7 +282,7 @@ public sealed class ArenaCitizenDialogueBridgeV01
         var targetRecordOffset = source.TransientCitizenPoolOrdinal is int targetOrdinal
             ? ArenaCitizenAuthorityV01.SourceTargetRecordOffset(targetOrdinal)
             : source.OriginalEntityIndex is not null
-                ? (ushort)55262
+                ? ArenaCitizenAuthorityV01.FixedMapFlatTargetRecordOffset
                 : (ushort?)null;
         if (targetRecordOffset is not null)
         {
@@ -298,8 +298,8 @@ public sealed class ArenaCitizenDialogueBridgeV01
             }
             if (selectedTemplate.Contains("%doc", StringComparison.Ordinal) && catalog.OccupationDescriptions.Count > 0)
             {
-                var pool = SourceIndex(sourceRecord, catalog.OccupationDescriptions.Count);
-                var entries = catalog.RequireOccupationDescriptions(pool);
+                var descriptionIndex = SourceIndex(sourceRecord, catalog.OccupationDescriptions.Count);
+                var entries = catalog.RequireOccupationDescriptions(descriptionIndex);
                 // Description entries and jokes are seeded from the tick counter, so calls within
                 // the same tick pick the same entry.
                 occupationDescription = entries[SourceIndex(source.SourcePitTickCounter, entries.Count)];
