@@ -178,38 +178,38 @@ public static class ArenaMagicRuntimeV01
             ? target ?? caster : caster;
         // Rolls come from a copy of the caster's generator. Every return path below commits it, so
         // rejected, absorbed and reflected casts still use up rolls.
-        var intrinsicRng = new ArenaRpgRngV01(caster.RngState)
+        var rng = new ArenaRpgRngV01(caster.RngState)
         {
             ConsumptionCount = caster.RngConsumptionCount
         };
         // The interception order is fixed: class intrinsic, then resistance, then absorption, then
         // reflection. The first check that succeeds ends the cast, so later checks take no roll.
         if (registry.Class(recipient.ClassId).FullClassCode == 35 &&
-            InterceptsSorcerorIntrinsic(recipient, intrinsicRng))
+            InterceptsSorcerorIntrinsic(recipient, rng))
         {
             // Integer division. A 30-point spell against display level 4 restores 7 magicka,
             // capped at the maximum.
             var magnitude = spell.StoredPointCost / recipient.DisplayLevel;
             recipient.Magicka = Math.Min(recipient.Derived.MaximumMagicka, recipient.Magicka + magnitude);
-            CommitRng(caster, intrinsicRng);
+            CommitRng(caster, rng);
             return new ArenaCastResultV01(ArenaEffectResolutionV01.Absorbed, cost, 0, 0, Array.Empty<Guid>(),
                 "SOURCE_ORDER_0x2D808:SORCEROR_INTRINSIC_ABSORPTION_CAPPED");
         }
-        if (Intercepts(recipient, (byte)ArenaSpellEffectIdV01.SpellResistance, caster.StoredLevel, intrinsicRng))
+        if (Intercepts(recipient, (byte)ArenaSpellEffectIdV01.SpellResistance, caster.StoredLevel, rng))
         {
-            CommitRng(caster, intrinsicRng); return new ArenaCastResultV01(ArenaEffectResolutionV01.Resisted, cost, 0, 0, Array.Empty<Guid>(), "SOURCE_ORDER_0x2D808:SPELL_RESISTANCE");
+            CommitRng(caster, rng); return new ArenaCastResultV01(ArenaEffectResolutionV01.Resisted, cost, 0, 0, Array.Empty<Guid>(), "SOURCE_ORDER_0x2D808:SPELL_RESISTANCE");
         }
-        if (Intercepts(recipient, (byte)ArenaSpellEffectIdV01.SpellAbsorption, caster.StoredLevel, intrinsicRng))
+        if (Intercepts(recipient, (byte)ArenaSpellEffectIdV01.SpellAbsorption, caster.StoredLevel, rng))
         {
             // Absorption restores the caster's actual cost, not the spell's stored point cost,
             // capped at the recipient's maximum.
             recipient.Magicka = Math.Min(recipient.Derived.MaximumMagicka, recipient.Magicka + cost);
-            CommitRng(caster, intrinsicRng); return new ArenaCastResultV01(ArenaEffectResolutionV01.Absorbed, cost, 0, 0, Array.Empty<Guid>(), "SOURCE_ORDER_0x2D808:ABSORPTION_CAPPED");
+            CommitRng(caster, rng); return new ArenaCastResultV01(ArenaEffectResolutionV01.Absorbed, cost, 0, 0, Array.Empty<Guid>(), "SOURCE_ORDER_0x2D808:ABSORPTION_CAPPED");
         }
         // The reflection chance uses the original recipient's status and level. Only the effects
         // that follow are redirected to the caster.
         var reflect = Intercepts(recipient, (byte)ArenaSpellEffectIdV01.Reflection,
-            caster.StoredLevel, intrinsicRng);
+            caster.StoredLevel, rng);
         if (reflect) recipient = caster;
         var effectHealthDelta = 0;
         var applied = 0;
@@ -217,13 +217,13 @@ public static class ArenaMagicRuntimeV01
         var instances = new List<Guid>();
         foreach (var effect in spell.Effects.Where(v => v.Active))
         {
-            var magnitude = ResolveMagnitude(effect, caster.StoredLevel, intrinsicRng);
+            var magnitude = ResolveMagnitude(effect, caster.StoredLevel, rng);
             switch ((ArenaSpellEffectIdV01)effect.EffectId)
             {
                 case ArenaSpellEffectIdV01.ElementalDamage:
                 case ArenaSpellEffectIdV01.ElementalBane:
                     var adjusted = AdjustElementalDamage(recipient, (byte)spell.Element, magnitude,
-                        intrinsicRng.NextBelow(100));
+                        rng.NextBelow(100));
                     // A negative adjusted value means healing. Damage floors health at 0, while
                     // healing is capped at the maximum, and the delta records only the change that
                     // actually happened.
@@ -297,7 +297,7 @@ public static class ArenaMagicRuntimeV01
                     applied++; break;
             }
         }
-        CommitRng(caster, intrinsicRng);
+        CommitRng(caster, rng);
         // Immunity is reported only when nothing at all applied. A partly immune spell still
         // reports Applied or Reflected.
         if (applied == 0 && immuneRejections != 0)
@@ -334,14 +334,14 @@ public static class ArenaMagicRuntimeV01
     {
         // Division happens before the multiply. P5 10, stored level 4, P2 2: 10 + (5/2)*10 = 30
         // ticks. The duration is never less than 1.
-        var sourceMagnitude = effect.P5 + (casterStoredLevel + 1) /
+        var duration = effect.P5 + (casterStoredLevel + 1) /
             Math.Max(1, (int)effect.P2) * effect.P5;
         var active = new ArenaActiveSpellEffectV01
         {
             SourceSpellId = spell.OriginalId, EffectId = effect.EffectId,
             ElementId = effect.EffectId is (byte)ArenaSpellEffectIdV01.TemporaryCondition
                 or (byte)ArenaSpellEffectIdV01.TemporaryEffect ? effect.Subtype : (byte)spell.Element,
-            Magnitude = magnitude, RemainingTicks = Math.Max(1, sourceMagnitude)
+            Magnitude = magnitude, RemainingTicks = Math.Max(1, duration)
         };
         // Fixed status effects of the same id and element do not stack. The latest match is
         // refreshed with the new values and any other matches are removed, so only one instance
@@ -460,7 +460,7 @@ public static class ArenaMagicRuntimeV01
             result = halved ? (short)0 : unchecked((short)(delta >> 1));
         // With an IceGhost and Shock, the sign flip above turns damage into healing for the
         // caller.
-        return -unchecked((short)result);
+        return -result;
     }
     /// <summary>
     /// Writes the working generator back to the caster so that later casts continue the same

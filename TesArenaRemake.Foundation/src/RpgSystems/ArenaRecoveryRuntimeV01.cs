@@ -16,13 +16,13 @@ public static class ArenaRecoveryRuntimeV01
             var ceiling = state.AttributeRecoveryCeilingsEncoded.GetValueOrDefault(attribute, value);
             state.AttributesEncoded[attribute] = (byte)Math.Min(ceiling, value + regen);
         }
-        var encSigned = ArenaGlobalRpgMathV01.EnduranceHealModifier(state.AttributesEncoded["Endurance"]);
+        var enduranceModifier = ArenaGlobalRpgMathV01.EnduranceHealModifier(state.AttributesEncoded["Endurance"]);
         // With modifier 2 the rate is 70 per mille. Class code 36 adds 20.
-        var healRatePermill = (ushort)(5 * encSigned + 60 + (arenaClass.FullClassCode == 36 ? 20 : 0));
+        var healRatePermill = (ushort)(5 * enduranceModifier + 60 + (arenaClass.FullClassCode == 36 ? 20 : 0));
         // The (ushort) cast keeps the low 16 bits of health × ticks. For example, 56 health over
         // 10 ticks at 70 per mille gives 560×70/1000 = 39.
         var healthGain = (ushort)((uint)((ushort)(state.Derived.MaximumHealth * ticks) * healRatePermill) / 1000u);
-        var regenerationBonus = arenaClass.FullClassCode == 15 && encSigned > 0 ? encSigned : 0;
+        var regenerationBonus = arenaClass.FullClassCode == 15 && enduranceModifier > 0 ? enduranceModifier : 0;
         healthGain = (ushort)(healthGain + (regenerationBonus + environmentRecoveryModifier) * ticks);
         // A zero or negative total, including from a negative environment modifier, still heals 1.
         if (unchecked((short)healthGain) <= 0) healthGain = 1;
@@ -35,7 +35,7 @@ public static class ArenaRecoveryRuntimeV01
         // The rate multiplies the already-divided base. For example, 16384 over 10 ticks gives
         // 163×70 = 11410.
         var fatigueBase = (ushort)((uint)(maxFatigue * ticks) / 1000u);
-        var fatigueRatePermill = (ushort)(5 * encSigned + 70);
+        var fatigueRatePermill = (ushort)(5 * enduranceModifier + 70);
         var fatigueGain = (ushort)(fatigueBase * fatigueRatePermill);
         state.FatigueStored = Math.Min(maxFatigue, state.FatigueStored + fatigueGain);
 

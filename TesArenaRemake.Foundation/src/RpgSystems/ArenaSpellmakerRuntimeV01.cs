@@ -55,7 +55,7 @@ public static class ArenaSpellmakerRuntimeV01
         if (Encoding.ASCII.GetByteCount(specification.Name) > 31) errors.Add("NAME_TOO_LONG");
         if (specification.Name.Any(value => value == '\0' || value > 127)) errors.Add("NAME_NOT_SOURCE_ASCII");
         if (specification.Effects.Count is < 1 or > 3) errors.Add("EFFECT_COUNT_OUT_OF_RANGE");
-        if (specification.Effects.Any(value => value.EffectId >= 25)) errors.Add("UNKNOWN_EFFECT");
+        if (specification.Effects.Any(value => value.EffectId >= ArenaGlobalRpgAuthorityV01.OriginalEffectCount)) errors.Add("UNKNOWN_EFFECT");
         // Slots must be numbered 0, 1, 2 in list order. The record stores effects by position, not
         // by slot value.
         if (!specification.Effects.Select((value, index) => value.Slot == index).All(value => value)) errors.Add("NONCANONICAL_EFFECT_SLOT_ORDER");
@@ -70,7 +70,7 @@ public static class ArenaSpellmakerRuntimeV01
         byte allowedLow = 0, allowedHigh = 0;
         // Effects with an id of 25 or more are already reported and are skipped here, before
         // registry.Effect is called with them.
-        foreach (var effect in specification.Effects.Where(value => value.EffectId < 25))
+        foreach (var effect in specification.Effects.Where(value => value.EffectId < ArenaGlobalRpgAuthorityV01.OriginalEffectCount))
         {
             var subtype = registry.Effect(effect.EffectId).Subtypes.SingleOrDefault(value => value.OriginalId == effect.Subtype);
             if (subtype is null) { errors.Add("UNKNOWN_EFFECT_SUBTYPE"); continue; }
@@ -223,7 +223,7 @@ public static class ArenaSpellmakerRuntimeV01
     {
         // Keeping the slot below 32 means 128 | slot stays within 128..159 and fits the checked
         // byte cast.
-        if (customSlot is < 0 or >= 32) throw new ArgumentOutOfRangeException(nameof(customSlot));
+        if (customSlot is < 0 or >= ArenaGlobalRpgAuthorityV01.CustomSpellCapacity) throw new ArgumentOutOfRangeException(nameof(customSlot));
         return new($"ARENA-CUSTOM-SPELL-{customSlot:D2}-V01",
             checked((byte)(128 | customSlot)),
             specification.Name, specification.Target, specification.Element, specification.StoredPointCost,
@@ -235,7 +235,7 @@ public static class ArenaSpellmakerRuntimeV01
         ArenaGlobalRpgStateV01 owner,
         byte spellId)
     {
-        if (spellId < 64)
+        if (spellId < ArenaGlobalRpgAuthorityV01.OriginalSpellCount)
         {
             if (!owner.Spellbook.Contains(spellId)) throw new InvalidOperationException("SPELL_NOT_KNOWN");
             return registry.Spell(spellId);
@@ -267,7 +267,7 @@ public static class ArenaSpellmakerRuntimeV01
         CreateCustomSpell(registry, specification);
         // 0xFF in an effect-id byte marks an empty effect position. Deserialisation skips those
         // positions.
-        var record = new byte[85]; Array.Fill(record, (byte)0); record[41]=record[42]=record[43]=0xFF;
+        var record = new byte[ArenaGlobalRpgAuthorityV01.SpellRecordSize]; Array.Fill(record, (byte)0); record[41]=record[42]=record[43]=0xFF;
         // Validation limits the name to 31 ASCII bytes, so at least one zero byte follows it
         // inside the 33-byte name field.
         var name = Encoding.ASCII.GetBytes(specification.Name); Array.Copy(name, 0, record, 52, Math.Min(name.Length, 32));
@@ -288,7 +288,7 @@ public static class ArenaSpellmakerRuntimeV01
 
     public static ArenaCustomSpellSpecificationV01 DeserializeCustomSpell(ArenaGlobalRpgRegistryV01 registry, ReadOnlySpan<byte> record)
     {
-        if (record.Length != 85) throw new InvalidDataException("Custom spell record must be exactly 85 bytes.");
+        if (record.Length != ArenaGlobalRpgAuthorityV01.SpellRecordSize) throw new InvalidDataException("Custom spell record must be exactly 85 bytes.");
         // The name ends at the first zero byte. If there is none, all 33 bytes are used.
         var nameLength = record.Slice(52,33).IndexOf((byte)0); if (nameLength < 0) nameLength = 33;
         var specification = new ArenaCustomSpellSpecificationV01
