@@ -176,7 +176,7 @@ public static class ArenaWildernessInteriorProductRuntimeV01
         ushort temp = unchecked((ushort)((absoluteY << 8) + (absoluteX << 1)));
         ushort rolled = unchecked((ushort)((temp >> 4) | (temp << 12)));
         ushort result = unchecked((ushort)(rolled ^ temp));
-        return (int)result % 8 + 1;
+        return result % 8 + 1;
     }
 
     /// <summary>

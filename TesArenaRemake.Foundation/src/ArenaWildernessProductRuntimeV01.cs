@@ -203,7 +203,7 @@ public static class ArenaWildernessProductRuntimeV01
             "V03_RUNTIME_WILDERNESS_WINDOW",
             "SOURCE_RUNTIME_SETTLEMENT_WILDERNESS_WINDOW",
             new[] { new ArenaNormalizedSourceExpectation(infName, neutralInfoHash, "WILDERNESS_CURRENT_CLIMATE_ENVIRONMENT_TABLE") },
-            new[] { new ArenaWorldMapSourceLevelV01(0, 128, 128, new[] { infName }) },
+            new[] { new ArenaWorldMapSourceLevelV01(0, WindowCellCount, WindowCellCount, new[] { infName }) },
             Array.Empty<ArenaNormalizedTransitionRule>(),
             new ArenaNormalizedEntityClassificationProfile(
                 ArenaWorldMapSourceCatalogBuilderV01.WildernessMonsterAssetIds.ToArray(),
@@ -236,7 +236,7 @@ public static class ArenaWildernessProductRuntimeV01
             new[] { sourceRecord });
         catalog.Validate();
 
-        var request128 = new ArenaWildernessCompositionRequestV01(
+        var compositionRequest = new ArenaWildernessCompositionRequestV01(
             "ARENA_WILDERNESS_COMPOSITION_REQUEST_V01",
             mapId,
             request.LocationId,
@@ -247,8 +247,8 @@ public static class ArenaWildernessProductRuntimeV01
             request.WindowBlockX,
             request.WindowBlockY);
         var composed = materializeCanonicalPayload
-            ? ArenaWildernessMapCompositorV01.Compose(sourceRoot, request128, settlementPackage)
-            : ArenaWildernessMapCompositorV01.ComposeStreaming(sourceRoot, request128, settlementPackage);
+            ? ArenaWildernessMapCompositorV01.Compose(sourceRoot, compositionRequest, settlementPackage)
+            : ArenaWildernessMapCompositorV01.ComposeStreaming(sourceRoot, compositionRequest, settlementPackage);
 
         // The anchor is taken from the composed layers before entrances are bound and the package
         // is imported. Its cell therefore does not depend on entrance binding.
@@ -266,8 +266,8 @@ public static class ArenaWildernessProductRuntimeV01
         var stagedPrepared = composed.PreparedImport with
         {
             LogicalMap = new ArenaPreparedLogicalMapV01(
-                128,
-                128,
+                WindowCellCount,
+                WindowCellCount,
                 0,
                 startPoints,
                 new[] { new ArenaPreparedLogicalLevelV01(0, infName, "GLOBAL.BSA#" + infName) },
@@ -459,7 +459,7 @@ public static class ArenaWildernessProductRuntimeV01
     {
         var floor = prepared.LayerGrids.Single(value => value.LevelIndex == 0 && value.LayerTag == "FLOR");
         var map = prepared.LayerGrids.Single(value => value.LevelIndex == 0 && value.LayerTag == "MAP1");
-        if (floor.Width != 128 || floor.Height != 128 || map.Width != 128 || map.Height != 128 ||
+        if (floor.Width != WindowCellCount || floor.Height != WindowCellCount || map.Width != WindowCellCount || map.Height != WindowCellCount ||
             floor.Words.Count != WindowArenaUnits || map.Words.Count != WindowArenaUnits)
         {
             throw new InvalidDataException("WILDERNESS_RUNTIME_ANCHOR_LAYER_SHAPE_MISMATCH");
@@ -475,8 +475,8 @@ public static class ArenaWildernessProductRuntimeV01
             value => LayerReferenceResolver.ResolveValue(0, "MAP1", value, 1, info).Kind);
         // Candidate cells are ordered by Manhattan distance from cell (64,64), then by y, then by
         // x. This makes the chosen start cell the same on every run for the same layers.
-        var candidates = Enumerable.Range(0, 128)
-            .SelectMany(y => Enumerable.Range(0, 128).Select(x => (x, y, Index: y * 128 + x)))
+        var candidates = Enumerable.Range(0, WindowCellCount)
+            .SelectMany(y => Enumerable.Range(0, WindowCellCount).Select(x => (x, y, Index: y * WindowCellCount + x)))
             .Where(value =>
             {
                 string floorKind = floorKindByWord[floor.Words[value.Index]];
@@ -699,11 +699,10 @@ public static class ArenaWildernessProductRuntimeV01
                 _ => throw new InvalidDataException("WILDERNESS_SETTLEMENT_EXIT_BOUNDARY_SIDE_INVALID")
             };
             ArenaNormalizedCell? walkable = null;
-            const int maximumSearchCells = MaximumSettlementExitSafetyCells;
             // Searches at most 8 cells outward along the gate side, with step 1 being the nearest.
             // Cells missing from the registry are skipped rather than ending the search, and the
             // first walkable cell wins.
-            for (int step = 1; step <= maximumSearchCells; step++)
+            for (int step = 1; step <= MaximumSettlementExitSafetyCells; step++)
             {
                 int candidateX = arrivalX + (stepX * step);
                 int candidateY = arrivalY + (stepY * step);
@@ -747,15 +746,15 @@ public static class ArenaWildernessProductRuntimeV01
 
     private static void NormalizeOriginalWindowCoordinate(ref int coordinate, ref int block)
     {
-        if (coordinate < 4096)
+        if (coordinate < OriginalWindowLowerCoordinate)
         {
-            coordinate += 8192;
+            coordinate += OriginalWindowCoordinateShift;
             --block;
         }
 
-        if (coordinate > 12288)
+        if (coordinate > OriginalWindowUpperCoordinate)
         {
-            coordinate -= 8192;
+            coordinate -= OriginalWindowCoordinateShift;
             ++block;
         }
     }
