@@ -37,11 +37,10 @@ public sealed record ArenaProceduralDungeonLocationBindingRegistryV01(
         {
             throw new InvalidDataException("Procedural-dungeon binding source identity is invalid.");
         }
-        // 126 is 9 provinces times 14 slots.
-        const int expected = ArenaWorldDungeonLocationCompilerV01.ProceduralDungeonCount;
+        // ProceduralDungeonCount, 126, is 9 provinces times 14 slots.
         // The null test must come before Bindings.Count; the || short-circuit keeps Count from
         // running on null.
-        if (BindingCount != expected ||
+        if (BindingCount != ArenaWorldDungeonLocationCompilerV01.ProceduralDungeonCount ||
             Bindings is null ||
             Bindings.Count != BindingCount)
         {
