@@ -355,10 +355,11 @@ public static class ArenaWildernessMapCompositorV01
             var mask = map1 & 0xff;
             var paired = mask == ((map1 >> 8) & 0xff) && map1 != 0;
             var retained = false;
-            // A-type walls need the sign bit set, 0xA in the top nibble and the low six bits of
-            // the byte in 51..53. They are rewritten to fixed MAP1 and MAP2 words whatever their
-            // MAP2 origin was.
-            if (paired && unchecked((short)map1) < 0
+            // A-type walls (the prepared palace pair and its gate words) need the sign bit set,
+            // 0xA in the top nibble and the low six bits of the low byte in 51..53, so they are
+            // never paired. They are rewritten to fixed MAP1 and MAP2 words whatever their MAP2
+            // origin was.
+            if (unchecked((short)map1) < 0
                 && ((map1 >> 12) & 0xf) == 0xA
                 && (mask & 0x3f) is >= 51 and <= 53)
             {

@@ -112,8 +112,11 @@ public sealed class WildernessTests : IDisposable
         Assert.Equal((24, 24, 576), (settlement.SettlementWidth, settlement.SettlementHeight, settlement.SourceCellCount));
         Assert.Equal(71, composed.PreparedImport.SupplementalSources.Count);
         var map1 = composed.PreparedImport.LayerGrids.Single(grid => grid.LayerTag == "MAP1").Words;
-        // Of the city's MAP1 only the paired 45/46/47 walls stay, rewritten to the fixed wall words.
-        Assert.Equal((0x3030, 0, 0), (map1[5 * 128 + 22], map1[6 * 128 + 6], map1[23 * 128 + 10]));
+        var map2 = composed.PreparedImport.LayerGrids.Single(grid => grid.LayerTag == "MAP2").Words;
+        // Of the city's MAP1 the paired 45/46/47 walls and the palace pair and gate words (the A-type walls) stay,
+        // rewritten to the fixed wall words; the rest is cleared.
+        Assert.Equal((0x3030, 0, 0x3030, 0xB0B0), (map1[5 * 128 + 22], map1[6 * 128 + 6], map1[23 * 128 + 10], map2[23 * 128 + 10]));
+        Assert.Equal((4, 1, 571), (settlement.RetainedATypeWallCount, settlement.RetainedOrdinaryWallCount, settlement.ClearedMapCellCount));
 
         var plain = ArenaWildernessMapCompositorV01.Compose(fixture.Settlement.Root, fixture.Request(10, 10));
         Assert.Null(plain.Manifest.GeneratedSettlement);
