@@ -39,9 +39,9 @@ public static class ArenaItemPersistenceV01
             // Quantity must be 1..MaximumQuantity, and exactly 1 for non-stackable items.
             if (item.Quantity < 1 || item.Quantity > definition.MaximumQuantity || (!definition.Stackable && item.Quantity != 1))
             { throw new InvalidOperationException("ITEM_QUANTITY_INVALID"); }
-            // A condition needs a maximum and must lie in 0..maximum. Charges follow the same
-            // rule.
-            if (item.CurrentCondition is not null && (item.MaximumCondition is null || item.CurrentCondition < 0 || item.CurrentCondition > item.MaximumCondition))
+            // A condition needs a maximum and must lie in 0..maximum, except an artifact's runtime
+            // state (the coffer's use state), which has no maximum. Charges follow the same rule.
+            if (item.CurrentCondition is not null && ((item.MaximumCondition is null && definition.CurrentConditionRule != "ARTIFACT_RUNTIME") || item.CurrentCondition < 0 || item.CurrentCondition > item.MaximumCondition))
             { throw new InvalidOperationException("ITEM_CONDITION_INVALID"); }
             if (item.CurrentCharges is not null && (item.MaximumCharges is null || item.CurrentCharges < 0 || item.CurrentCharges > item.MaximumCharges))
             { throw new InvalidOperationException("ITEM_CHARGES_INVALID"); }

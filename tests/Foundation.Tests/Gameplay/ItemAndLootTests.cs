@@ -38,6 +38,21 @@ public sealed class ItemAndLootTests
     }
 
     [Fact]
+    public void AnAcquiredCofferKeepsItsUseStateWithoutAMaximumWhileOtherConditionsNeedOne()
+    {
+        catalog.Definitions.Add(new() { ItemDefinitionId = "coffer", SourceName = "Coffer", Family = ArenaItemFamilyV01.Artifact, OriginalCategory = 4, OriginalItemId = 141, CurrentConditionRule = "ARTIFACT_RUNTIME" });
+        var state = new ArenaItemRuntimeStateV01();
+        state.Inventory.Items.Add(ArenaArtifactAcquisitionRuntimeV01.CreateCanonicalItem(
+            new ArenaArtifactDefinitionV01 { ArtifactId = 141, AuthorityStatus = "IMPLEMENTED_EXACT" }, catalog.Require("coffer"), "coffer-1"));
+        ArenaItemPersistenceV01.Validate(state, catalog, true);
+
+        var sword = Item("sword", "weapon-3");
+        sword.MaximumCondition = null;
+        state.Inventory.Items.Add(sword);
+        Assert.Equal("ITEM_CONDITION_INVALID", Assert.Throws<InvalidOperationException>(() => ArenaItemPersistenceV01.Validate(state, catalog, true)).Message);
+    }
+
+    [Fact]
     public void InventoryTransactionsStackSpendAndRespectTheEquipmentAuthority()
     {
         var character = Character(WarriorClass);
