@@ -427,7 +427,7 @@ public sealed class ArenaSourceEquipmentLootCompilerV01
         SourceRng rng,
         ArenaLootGenerationResultV01 result)
     {
-        if ((rng.State & 1) == 0)
+        if (rng.Next(2) == 0)
         {
             var potionId = rng.Next(PotionEffectIds.Length);
             var definition = catalog.Definitions.Single(value =>

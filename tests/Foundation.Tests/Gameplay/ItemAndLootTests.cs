@@ -140,6 +140,17 @@ public sealed class ItemAndLootTests
     }
 
     [Fact]
+    public void AMagicItemRollGivesPotionsAndOtherItemsFromOddAndEvenSeedsAlike()
+    {
+        var compiler = new ArenaSourceEquipmentLootCompilerV01(catalog);
+        var zone = new ArenaSourceLootZoneV01 { ZoneKind = ArenaSourceLootZoneKindV01.Dungeon, MagicItemChancePercent = 100 };
+        var outcomes = Enumerable.Range(1, 40).Select(seed => (Odd: seed % 2 == 1, Potion: compiler
+            .Generate(new ArenaContainerInstanceV01 { StableInstanceId = $"chest-{seed}", LootSeed = (ulong)seed }, zone, 1).Generated
+            .Any(item => catalog.Require(item.ItemDefinitionId).Family == ArenaItemFamilyV01.Potion)));
+        Assert.Equal(4, outcomes.Distinct().Count());
+    }
+
+    [Fact]
     public void MagesGuildStockFillsALargeVenueThoughDuplicateOffersRecurOverTheRun()
     {
         // Only a run of 200 failed offers in a row gives up; failures spread between accepted offers do not add up.
